@@ -1,0 +1,22 @@
+using UnityEngine;
+
+namespace REPOConomyMod.Menu;
+
+public class REPOElement : MonoBehaviour
+{
+    private REPOScrollViewElement _scrollViewElement;
+
+    public RectTransform rectTransform { get; protected set; }
+
+    public REPOScrollViewElement scrollViewElement
+    {
+        get
+        {
+            // Destroyed or missing components test false, so the GetComponent lookup runs again on
+            // the next access.
+            if (_scrollViewElement)
+                return _scrollViewElement;
+            return _scrollViewElement = GetComponent<REPOScrollViewElement>();
+        }
+    }
+}
