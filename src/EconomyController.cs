@@ -1,6 +1,5 @@
 using BepInEx;
 using HarmonyLib;
-using REPOConomyMod.Patches;
 using REPOConomyPlus;
 using REPOConomyMod.Menu;
 using System;

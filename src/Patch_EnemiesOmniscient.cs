@@ -1,7 +1,6 @@
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using REPOConomy;
 
 namespace REPOConomyMod
 {

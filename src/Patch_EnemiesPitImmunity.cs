@@ -5,7 +5,6 @@ using HarmonyLib;
 using UnityEngine;
 using Photon.Pun;
 using Photon.Realtime;
-using REPOConomy;
 
 namespace REPOConomyMod
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Reflection;
 using UnityEngine;
 using HarmonyLib;
-using REPOConomy;
 
 namespace REPOConomyMod
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using MonoMod.RuntimeDetour;
@@ -157,4 +158,42 @@ namespace REPOConomyMod
         else
             return desc_en;
     }
-}}
+}
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
+    public class REPOConomyPlugin : BaseUnityPlugin
+    {
+        public const string PluginGuid = "REPOConomyPlus";
+        public const string PluginName = "REPOConomyPlus";
+        public const string PluginVersion = "1.0.0";
+
+        internal static new ManualLogSource Logger;
+        public static REPOConomyPlugin Instance;
+        internal static Harmony HarmonyInstance;
+
+        private void Awake()
+        {
+            Instance = this;
+            Logger = base.Logger;
+
+            // REPOConfig.InitDynamicConfigs must run after the custom economies and the modifiers exist.
+            REPOConfig.Init(Config);
+            CustomEconomyLoader.LoadCustomEvents();
+            REPOEventManager.Initialize();
+            REPOConfig.InitDynamicConfigs(Config);
+
+            HarmonyInstance = new Harmony(PluginGuid);
+            HarmonyInstance.PatchAll(typeof(REPOConomyPlugin).Assembly);
+            ChallengeSaveRenameGuardPatch.TryInstall(HarmonyInstance);
+            REPOUIMenuLibHooks.Install();
+
+            GameObject managers = new GameObject("REPOConomyManagers");
+            DontDestroyOnLoad(managers);
+            managers.AddComponent<EconomyController>();
+            managers.AddComponent<REPOConomyNetworkHandler>();
+            managers.AddComponent<REPOConomyMod.Config.REPOSettingsManager>();
+            REPOConomyMod.Menu.REPOInGameEconomyMenu.EnsureInstance();
+
+            Logger.LogInfo($"{PluginName} {PluginVersion} loaded");
+        }
+    }
+}

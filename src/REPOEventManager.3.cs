@@ -2,7 +2,6 @@ using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
-using REPOConomyMod.patches;
 using REPOConomyPlus;
 using System;
 using System.Collections.Generic;

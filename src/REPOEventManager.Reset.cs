@@ -4,7 +4,6 @@ using HarmonyLib;
 using UnityEngine;
 using Photon.Pun;
 using Photon.Realtime;
-using REPOConomy;
 
 namespace REPOConomyMod
 {

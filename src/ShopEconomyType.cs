@@ -6,6 +6,7 @@ namespace REPOConomyMod;
 /// </summary>
 public enum ShopEconomyType
 {
+	NotAssigned = -1,
 	NormalPrices,
 	BlackFriday,
 	ClearanceSale,

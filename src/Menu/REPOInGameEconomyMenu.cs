@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
-using REPOConomyMod.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization;
