@@ -59,7 +59,6 @@ namespace UnityEngine
     public partial class CustomYieldInstruction { }
     public partial class WaitForSecondsRealtime : CustomYieldInstruction { }
     public partial class Event { }
-    public enum KeyCode { None = 0 }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
     public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
