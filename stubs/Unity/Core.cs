@@ -143,6 +143,7 @@ namespace UnityEngine
             var comp = (Component)Activator.CreateInstance(componentType, true);
             comp.gameObject = this;
             components.Add(comp);
+            if (comp is ParticleSystem && GetComponent<ParticleSystemRenderer>() is null) AddComponent(typeof(ParticleSystemRenderer));
             UnityHost.SyncComponent(comp);
             return comp;
         }

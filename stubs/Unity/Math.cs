@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public partial struct Vector2
+    public partial struct Vector2 : IFormattable
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
@@ -25,10 +25,12 @@ namespace UnityEngine
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override bool Equals(object o) => o is Vector2 v && x == v.x && y == v.y;
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
+        public override string ToString() => ToString("F2", CultureInfo.InvariantCulture);
+        public string ToString(string format, IFormatProvider provider = null)
+            => $"({x.ToString(format ?? "F2", provider ?? CultureInfo.InvariantCulture)}, {y.ToString(format ?? "F2", provider ?? CultureInfo.InvariantCulture)})";
     }
 
-    public partial struct Vector3
+    public partial struct Vector3 : IFormattable
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -61,7 +63,12 @@ namespace UnityEngine
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
         public override int GetHashCode() => HashCode.Combine(x, y, z);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
+        public override string ToString() => ToString("F2", CultureInfo.InvariantCulture);
+        public string ToString(string format, IFormatProvider provider = null)
+        {
+            format ??= "F2"; provider ??= CultureInfo.InvariantCulture;
+            return $"({x.ToString(format, provider)}, {y.ToString(format, provider)}, {z.ToString(format, provider)})";
+        }
     }
 
     public partial struct Vector4
