@@ -47,6 +47,8 @@ namespace REPOConomyMod.Stats
 
         public string activeChallengeId = string.Empty;
         public string activeChallengeRunSaveKey = string.Empty;
+        public int activeChallengeTarget;
+        public bool activeChallengeRunStarted;
         public Dictionary<string, int> challengeCompletedTiers = new Dictionary<string, int>();
         public int totalChallengeTierCompletions;
         public Dictionary<string, bool> challengeRewardUnlockAnnouncements = new Dictionary<string, bool>();
