@@ -119,7 +119,7 @@ namespace REPOConomyMod
     public static bool FoundMap = false;
 
     // === MODIFICADORES SUPER COOL ===
-    public static string SelectedSizeRestriction = null; // "Tiny", "Small", "Medium", "Big", "Wide", "Tall", "Very Tall"
+    public static string SelectedSizeRestriction = null; // "tiny", "small", "medium", "big", "wide", "tall", "verytall", as Patch_ValuableSpawn_Override compares them
     public static bool SuperRecoil = false;
     public static bool JammingGuns = false;
     public static bool CheapBatteries = false;
