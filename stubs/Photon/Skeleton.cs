@@ -2,4 +2,5 @@
 namespace Photon.Pun { public partial class MonoBehaviourPun : UnityEngine.MonoBehaviour { } public partial class MonoBehaviourPunCallbacks : MonoBehaviourPun { } public partial class PhotonView : UnityEngine.MonoBehaviour { } public static partial class PhotonNetwork { } public sealed class PunRPC : System.Attribute { } public partial struct PhotonMessageInfo { } }
 namespace Photon.Realtime { public partial class Player { } public partial class Room { } public partial class RaiseEventOptions { } public enum ReceiverGroup { Others, All, MasterClient } }
 namespace ExitGames.Client.Photon { public partial class EventData { } public partial class Hashtable : System.Collections.Generic.Dictionary<object, object> { } public partial struct SendOptions { } }
-namespace ExitGames.Client.Photon.StructWrapping { }
+// src only names this namespace in a using; a type must exist for the namespace to exist.
+namespace ExitGames.Client.Photon.StructWrapping { internal static class Placeholder { } }
