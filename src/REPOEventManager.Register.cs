@@ -1,5 +1,4 @@
 using System;
-using UnityEngine;
 
 namespace REPOConomyMod
 {
@@ -383,7 +382,7 @@ namespace REPOConomyMod
         /// </summary>
         private static readonly string[] SizeRestrictionTypes = { "tiny", "small", "medium", "big", "wide", "tall", "verytall" };
 
-        private static void Add(string id, string name, string desc, EventCategory category, EventType type, Action onActivate, Action onDeactivate = null)
+        private static void Add(string id, string name, string desc, EventCategory category, EventType type, Action onActivate)
         {
             AllEvents.Add(new GameEvent
             {
@@ -393,8 +392,7 @@ namespace REPOConomyMod
                 category = category,
                 eventType = type,
                 color = GetEventColor(type),
-                onActivate = onActivate,
-                onDeactivate = onDeactivate
+                onActivate = onActivate
             });
         }
     }
