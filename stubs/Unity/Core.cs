@@ -406,6 +406,12 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
         }
 
+        public static void LoadScene()
+        {
+            foreach (var g in all.ToList()) if (!Object.IsNull(g) && g.transform.parent is null && !g.dontDestroyOnLoad) DestroyNow(g);
+            Time.timeSinceLevelLoad = 0f;
+        }
+
         public static void Reset()
         {
             foreach (var g in all.ToList()) if (!Object.IsNull(g) && g.transform.parent is null) DestroyNow(g);
@@ -624,21 +630,26 @@ namespace UnityEngine
 
         static object Remap(object value, Dictionary<Object, Object> map)
         {
-            if (value is Object o) return map.TryGetValue(o, out var m) ? m : o;
-            if (value is Array arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
+            switch (value)
             {
-                var copy = (Array)arr.Clone();
-                for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map), i);
-                return copy;
+                case Object o: return map.TryGetValue(o, out var m) ? m : o;
+                case Events.UnityEventBase e: return Activator.CreateInstance(e.GetType());
+                case Array arr:
+                    var copy = (Array)arr.Clone();
+                    for (int i = 0; i < copy.Length; i++) copy.SetValue(Remap(copy.GetValue(i), map), i);
+                    return copy;
+                case null: return null;
             }
-            if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>)
-                && typeof(Object).IsAssignableFrom(value.GetType().GetGenericArguments()[0]))
+            var type = value.GetType();
+            if (!type.IsGenericType) return value;
+            var def = type.GetGenericTypeDefinition();
+            if (def == typeof(List<>))
             {
-                var copy = (IList)Activator.CreateInstance(value.GetType());
-                foreach (var item in list) copy.Add(Remap(item, map));
-                return copy;
+                var list = (IList)Activator.CreateInstance(type);
+                foreach (var item in (IList)value) list.Add(Remap(item, map));
+                return list;
             }
-            return value;
+            return def == typeof(Dictionary<,>) || def == typeof(HashSet<>) ? Activator.CreateInstance(type, value) : value;
         }
 
         internal static void StepCoroutines()
