@@ -2,163 +2,273 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.AI;
 
-public class Enemy : MonoBehaviour
+public enum EnemyState { Idle, Roaming, ChaseBegin, Chase, Spawn, Despawn }
+
+public class RarityPreset : ScriptableObject
 {
+    public float chance;
 }
 
-public class EnemyAnimal : MonoBehaviour
+public class EnemySetup : ScriptableObject
 {
-}
-
-public class EnemyBangDirector : MonoBehaviour
-{
-}
-
-public class EnemyBeamer : MonoBehaviour
-{
-}
-
-public class EnemyBirthdayBoy : MonoBehaviour
-{
-}
-
-public class EnemyBombThrower : MonoBehaviour
-{
-}
-
-public class EnemyBowtie : MonoBehaviour
-{
-}
-
-public class EnemyCeilingEye : MonoBehaviour
-{
+    public List<PrefabRef> spawnObjects = new List<PrefabRef>();
+    public bool levelsCompletedCondition;
+    public int levelsCompletedMin;
+    public int levelsCompletedMax;
+    public int runsPlayed;
+    public RarityPreset rarityPreset;
 }
 
 public class EnemyDirector : MonoBehaviour
 {
-}
+    public static EnemyDirector instance;
+    public List<EnemySetup> enemiesDifficulty1 = new List<EnemySetup>();
+    public List<EnemySetup> enemiesDifficulty2 = new List<EnemySetup>();
+    public List<EnemySetup> enemiesDifficulty3 = new List<EnemySetup>();
+    public List<EnemyParent> enemiesSpawned = new List<EnemyParent>();
+    private List<EnemySetup> enemyList = new List<EnemySetup>();
+    private List<EnemySetup> enemyListCurrent = new List<EnemySetup>();
+    private int totalAmount;
+    private float despawnedTimeMultiplier = 1f;
+    private float spawnIdlePauseTimer;
 
-public class EnemyDuck : MonoBehaviour
-{
-    public enum State { Idle, SpawnBack }
-}
-
-public class EnemyElsa : MonoBehaviour
-{
-}
-
-public class EnemyFloater : MonoBehaviour
-{
-}
-
-public class EnemyGnomeDirector : MonoBehaviour
-{
-}
-
-public class EnemyHeadGrabber : MonoBehaviour
-{
-}
-
-public class EnemyHealth : MonoBehaviour
-{
-}
-
-public class EnemyHeartHugger : MonoBehaviour
-{
-}
-
-public class EnemyHidden : MonoBehaviour
-{
-}
-
-public class EnemyHunter : MonoBehaviour
-{
-    public enum State { Idle, Attacking }
-}
-
-public class EnemyNavMeshAgent : MonoBehaviour
-{
-}
-
-public class EnemyOnScreen : MonoBehaviour
-{
-}
-
-public class EnemyOogly : MonoBehaviour
-{
+    private void Awake() { }
+    private void Start() { }
+    private void Update() { }
+    public void AmountSetup() { }
+    public void FirstSpawnPointAdd(EnemyParent _enemyParent) { }
+    private void PickEnemies(List<EnemySetup> _enemiesList) { }
+    private EnemySetup GetEnemy() => null;
+    public void SetInvestigate(Vector3 position, float radius, bool pathfindOnly = false) { }
 }
 
 public class EnemyParent : MonoBehaviour
 {
     public enum Difficulty { Difficulty1, Difficulty2, Difficulty3 }
+
+    public string enemyName;
+    public Difficulty difficulty;
+    public float SpawnedTimeMin;
+    public float SpawnedTimeMax;
+    public float SpawnedTimer;
+    public float DespawnedTimer;
+    private Enemy Enemy;
+    private bool SetupDone;
+    private bool Spawned;
+    private bool forceLeave;
+
+    private void Awake() { }
+    private void Update() { }
+    public void Spawn() { }
+    public void Despawn() { }
+    public void DespawnedTimerSet(float _time, bool _min = false) { }
+}
+
+public class Enemy : MonoBehaviour
+{
+    public EnemyState CurrentState;
+    public Transform CenterTransform;
+    public Transform CustomValuableSpawnTransform;
+    private PlayerAvatar TargetPlayerAvatar;
+    private EnemyParent EnemyParent;
+    private bool MasterClient;
+    private bool HasHealth;
+    private EnemyHealth Health;
+    private bool HasRigidbody;
+    private EnemyRigidbody Rigidbody;
+    private bool HasNavMeshAgent;
+    private EnemyNavMeshAgent NavMeshAgent;
+    private EnemyStateStunned StateStunned;
+
+    private void Start() { }
+    private void Update() { }
+    public void SetChaseTarget(PlayerAvatar playerAvatar) { }
+    public void DisableChase(float time) { }
+    public bool IsStunned() => false;
+    public void Freeze(float time) { }
+    public void EnemyTeleported(Vector3 _teleportPosition) { }
+    public void PlayerAdded(int photonID) { }
+}
+
+public class EnemyHealth : MonoBehaviour
+{
+    public int health = 100;
+    public int spawnValuableMax;
+    private int healthCurrent;
+    private bool dead;
+    private bool deadImpulse;
+    private float deathPitCooldown;
+    private Enemy enemy;
+
+    private void Awake() { }
+    private void OnSpawn() { }
+    public void Hurt(int _damage, Vector3 _hurtDirection) { healthCurrent -= _damage; }
+    public void Heal(int _healAmount) { }
+    public void DeathPitCooldown() { }
+    private void Death(Vector3 _deathDirection) { }
+    private void DeathRPC() { }
+    private void DeathImpulseRPC() { }
+}
+
+public class EnemyNavMeshAgent : MonoBehaviour
+{
+    private NavMeshAgent Agent;
+    private float DefaultSpeed;
+
+    private void Awake() { }
+    private void Update() { }
+    public bool OnNavmesh(Vector3 _position, float _range, bool _checkPath) => false;
+    public void ResetPath() { }
+    public void Stop(float _time) { }
+    public void Warp(Vector3 _position, bool _force = false) { }
 }
 
 public class EnemyRigidbody : MonoBehaviour
 {
+    public Enemy enemy;
+    private Rigidbody rb;
+    private PhysGrabObject physGrabObject;
+    private float positionSpeed;
+    private GrabForce grabForceNeeded;
+    private PlayerAvatar onGrabbedPlayerAvatar;
+    private PlayerAvatar onTouchPlayerAvatar;
+
+    private void Update() { }
+    public void FreezeForces(Vector3 _force, Vector3 _torque) { }
 }
 
-public class EnemyRobe : MonoBehaviour
+public class EnemyStateStunned : MonoBehaviour
 {
+    public void Set(float time) { }
 }
 
-public class EnemyRunner : MonoBehaviour
+public class EnemyVision : MonoBehaviour
 {
+    public Dictionary<int, bool> VisionTriggered = new Dictionary<int, bool>();
+    public Dictionary<int, int> VisionsTriggered = new Dictionary<int, int>();
+    private int VisionsToTrigger = 1;
+
+    public void VisionTrigger(int playerID, PlayerAvatar player, bool culled, bool playerNear) { }
+}
+
+public class EnemyOnScreen : MonoBehaviour
+{
+    public bool GetOnScreen(PlayerAvatar _playerAvatar) => false;
+}
+
+public class EnemyAnimal : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyBeamer : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyBirthdayBoy : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyBombThrower : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyBowtie : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyCeilingEye : Enemy { private PlayerAvatar targetPlayer; private void Update() { } }
+public class EnemyFloater : Enemy { private PlayerAvatar targetPlayer; private void Update() { } }
+public class EnemyHeadGrabber : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyHeartHugger : Enemy { private PlayerAvatar currentTarget; private void Update() { } }
+public class EnemyHidden : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyOogly : Enemy { private PlayerAvatar targetPlayer; private void Update() { } }
+public class EnemyRunner : Enemy { private PlayerAvatar targetPlayer; private void Update() { } }
+public class EnemySlowMouth : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemySlowWalker : Enemy { private PlayerAvatar targetPlayer; private void Update() { } }
+public class EnemySpinny : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyThinMan : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+public class EnemyTumbler : Enemy { private PlayerAvatar targetPlayer; private void Update() { } }
+public class EnemyUpscream : Enemy { private PlayerAvatar targetPlayer; private void Update() { } }
+public class EnemyValuableThrower : Enemy { private PlayerAvatar playerTarget; private void Update() { } }
+
+public class EnemyBangDirector : Enemy
+{
+    public static EnemyBangDirector instance;
+    public List<Enemy> units = new List<Enemy>();
+    private PlayerAvatar playerTarget;
+
+    private void Update() { }
+}
+
+public class EnemyGnomeDirector : Enemy
+{
+    public static EnemyGnomeDirector instance;
+    public List<Enemy> gnomes = new List<Enemy>();
+    private PlayerAvatar playerTarget;
+
+    private void Update() { }
+}
+
+public class EnemyElsa : Enemy
+{
+    private PlayerAvatar playerTarget;
+
+    private void Update() { }
+    public void OnHurt() { }
+}
+
+public class EnemyDuck : Enemy
+{
+    public enum State { Idle, SpawnBack }
+
+    public State currentState;
+    private PlayerAvatar playerTarget;
+
+    private void Update() { }
+    public void OnGrabbed() { }
+    private void UpdateState(State _state) { }
+}
+
+public class EnemyRobe : Enemy
+{
+    private PlayerAvatar targetPlayer;
+    private float overrideAgentLerp;
+
+    private void Update() { }
+    private void ChaseTimer() { }
+    private void MoveTowardPlayer() { }
+    private void StateTargetPlayer() { }
+}
+
+public class EnemyTick : Enemy
+{
+    public enum State { Scan, Suck }
+
+    public State currentState;
+    private PlayerAvatar playerTarget;
+    private bool instantSuck;
+
+    private void Update() { }
+}
+
+public class EnemyTricycle : Enemy
+{
+    public enum State { Idle, Leave }
+
+    private PlayerAvatar playerTarget;
+    private PlayerAvatar isBlockedByPlayerAvatar;
+
+    private void Update() { }
+    private void SetState(State newState) { }
+    private void StateAttack() { }
+    public void OnGrabbed() { }
 }
 
 public class EnemyShadow : MonoBehaviour
 {
     public enum State { Idle }
+
+    private PlayerAvatar playerTarget;
+
+    private void Update() { }
+    private void BendLogic() { }
+    private void UpdateState(State _state) { }
 }
 
-public class EnemySlowMouth : MonoBehaviour
+public class EnemyHunter : MonoBehaviour
 {
-}
+    public enum State { Idle, Attacking }
 
-public class EnemySlowWalker : MonoBehaviour
-{
-}
+    public Enemy enemy;
+    public State currentState;
 
-public class EnemySpinny : MonoBehaviour
-{
-}
-
-public class EnemyThinMan : MonoBehaviour
-{
-}
-
-public class EnemyTick : MonoBehaviour
-{
-    public enum State { Scan, Suck }
-}
-
-public class EnemyTricycle : MonoBehaviour
-{
-    public enum State { Idle, Leave }
-}
-
-public class EnemyTumbler : MonoBehaviour
-{
-}
-
-public class EnemyUpscream : MonoBehaviour
-{
-}
-
-public class EnemyValuableThrower : MonoBehaviour
-{
-}
-
-public class EnemyVision : MonoBehaviour
-{
-}
-
-public class EnemySetup : ScriptableObject
-{
-}
-
-public enum EnemyState { Idle, Roaming, ChaseBegin, Chase, Spawn, Despawn }
-
-public class EnemyStateStunned : MonoBehaviour
-{
+    private void Update() { }
+    private void UpdateState(State _state) { }
 }

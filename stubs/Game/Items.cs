@@ -1,27 +1,62 @@
 // Stand-in for the game's shop items and hand-held items.
 using System.Collections;
 using System.Collections.Generic;
+using Photon.Pun;
 using UnityEngine;
+
+public class Item : ScriptableObject
+{
+    public string itemName;
+    public SemiFunc.itemType itemType;
+    public SemiFunc.itemSecretShopType itemSecretShopType;
+    public Value value;
+    public PrefabRef prefab;
+    public bool disabled;
+    public int maxAmountInShop;
+    public bool maxPurchase;
+    public int maxPurchaseAmount;
+    public int minPlayerCount;
+}
 
 public class ItemAttributes : MonoBehaviour
 {
-    public void GetValue() { }
-}
+    public Item item;
+    private string itemName;
+    private bool shopItem;
+    private int value;
 
-public class ItemBattery : MonoBehaviour
-{
-}
-
-public class ItemGun : MonoBehaviour
-{
+    public void GetValue() { value = Mathf.RoundToInt(item.value.valueMax); }
 }
 
 public class ItemVolume : MonoBehaviour
 {
+    public SemiFunc.itemSecretShopType itemSecretShopType;
 }
 
-public class Item : ScriptableObject
+public class ItemBattery : MonoBehaviour
 {
+    public bool batteryActive;
+    public bool autoDrain;
+    public float batteryDrainRate;
+    public float batteryLife = 100f;
+    public int batteryBars;
+    private int batteryLifeInt;
+    private bool isCharging;
+
+    private void Update() { }
+    public void SetBatteryLife(int _life) { }
+    private void RemoveFullBar(int _bars) { }
+}
+
+public class ItemGun : MonoBehaviour
+{
+    public Transform gunMuzzle;
+    public Sound soundNoAmmoClick;
+    private ItemBattery itemBattery;
+
+    private void Shoot() { }
+    private void ShootRPC(PhotonMessageInfo _info = default) { }
+    private void StateShooting(bool _fixedUpdate) { }
 }
 
 public class ItemGrenadeExplosive : MonoBehaviour

@@ -1,33 +1,68 @@
-// Stand-in for the game's level generation, rooms and the environment.
+// Stand-in for the game's levels, level generation, rooms and the environment.
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
+public class Level : ScriptableObject
+{
+    public List<LevelValuables> ValuablePresets = new List<LevelValuables>();
+}
+
+public class LevelValuables : ScriptableObject
+{
+    public List<PrefabRef> tiny = new List<PrefabRef>();
+    public List<PrefabRef> small = new List<PrefabRef>();
+    public List<PrefabRef> medium = new List<PrefabRef>();
+    public List<PrefabRef> big = new List<PrefabRef>();
+    public List<PrefabRef> wide = new List<PrefabRef>();
+    public List<PrefabRef> tall = new List<PrefabRef>();
+    public List<PrefabRef> veryTall = new List<PrefabRef>();
+}
+
 public class LevelGenerator : MonoBehaviour
 {
+    public static LevelGenerator Instance;
+    public Level Level;
+    public bool Generated;
+    private int ModuleAmount;
+    private int ExtractionAmount;
+
+    private IEnumerator Generate() { yield break; }
+    private IEnumerator StartRoomGeneration() { yield break; }
+    private IEnumerator TileGeneration() { yield break; }
+    private IEnumerator ModuleGeneration() { yield break; }
+    private void PlayerSpawn() { }
+    private IEnumerator EnemySetup() { yield break; }
+    private void GenerateDone() { }
+}
+
+public class Module : MonoBehaviour
+{
+    private bool StartRoom;
 }
 
 public class RoomVolume : MonoBehaviour
 {
-}
+    public bool Truck;
+    public bool Extraction;
+    public Module Module;
 
-public class EnvironmentDirector : MonoBehaviour
-{
+    public void SetExplored() { }
 }
 
 public class RoomVolumeCheck : MonoBehaviour
 {
+    public List<RoomVolume> CurrentRooms = new List<RoomVolume>();
+    private bool inTruck;
+    private bool inExtractionPoint;
 }
 
 public class LevelPoint : MonoBehaviour
 {
+    public RoomVolume Room;
 }
 
 public class TruckDoor : MonoBehaviour
-{
-}
-
-public class Module : MonoBehaviour
 {
 }
 
@@ -39,10 +74,10 @@ public class DirtFinderMapDoor : MonoBehaviour
 {
 }
 
-public class Level : ScriptableObject
+public class EnvironmentDirector : MonoBehaviour
 {
-}
+    private Camera MainCamera;
 
-public class LevelValuables : ScriptableObject
-{
+    private void Setup() { }
+    private void Update() { }
 }

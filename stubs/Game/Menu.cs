@@ -1,57 +1,97 @@
-// Stand-in for the game's the menu pages, buttons and their manager.
+// Stand-in for the game's menu pages, buttons and their manager.
 using System.Collections;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
 
-public class MenuButton : MonoBehaviour
-{
-}
+public enum MenuPageIndex { Main, Settings, SettingsAudio, SettingsControls, PauseMenu, PopUp }
 
-public class MenuElementSaveFile : MonoBehaviour
+public class MenuManager : MonoBehaviour
 {
+    public enum MenuClickEffectType { Action, Confirm, Deny }
+
+    public class MenuPages
+    {
+        public MenuPageIndex menuPageIndex;
+        public GameObject menuPage;
+    }
+
+    public static MenuManager instance;
+    public List<MenuPages> menuPages = new List<MenuPages>();
+    private MenuPage currentMenuPage;
+    private MenuPageIndex currentMenuPageIndex;
+    private List<MenuPage> addedPagesOnTop = new List<MenuPage>();
+    private List<MenuButton> allMenuButtons = new List<MenuButton>();
+
+    private void Update() { }
+    public bool PageCheck(MenuPageIndex _menuPageIndex) => false;
+    public void PageAdd(MenuPage _menuPage) { }
+    public void PageRemove(MenuPage _menuPage) { }
+    public void PageSetCurrent(MenuPageIndex _menuPageIndex, MenuPage _menuPage) { }
+    public void PageCloseAllAddedOnTop() { }
+    private void PageInactiveAdd(MenuPage _menuPage) { }
+    public void PagePopUp(string _headerText, Color _headerColor, string _bodyText, string _buttonText, bool richText = false) { }
+    public void PagePopUpTextInput(string popUpHeader, Color popUpHeaderColor, string popUpText, UnityAction<string> confirmEvent) { }
+    public void MenuEffectClick(MenuClickEffectType _effectType, MenuPage _parentPage = null, float _pitch = -1f, float _volume = -1f, bool _soundOnly = false) { }
 }
 
 public class MenuHolder : MonoBehaviour
 {
-}
-
-public class MenuManager : MonoBehaviour
-{
-    public class MenuPages
-    {
-    }
-    public enum MenuClickEffectType { Deny }
+    public static MenuHolder instance;
 }
 
 public class MenuPage : MonoBehaviour
 {
-    public enum PageState { Opening, Activating, Inactive, Closing }
-}
+    public enum PageState { Opening, Activating, Active, Inactive, Closing }
 
-public class MenuPageMain : MonoBehaviour
-{
-}
+    public MenuPageIndex menuPageIndex;
+    public TextMeshProUGUI menuHeader;
+    public string menuHeaderName;
+    public UnityAction onPageEnd;
+    private PageState currentPageState;
+    private bool addedPageOnTop;
+    private bool pageIsOnTopOfOtherPage;
+    private MenuPage pageUnderThisPage;
+    private Vector2 animateAwayPosition;
+    private List<MenuSelectableElement> selectableElements = new List<MenuSelectableElement>();
+    private List<MenuScrollBox> scrollBoxes = new List<MenuScrollBox>();
 
-public class MenuPageSaves : MonoBehaviour
-{
+    private IEnumerator LateStart() { yield break; }
+    private void StateClosing() { }
+    public void PageStateSet(PageState _pageState) { }
 }
-
-public class MenuScrollBox : MonoBehaviour
-{
-}
-
-public enum MenuPageIndex { Main, Settings, SettingsAudio, SettingsControls, PauseMenu, PopUp }
 
 public class MenuSelectableElement : MonoBehaviour
 {
+    private string menuID;
+    private RectTransform rectTransform;
+    private MenuPage parentPage;
+    private bool isInScrollBox;
+    private MenuScrollBox menuScrollBox;
 }
 
-public class MenuPageSettings : MonoBehaviour
+public class MenuButton : MonoBehaviour
 {
-}
+    public string buttonTextString;
+    public bool customColors;
+    public Color colorNormal;
+    public Color colorHover;
+    public Color colorClick;
+    public RectTransform rectTransform;
+    public RectTransform rectTransformSelection;
+    private TextMeshProUGUI buttonText;
+    private bool disabled;
+    private MenuPage parentPage;
+    private MenuScrollBox menuScrollBox;
+    private ScrollRect scrollRect;
+    private MenuButtonPopUp menuButtonPopUp;
+    private MenuSelectableElement menuSelectableElement;
 
-public class MenuPageSettingsPage : MonoBehaviour
-{
+    public void OnSelect() { }
+    private void RegisterHover() { }
+    private void ProcessHover() { }
 }
 
 public class MenuButtonPopUp : MonoBehaviour
@@ -62,7 +102,54 @@ public class MenuButtonEsc : MonoBehaviour
 {
 }
 
-public class MenuPageSettingsLanguage : MonoBehaviour
+public class MenuScrollBox : MonoBehaviour
+{
+    public RectTransform scroller;
+    public RectTransform scrollHandle;
+    public RectTransform scrollBarBackground;
+    public GameObject scrollBar;
+    public float scrollWheelStep;
+    public bool fullPageScroll;
+    private MenuPage parentPage;
+    private MenuSelectableElement menuSelectableElement;
+    private MenuScrollBox menuScrollBox;
+    private ScrollRect scrollRect;
+    private RectMask2D rectMask2D;
+    private bool scrollBoxActive;
+    private float scrollHeight;
+    private float scrollAmount;
+    private float scrollHandleTargetPosition;
+    private float scrollerStartPosition;
+    private float scrollerEndPosition;
+
+    private void Update() { }
+    private void RecalculateScrollHeight() { }
+}
+
+public class MenuPageMain : MonoBehaviour
+{
+    private void Start() { }
+}
+
+public class MenuPageSaves : MonoBehaviour
+{
+    private string currentSaveFileName;
+
+    public void OnNewGame() { }
+    public void OnLoadGame() { }
+    private void UpdateSaveDetails(MenuElementSaveFile _menuSaveFile, string _saveFileName) { }
+}
+
+public class MenuElementSaveFile : MonoBehaviour
+{
+    public TextMeshProUGUI saveFileHeader;
+}
+
+public class MenuPageSettings : MonoBehaviour
+{
+}
+
+public class MenuPageSettingsPage : MonoBehaviour
 {
 }
 
@@ -70,6 +157,11 @@ public class MenuPageSettingsControls : MonoBehaviour
 {
 }
 
+public class MenuPageSettingsLanguage : MonoBehaviour
+{
+}
+
 public class BigMessageUI : MonoBehaviour
 {
+    public static BigMessageUI instance;
 }

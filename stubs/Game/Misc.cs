@@ -1,22 +1,40 @@
-// Stand-in for the game's sounds, hurt colliders, explosions and other small parts.
-using System.Collections;
+// Stand-in for the game's prefab references, sounds, hurt colliders and explosions.
 using System.Collections.Generic;
 using UnityEngine;
+
+public class PrefabRef
+{
+    public GameObject Prefab;
+    public string PrefabName;
+    public string ResourcePath;
+
+    public bool IsValid() => Prefab != null || !string.IsNullOrEmpty(ResourcePath);
+}
+
+public class Sound
+{
+    public AudioSource Play(Vector3 position, float volumeMultiplier = 1f, float falloffMultiplier = 1f, float offscreenVolumeMultiplier = 1f, float offscreenFalloffMultiplier = 1f) => null;
+}
 
 public class HurtCollider : MonoBehaviour
 {
     public enum BreakImpact { None, Light, Medium, Heavy }
+
+    public bool deathPit;
+    private Vector3 applyForce;
+    private Vector3 applyTorque;
+
+    private void PlayerHurt(PlayerAvatar _player) { }
+    private void EnemyHurt(Enemy _enemy) { }
+    private bool PhysObjectHurt(PhysGrabObject physGrabObject, BreakImpact impact, float hitForce, float hitTorque, bool apply, bool destroyLaunch, Enemy enemy = null) => false;
 }
 
 public class ParticleScriptExplosion : MonoBehaviour
 {
+    public void Spawn(Vector3 position, float size, int damage, int enemyDamage, float forceMulti = 1f, bool onlyParticleEffect = false, bool disableSound = false, float shakeMultiplier = 1f, float delay = 0f) { }
 }
 
-public class Sound : MonoBehaviour
+public static class ListExtension
 {
+    public static void Shuffle<T>(this IList<T> list) { }
 }
-
-public class PrefabRef
-{
-}
-

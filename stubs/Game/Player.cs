@@ -1,76 +1,209 @@
-// Stand-in for the game's the player avatar, its controller, health and parts.
+// Stand-in for the game's player avatar, its controller, health, cameras and parts.
 using System.Collections;
 using System.Collections.Generic;
+using Photon.Pun;
 using UnityEngine;
 
 public class PlayerAvatar : MonoBehaviour
 {
+    public static PlayerAvatar instance;
+    public PhotonView photonView;
+    public PlayerHealth playerHealth;
+    public PlayerAvatarVisuals playerAvatarVisuals;
+    public PhysGrabber physGrabber;
+    public RoomVolumeCheck RoomVolumeCheck;
+    private bool isLocal;
+    private bool isDisabled;
+    private bool deadSet;
+    private bool spectating;
+    private string playerName;
+    private string steamID;
+    private Rigidbody rb;
+    private PlayerTumble tumble;
+    private float upgradeTumbleClimb;
+    private float upgradeTumbleWings;
+    private float upgradeDeathHeadBattery;
+    private float upgradeCrouchRest;
+    private Vector3 clientPosition;
+    private Vector3 clientPositionCurrent;
+    private Quaternion clientRotation;
+    private Quaternion clientRotationCurrent;
+    private Vector3 LastNavmeshPosition;
+    private float LastNavMeshPositionTimer;
+
+    private void Start() { }
+    private IEnumerator LateStart() { yield break; }
+    private void Update() { }
+    public void Revive(bool _revivedByTruck) { }
+    private void ReviveRPC(bool _revivedByTruck) { }
+    public void FallDamageResetSet(float _time) { }
 }
 
 public class PlayerAvatarVisuals : MonoBehaviour
 {
-}
+    public PlayerAvatar playerAvatar;
+    public GameObject meshParent;
+    public bool isMenuAvatar;
 
-public class PlayerCollision : MonoBehaviour
-{
-}
-
-public class PlayerCollisionStand : MonoBehaviour
-{
+    private void Start() { }
+    private void Update() { }
+    public void Revive() { }
 }
 
 public class PlayerController : MonoBehaviour
 {
-}
+    public static PlayerController instance;
+    public PlayerAvatar playerAvatarScript;
+    public Rigidbody rb;
+    public bool DebugDisableOvercharge;
+    public float MoveSpeed;
+    public float SprintSpeed;
+    public float CrouchSpeed;
+    public float SprintSpeedUpgrades;
+    public float MoveFriction;
+    public float JumpForce;
+    public float CustomGravity;
+    public float EnergyStart;
+    public float EnergyCurrent;
+    public float EnergySprintDrain;
+    private int JumpExtra;
+    private bool JumpImpulse;
+    private Vector3 VelocityRelative;
+    private Vector3 VelocityRelativeNew;
+    private float playerOriginalMoveSpeed;
+    private float playerOriginalSprintSpeed;
+    private float playerOriginalCrouchSpeed;
+    private float playerOriginalCustomGravity;
+    private float sprintRechargeTime;
+    private float sprintRechargeAmount;
 
-public class PlayerDeathHead : MonoBehaviour
-{
+    private void Start() { }
+    private IEnumerator LateStart() { yield break; }
+    private void Update() { }
+    private void FixedUpdate() { }
+    public void AntiGravity(float _timer) { }
+    public void ForceImpulse(Vector3 _force) { }
+    public void MoveForce(Vector3 _direction, float _amount, float _time) { }
 }
 
 public class PlayerHealth : MonoBehaviour
 {
+    public PlayerAvatar playerAvatar;
+    private int health = 100;
+    private int maxHealth = 100;
+
+    private void Awake() { }
+    private IEnumerator Fetch() { yield break; }
+    private void Update() { }
+    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { health -= damage; }
+    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) { }
+    public void Heal(int healAmount, bool effect = true) { }
+    public void HealOther(int healAmount, bool effect) { }
+    public void InvincibleSet(float _time) { }
+    public void Death() { }
 }
 
 public class PlayerTumble : MonoBehaviour
 {
+    public PlayerAvatar playerAvatar;
+    private PhysGrabObject physGrabObject;
+    private bool isTumbling;
+    private float impactHurtTimer;
+    private int tumbleLaunch;
+
+    private void SetupDone() { }
+    private void BreakImpact() { }
+    private void ImpactHurtSetRPC(float _time, int _damage) { }
+    public void TumbleRequest(bool _isTumbling, bool _playerInput) { }
+    public void TumbleForce(Vector3 _force) { }
+    public void TumbleTorque(Vector3 _torque) { }
+    public void TumbleOverrideTime(float _time) { }
+}
+
+public class PlayerCollision : MonoBehaviour
+{
+    public static PlayerCollision instance;
+    public Transform StandCollision;
+    public Transform CrouchCollision;
+
+    private void Awake() { }
+}
+
+public class PlayerCollisionStand : MonoBehaviour
+{
+    public static PlayerCollisionStand instance;
+
+    private void Awake() { }
+}
+
+public class PlayerDeathHead : MonoBehaviour
+{
+    public PlayerAvatar playerAvatar;
+    private bool triggered;
+
+    private void Update() { }
 }
 
 public class FlashlightController : MonoBehaviour
 {
+    private Light spotlight;
+
+    private void Update() { }
 }
 
 public class CameraZoom : MonoBehaviour
 {
-}
+    public List<Camera> cams = new List<Camera>();
 
-public class SpectateCamera : MonoBehaviour
-{
-}
-
-public class AudioListenerFollow : MonoBehaviour
-{
-}
-
-public class InputManager : MonoBehaviour
-{
-}
-
-public class MapToolController : MonoBehaviour
-{
+    private void Update() { }
 }
 
 public class CameraPosition : MonoBehaviour
 {
+    public static CameraPosition instance;
+    public Vector3 playerOffset;
 }
 
 public class CameraCrouchPosition : MonoBehaviour
 {
+    public static CameraCrouchPosition instance;
+    public float Position;
 }
 
 public class CameraCrawlPosition : MonoBehaviour
 {
+    public float Position;
 }
 
 public class CameraShake : MonoBehaviour
 {
+    public float Strength;
+    public float StrengthLossDelay;
+
+    public void SetInstant() { }
+    public void Shake(float _strength, float _time) { }
+    public void ShakeDistance(float _strength, float _distanceMin, float _distanceMax, Vector3 _position, float _time) { }
+}
+
+public class SpectateCamera : MonoBehaviour
+{
+    public static SpectateCamera instance;
+
+    private void LateUpdate() { }
+}
+
+public class AudioListenerFollow : MonoBehaviour
+{
+    private void Update() { }
+}
+
+public class InputManager : MonoBehaviour
+{
+    public float GetMovementX() => 0f;
+    public float GetMovementY() => 0f;
+}
+
+public class MapToolController : MonoBehaviour
+{
+    private void Update() { }
 }
