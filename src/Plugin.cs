@@ -195,5 +195,54 @@ namespace REPOConomyMod
 
             Logger.LogInfo($"{PluginName} {PluginVersion} loaded");
         }
+
+        // Level economy. Synced to clients as an int (event 179), so values keep their order.
+        public enum EconomyType
+        {
+            NotAssigned, Stable,
+            CrashAndBurn, MarketKraken, CommonCrash, FlashCrash, EtherCrash, CometCrash, CrystalCrash, EchoCrash,
+            Deflation, MysticDeflation, LateDeflation, DeflationDip, BearTrap, MarketDrain, PennyPinch, DumpsterDive,
+            FoolsGold, CoinDecay, TaxAudit, TaxFrenzy, ScamSeason, SupplyShortage, SupplyGlut, AssetDump,
+            HoardersHavoc, BlackoutSale,
+            SuddenDrop, PanicSale, PriceCascade, BargainHunt, FalseDemand, SilentDip, InflationEbb, BargainBlitz,
+            Clearance, BubbleBurst, CrystalBubble, SpeculationBubble, PanicBuying, CollectorsVoid, VoidMarket, AuroraBust,
+            BlackMarketSurge, Turbulence, MarketEclipse, ValueVortex,
+            Inflation, SyntheticDemand, InflationSpike, PriceSpike,
+            TreasureRush, GoldenHour, RareBoom, MarketBoom, BullRun, ExtraProfit, CenturionMarket, CloneLotteryJackpot,
+            LuxuryHunt, ResourceRush, EchoOfWealth, GlitchedGoldrush, JackpotMirage, CryptoSurge, PriceSurge, DemandSpike,
+            MarketRebound, ConsumerConfidence,
+            GlassBankDividend, PitContractInsurance, StormRunnerSurge, SilentDebtEclipse, MagnetShiftVortex, LastInvoiceJudgement
+        }
+
+        public enum PercentRollMode { Random, Stable, Volatile, Dynamic }
+
+        public static EconomyType CurrentEconomy = EconomyType.NotAssigned;
+        public static CustomEconomyData CurrentCustomEconomy;
+        public static bool HasEconomy;
+        public static Color CurrentEconomyColor = Color.white;
+        public static float MinPercent;
+        public static float MaxPercent;
+        public static float ClientDeltaMin;
+        public static float ClientDeltaMax;
+        public static PercentRollMode CurrentRollMode = PercentRollMode.Random;
+        public static HashSet<int> ProcessedByEconomy = new HashSet<int>();
+        public static Dictionary<int, float> EconomyAdjustedValues = new Dictionary<int, float>();
+
+        public static ShopEconomyType CurrentShopEconomy = ShopEconomyType.NormalPrices;
+        public static bool HasShopEconomy;
+        public static float ShopPriceMultiplier = 1f;
+        public static float ShopUpgradeMultiplier = 1f;
+        public static float ShopHealthPackMultiplier = 1f;
+        public static float ShopConsumableMultiplier = 1f;
+
+        public static int GetCurrentLevel() => 0;
+        public static string GetEconomyName(string lang = null) => "";
+        public static string GetEconomyFlavor(string lang = null) => "";
+        public static Color GetEconomyColor() => Color.white;
+        public static string GetEconomyNameForId(string id, string lang) => "";
+        public static string GetEconomyFlavorForId(string id, string lang) => "";
+        public static Color GetEconomyColorForId(string id, Color fallback) => fallback;
+        public static void ResetEconomy() { }
+        public static void ApplyChallengeEconomy(EconomyType type) { }
     }
 }
