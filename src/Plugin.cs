@@ -252,7 +252,8 @@ namespace REPOConomyMod
             return c != null ? Localize(lang, c.desc_en, c.desc_ru, c.desc_ko) : GetEconomyFlavorForId(CurrentEconomy.ToString(), lang);
         }
 
-        public static Color GetEconomyColor() => GetEconomyColorForId(CurrentCustomEconomy?.id ?? CurrentEconomy.ToString(), Color.white);
+        public static Color GetEconomyColor() =>
+            CurrentCustomEconomy != null ? CustomColor(CurrentCustomEconomy, Color.white) : GetEconomyColorForId(CurrentEconomy.ToString(), Color.white);
 
         /// <summary>
         /// A built-in economy by its EconomyType name (English texts only), else a custom one by its
@@ -277,8 +278,11 @@ namespace REPOConomyMod
             if (Enum.TryParse(id, out EconomyType type))
                 return type == EconomyType.Stable ? new Color(0.6f, 0.8f, 1f) : type == EconomyType.NotAssigned ? fallback : TierColors[(int)GetEconomyTier(type)];
             var c = FindCustomEconomy(id);
-            return c?.color != null && c.color.Length >= 3 ? new Color(c.color[0], c.color[1], c.color[2]) : fallback;
+            return c != null ? CustomColor(c, fallback) : fallback;
         }
+
+        private static Color CustomColor(CustomEconomyData c, Color fallback) =>
+            c.color != null && c.color.Length >= 3 ? new Color(c.color[0], c.color[1], c.color[2]) : fallback;
 
         /// <summary>
         /// Called by EconomyController once per Level or Lobby. Every peer clears the level's state
