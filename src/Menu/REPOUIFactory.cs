@@ -219,7 +219,7 @@ public static class REPOUIFactory
     /// <summary>
     /// Create a complete, functional popup page that works with MenuAPI navigation.
     /// </summary>
-    public static REPOPopupPage CreatePopupPage(string headerText, bool pageDimmerVisibility = false, float spacing = 0f, Vector2? localPosition = null)
+    public static REPOPopupPage CreatePopupPage(string headerText, bool pageDimmerVisibility = false, float spacing = 0f, Vector2? localPosition = null, Vector2? maskOffset = null)
     {
         InitializeTemplates();
 
@@ -255,6 +255,9 @@ public static class REPOUIFactory
             // (40, 0).
             pageComponent.rectTransform.localPosition = localPosition ?? new Vector2(40f, 0f);
         }
+        // maskOffset moves the page's list window (the scroll box mask) within the page.
+        if (maskOffset.HasValue && pageComponent.maskRectTransform != null)
+            pageComponent.maskRectTransform.localPosition += (Vector3)maskOffset.Value;
         pageComponent.headerTMP.text = headerText;
 
         if (pageComponent.menuPage != null)
