@@ -125,6 +125,9 @@ public class REPOPopupPage : REPOElement
     {
         MenuManager manager = MenuManager.instance;
         MenuPage current = currentMenuPageField?.GetValue(manager) as MenuPage;
+        // Opening the page again keeps the page it was opened over.
+        if (current == menuPage)
+            current = pageUnderThisPageField?.GetValue(menuPage) as MenuPage;
         if (!openOnTop && current != null)
         {
             pageInactiveAddMethod?.Invoke(manager, new object[] { current });
