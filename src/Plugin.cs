@@ -184,7 +184,7 @@ namespace REPOConomyMod
             HarmonyInstance = new Harmony(PluginGuid);
             HarmonyInstance.PatchAll(typeof(REPOConomyPlugin).Assembly);
             ChallengeSaveRenameGuardPatch.TryInstall(HarmonyInstance);
-            REPOUIMenuLibHooks.Install();
+            REPOConomyMod.Menu.REPOUIMenuLibHooks.Install();
 
             GameObject managers = new GameObject("REPOConomyManagers");
             DontDestroyOnLoad(managers);
