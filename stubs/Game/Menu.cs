@@ -94,6 +94,11 @@ public class MenuButton : MonoBehaviour
     private void ProcessHover() { }
 }
 
+public class LocalizationChangedEvent : MonoBehaviour
+{
+    public Object localizedAsset;
+}
+
 public class MenuButtonPopUp : MonoBehaviour
 {
 }

@@ -97,7 +97,7 @@ public class ValuableDiscoverGraphic : MonoBehaviour
 
 public class MapValuable : MonoBehaviour
 {
-    public Renderer spriteRenderer;
+    public SpriteRenderer spriteRenderer;
 }
 
 public class PhysGrabObject : MonoBehaviour
