@@ -10,7 +10,7 @@ public enum MenuPageIndex { Main, Settings, SettingsAudio, SettingsControls, Pau
 
 public class MenuManager : MonoBehaviour
 {
-    public enum MenuClickEffectType { Action, Confirm, Deny }
+    public enum MenuClickEffectType { Deny }
 
     public class MenuPages
     {
@@ -44,7 +44,7 @@ public class MenuHolder : MonoBehaviour
 
 public class MenuPage : MonoBehaviour
 {
-    public enum PageState { Opening, Activating, Active, Inactive, Closing }
+    public enum PageState { Opening, Activating, Inactive, Closing }
 
     public MenuPageIndex menuPageIndex;
     public TextMeshProUGUI menuHeader;

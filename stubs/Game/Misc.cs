@@ -18,7 +18,7 @@ public class Sound
 
 public class HurtCollider : MonoBehaviour
 {
-    public enum BreakImpact { None, Light, Medium, Heavy }
+    public enum BreakImpact { Heavy }
 
     public bool deathPit;
     private Vector3 applyForce;

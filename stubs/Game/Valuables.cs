@@ -29,7 +29,7 @@ public class ValuableDirector : MonoBehaviour
     }
 
     public enum ValuableDebug { Normal, All, None }
-    public enum CosmeticWorldObjectDebug { Normal, All, None }
+    public enum CosmeticWorldObjectDebug { Normal, All }
 
     public static ValuableDirector instance;
     public List<ValuableObject> valuableList = new List<ValuableObject>();
