@@ -1,5 +1,4 @@
 // Stand-in for the game's enemies and their director.
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;

@@ -1,6 +1,4 @@
 // Stand-in for the game's shop items and hand-held items.
-using System.Collections;
-using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 // Stand-in for the game's run, its rounds, extraction points, saves and shared helpers.
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 // Stand-in for the game's shop and its upgrade stands.
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
