@@ -364,6 +364,7 @@ namespace UnityEngine
         public static IReadOnlyList<GameObject> LiveObjects => all.ToList();
 
         public static void PressKey(KeyCode key) => Input.pending.Add(key);
+        public static void TypeText(string text) => Input.pendingText += text;
         public static void ClickLabel(string label) => pendingClicks.Add(label);
 
         internal static bool TakeClick(string text) => text is not null && pendingClicks.Remove(text);
@@ -422,6 +423,7 @@ namespace UnityEngine
             pendingClicks.Clear();
             ScreenText.Clear();
             Input.pending.Clear();
+            Input.pendingText = "";
         }
 
         static IEnumerable<MonoBehaviour> Behaviours()

@@ -33,8 +33,13 @@ namespace UnityEngine
         internal static HashSet<KeyCode> pending = new HashSet<KeyCode>();
         static HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
 
+        internal static string pendingText = "";
+        public static string inputString { get; private set; } = "";
+
         internal static void BeginFrame()
         {
+            inputString = pendingText;
+            pendingText = "";
             up = down;
             down = pending;
             pending = new HashSet<KeyCode>();
