@@ -1,0 +1,94 @@
+// The start: reads one command per line (standard input, or the file named as the first argument)
+// and plays that game moment; see the README for the commands.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GameHost;
+using Photon.Pun;
+using REPOConomyMod;
+using UnityEngine;
+
+string root = Environment.GetEnvironmentVariable("GAMEHOST_DIR") ?? Path.Combine(Directory.GetCurrentDirectory(), "gamehost-data");
+TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+Game.Start(root);
+Console.WriteLine($"[host] config: {Game.ConfigDir}  data: {Game.DataDir}");
+
+var enemies = new List<EnemyHealth>();
+var players = new List<PlayerAvatar>();
+var valuables = new List<ValuableObject>();
+int sentShown = PhotonNetwork.SentEvents.Count;
+string line;
+while ((line = input.ReadLine()) != null)
+{
+    string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (w.Length == 0 || w[0].StartsWith("#")) continue;
+    Console.WriteLine("> " + line.Trim());
+    try
+    {
+        switch (w[0])
+        {
+            case "level": Game.LoadLevel(int.Parse(w[1])); Clear(); Status(); break;
+            case "shop": Game.LoadShop(); Clear(); Status(); break;
+            case "lobby": Game.LoadLobby(); Clear(); Status(); break;
+            case "menu": Game.MainMenu(); Clear(); break;
+            case "valuable":
+                var v = Game.SpawnValuable(w[1], float.Parse(w[2]), float.Parse(w[3]));
+                valuables.Add(v);
+                Console.WriteLine($"[host] valuable {w[1]} #{valuables.Count}: range {w[2]}-{w[3]}, value {v.dollarValueCurrent:F0}");
+                break;
+            case "enemy":
+                var e = Game.SpawnEnemy(w[1], int.Parse(w[2]));
+                enemies.Add(e);
+                Console.WriteLine($"[host] enemy {w[1]} #{enemies.Count}: health {Game.EnemyHealthNow(e)}/{e.health}");
+                break;
+            case "player":
+                var p = Game.SpawnPlayer(w[1]);
+                players.Add(p);
+                Console.WriteLine($"[host] player {w[1]} #{players.Count}: health {Game.PlayerHealthNow(p)}");
+                break;
+            case "hurt" when w[1] == "enemy":
+                var he = enemies[int.Parse(w[2]) - 1];
+                he.Hurt(int.Parse(w[3]), Vector3.zero);
+                Console.WriteLine($"[host] enemy #{w[2]} health {Game.EnemyHealthNow(he)}/{he.health}");
+                break;
+            case "hurt":
+                var hp = players[int.Parse(w[2]) - 1];
+                hp.playerHealth.Hurt(int.Parse(w[3]), false);
+                Console.WriteLine($"[host] player #{w[2]} health {Game.PlayerHealthNow(hp)}");
+                break;
+            case "heal":
+                var pp = players[int.Parse(w[1]) - 1];
+                pp.playerHealth.Heal(int.Parse(w[2]));
+                Console.WriteLine($"[host] player #{w[1]} health {Game.PlayerHealthNow(pp)}");
+                break;
+            case "upgrade":
+                Game.BuyUpgrade(w[1], players[(w.Length > 2 ? int.Parse(w[2]) : 1) - 1]);
+                break;
+            case "key": UnityHost.PressKey(Enum.Parse<KeyCode>(w[1])); UnityHost.Tick(); break;
+            case "type": UnityHost.TypeText(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
+            case "click": UnityHost.ClickLabel(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
+            case "frames": UnityHost.Tick(int.Parse(w[1])); break;
+            case "config": Game.SetConfig(w[1], w[2], string.Join(' ', w.Skip(3))); Console.WriteLine($"[host] {w[1]}.{w[2]} = {Game.Plugin.Config[w[1], w[2]].GetSerializedValue()}"); break;
+            case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
+            case "status": Status(); break;
+            default: Console.WriteLine("[host] unknown command: " + w[0]); break;
+        }
+    }
+    catch (Exception ex)
+    {
+        Console.WriteLine("[host] error: " + (ex.InnerException ?? ex).Message);
+        if (Environment.GetEnvironmentVariable("GAMEHOST_TRACE") != null) Console.WriteLine(ex);
+    }
+    foreach (var sent in PhotonNetwork.SentEvents.Skip(sentShown))
+        Console.WriteLine($"[sent] event {sent.Code} to {sent.Receivers}");
+    sentShown = PhotonNetwork.SentEvents.Count;
+}
+
+void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
+
+void Status()
+{
+    Console.WriteLine($"[host] level {REPOConomyPlugin.GetCurrentLevel()} ({RunManager.instance.levelCurrent.name}), economy {(REPOConomyPlugin.HasEconomy ? REPOConomyPlugin.GetEconomyName() : "none")} {REPOConomyPlugin.MinPercent:F0}%..{REPOConomyPlugin.MaxPercent:F0}%, difficulty {REPODifficultyManager.CurrentDifficulty:F1}");
+    Console.WriteLine("[host] modifiers: " + string.Join(", ", REPOEventManager.ActiveEvents.Select(ev => ev.id)));
+}
