@@ -31,7 +31,7 @@ namespace UnityEngine
     public static partial class Input
     {
         internal static HashSet<KeyCode> pending = new HashSet<KeyCode>();
-        static HashSet<KeyCode> down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static HashSet<KeyCode> down = new HashSet<KeyCode>();
 
         internal static string pendingText = "";
         public static string inputString { get; private set; } = "";
@@ -40,16 +40,13 @@ namespace UnityEngine
         {
             inputString = pendingText;
             pendingText = "";
-            up = down;
             down = pending;
             pending = new HashSet<KeyCode>();
         }
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
     }
 
     public enum KeyCode

@@ -13,14 +13,6 @@ namespace UnityEngine
         public static int GetMask(params string[] layerNames) => 0;
     }
 
-    public partial struct RaycastHit
-    {
-        public Vector3 point, normal;
-        public float distance;
-        public Collider collider;
-        public Transform transform => collider?.transform;
-    }
-
     public static partial class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
@@ -78,7 +70,7 @@ namespace UnityEngine
 
     public partial class Camera
     {
-        public static Camera main => (Camera)UnityHost.FindAll(typeof(Camera), false).FirstOrDefault(c => ((Camera)c).enabled && ((Camera)c).CompareTag("MainCamera"));
+        public static Camera main => (Camera)UnityHost.FindAll(typeof(Camera), false).FirstOrDefault(c => ((Camera)c).enabled && ((Camera)c).gameObject.tag == "MainCamera");
         public float farClipPlane { get; set; } = 1000f;
         public float fieldOfView { get; set; } = 60f;
         public Color backgroundColor { get; set; }
@@ -87,7 +79,6 @@ namespace UnityEngine
     public partial class AudioSource
     {
         public bool mute { get; set; }
-        public float volume { get; set; } = 1f;
     }
 
     public partial class AudioListener
@@ -125,8 +116,7 @@ namespace UnityEngine
 
     public partial class Material
     {
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; set; }
+        public Material(Shader shader) { }
         public Color color { get; set; } = Color.white;
         public bool HasProperty(string name) => name == "_Color";
     }
@@ -149,7 +139,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture { get; } = White();
         static Texture2D White() { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public void Apply() { }
     }

@@ -156,7 +156,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
@@ -165,7 +164,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg0) { foreach (var l in listeners.ToArray()) l(arg0); }
     }
@@ -176,19 +174,7 @@ namespace UnityEngine.UI
     public partial class Graphic
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
-    }
-
-    public partial class Image
-    {
-        public Sprite sprite { get; set; }
-    }
-
-    public partial class Text
-    {
-        public string text { get; set; } = "";
-        public int fontSize { get; set; } = 14;
     }
 
     public partial class Selectable
@@ -203,14 +189,6 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 
-    public partial class Toggle
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        bool _isOn;
-        public bool isOn { get => _isOn; set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); } }
-    }
-
     public partial class Slider
     {
         public class SliderEvent : UnityEvent<float> { }
@@ -223,13 +201,6 @@ namespace UnityEngine.UI
             get => _value;
             set { float v = Mathf.Clamp(value, minValue, maxValue); if (_value == v) return; _value = v; onValueChanged.Invoke(v); }
         }
-    }
-
-    public partial class ScrollRect
-    {
-        public RectTransform content { get; set; }
-        public RectTransform viewport { get; set; }
-        public float verticalNormalizedPosition { get; set; } = 1f;
     }
 
     public partial class RectMask2D
