@@ -69,12 +69,6 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    }
-
     public partial struct Quaternion
     {
         public float x, y, z, w;

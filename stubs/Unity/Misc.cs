@@ -108,11 +108,7 @@ namespace UnityEngine
         public Material material { get; set; }
     }
 
-    public class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-    }
+    public class SpriteRenderer : Renderer { }
 
     public partial class Material
     {
@@ -221,15 +217,6 @@ namespace UnityEngine
     {
         public static AssetBundle LoadFromFile(string path) => null;
         public T[] LoadAllAssets<T>() where T : Object => new T[0];
-    }
-}
-
-namespace UnityEngine.Localization
-{
-    public class LocalizedString
-    {
-        public string text;
-        public string GetLocalizedString() => text;
     }
 }
 

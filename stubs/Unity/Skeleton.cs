@@ -12,14 +12,12 @@ namespace UnityEngine
     public partial class ScriptableObject : Object { }
     public partial struct Vector2 { }
     public partial struct Vector3 { }
-    public partial struct Vector4 { }
     public partial struct Quaternion { }
     public partial struct Color { }
     public partial struct Color32 { }
     public partial struct Rect { }
     public partial struct Bounds { }
     public partial struct LayerMask { }
-    public partial struct RaycastHit { }
     public static partial class Mathf { }
     public static partial class Random { }
     public static partial class Time { }
@@ -36,11 +34,8 @@ namespace UnityEngine
     public partial class GUIContent { }
     public partial class Texture : Object { }
     public partial class Texture2D : Texture { }
-    public partial class Sprite : Object { }
     public partial class Material : Object { }
     public partial class Shader : Object { }
-    public partial class Mesh : Object { }
-    public partial class Font : Object { }
     public partial class AssetBundle : Object { }
     public partial class Renderer : Component { }
     public partial class ParticleSystemRenderer : Renderer { }
@@ -58,18 +53,12 @@ namespace UnityEngine
     public partial class WaitForSeconds : YieldInstruction { }
     public partial class CustomYieldInstruction { }
     public partial class WaitForSecondsRealtime : CustomYieldInstruction { }
-    public partial class Event { }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
     public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
-    public class SerializeField : System.Attribute { }
-    public class HeaderAttribute : System.Attribute { public HeaderAttribute(string header) { } }
-    public class SpaceAttribute : System.Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-    public class RangeAttribute : System.Attribute { public RangeAttribute(float min, float max) { } }
 }
 namespace UnityEngine.Events { public delegate void UnityAction(); public delegate void UnityAction<T0>(T0 arg0); }
 namespace UnityEngine.UI
@@ -85,7 +74,7 @@ namespace UnityEngine.UI
     public partial class Mask : Behaviour { }
     public partial class RectMask2D : Behaviour { }
 }
-namespace UnityEngine.SceneManagement { public static partial class SceneManager { } public partial struct Scene { } }
+namespace UnityEngine.SceneManagement { public static partial class SceneManager { } }
 namespace UnityEngine.AI { public partial class NavMeshAgent : Behaviour { } public static partial class NavMesh { } public partial struct NavMeshHit { } }
 namespace UnityEngine.Playables { public partial class PlayableDirector : Behaviour { } }
 namespace UnityEngine.Localization { public partial class Locale : ScriptableObject { } }
