@@ -65,7 +65,7 @@ namespace GameHost
 
         static Level NewLevel(string name)
         {
-            Level level = ScriptableObject.CreateInstance<Level>();
+            Level level = new Level();
             level.name = name;
             return level;
         }
@@ -119,7 +119,7 @@ namespace GameHost
             GameObject go = new GameObject("Valuable " + name + " " + ++spawned);
             go.AddComponent<PhysGrabObject>();
             ValuableObject valuable = go.AddComponent<ValuableObject>();
-            valuable.valuePreset = ScriptableObject.CreateInstance<Value>();
+            valuable.valuePreset = new Value();
             valuable.valuePreset.valueMin = min;
             valuable.valuePreset.valueMax = max;
             ValuableDirector.instance.valuableList.Add(valuable);
