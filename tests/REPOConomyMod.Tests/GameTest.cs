@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Configuration;
+using GameHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace REPOConomyMod.Tests
+{
+    /// <summary>
+    /// Every test runs against the one plug-in that the host's start loaded into this process; the
+    /// config entries a test sets go back to what they were when it ends.
+    /// </summary>
+    public abstract class GameTest : IDisposable
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "repoconomy-tests-" + Environment.ProcessId);
+        private readonly List<Action> restore = new List<Action>();
+
+        static GameTest()
+        {
+            // A custom economy as a user would drop it in, before the plug-in loads.
+            Directory.CreateDirectory(Path.Combine(Root, "config", "CustomEvents"));
+            File.WriteAllText(Path.Combine(Root, "config", "CustomEvents", "test.json"),
+                "[{\"id\":\"test_boom\",\"name_en\":\"Test Boom\",\"desc_en\":\"Everything sells.\",\"color\":[1,0.5,0],\"min\":40,\"max\":60,\"useDelta\":false}]");
+            Game.Start(Root);
+        }
+
+        protected void Set<T>(ConfigEntry<T> entry, T value)
+        {
+            T old = entry.Value;
+            restore.Add(() => entry.Value = old);
+            entry.Value = value;
+        }
+
+        public void Dispose()
+        {
+            for (int i = restore.Count - 1; i >= 0; i--) restore[i]();
+        }
+    }
+}
