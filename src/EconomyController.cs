@@ -208,6 +208,15 @@ namespace REPOConomyMod
                 }
             }
 
+            // In the shop the panel shows once its economy is known (rolled by the host or received
+            // by a client; ShopInitialize clears the flags after it resets that economy), and the
+            // black-market hint once per visit while the black market is on.
+            if (currentScene == "Shop")
+            {
+                if (!ShopEconomyUIShownOnce && REPOConomyPlugin.HasShopEconomy) { ShowShopEconomyGUI(); ShopEconomyUIShownOnce = true; }
+                if (!BlackMarketHintShownOnce && REPOConfig.EnableBlackMarketShop.Value) { REPOBlackMarketManager.ShowShopHint(); BlackMarketHintShownOnce = true; }
+            }
+
             // Runs once per queued reset, on the first frame inside a Level or Lobby. The flag
             // starts true, so the first such scene also resets.
             if (economyResetPending && (currentScene == "Level" || currentScene == "Lobby"))

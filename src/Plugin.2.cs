@@ -76,7 +76,11 @@ public static class ShopManagerSeededPatches
             // Block changes are committed only when a level is completed, and discarded on leaving
             // a non-shop level without completing it.
             if (_completedLevel && SemiFunc.RunIsLevel())
+            {
                 REPOBlackMarketManager.CommitConsumedBlocksAfterLevelCompleted();
+                // Before the game counts it, GetCurrentLevel is still the level just completed.
+                REPOConomyMod.Stats.REPOStatsManager.EnsureInstance()?.TrackLevelCompleted(REPOConomyPlugin.GetCurrentLevel());
+            }
             else if (!_completedLevel && !SemiFunc.RunIsShop())
                 REPOBlackMarketManager.DiscardUncommittedConsumedBlocks();
 
@@ -124,6 +128,19 @@ public static class ShopManagerSeededPatches
             catch
             {
             }
+        }
+    }
+
+    // One extraction's haul, counted on the first frame of its completion; each player keeps
+    // their own statistics.
+    [HarmonyPatch(typeof(ExtractionPoint), "StateComplete")]
+    public static class Patch_ExtractionPoint_StateComplete_Stats
+    {
+        [HarmonyPrefix]
+        public static void Prefix(bool ___stateStart, bool ___isShop, int ___extractionHaul)
+        {
+            if (___stateStart && !___isShop && ___extractionHaul > 0 && SemiFunc.RunIsLevel())
+                REPOConomyMod.Stats.REPOStatsManager.EnsureInstance()?.TrackHaulCollected(___extractionHaul);
         }
     }
 

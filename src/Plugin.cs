@@ -177,6 +177,7 @@ namespace REPOConomyMod
 
             // REPOConfig.InitDynamicConfigs must run after the custom economies and the modifiers exist.
             REPOConfig.Init(Config);
+            REPOSeedManager.LoadSeedFromConfig();
             CustomEconomyLoader.LoadCustomEvents();
             REPOEventManager.Initialize();
             REPOConfig.InitDynamicConfigs(Config);
@@ -286,11 +287,14 @@ namespace REPOConomyMod
 
         /// <summary>
         /// Called by EconomyController once per Level or Lobby. Every peer clears the level's state
-        /// and takes its roll mode from the config; only the host rolls, and only in a level, then
-        /// sends the result (179) and the UI show (183). Clients wait for the host's 179.
+        /// (the modifiers' patches included) and takes its roll mode from the config; only the host
+        /// starts the level, and only in a level: the reward unlock, the difficulty and the block
+        /// display first, as the picks read them, then the modifiers, the economy, the syncs
+        /// (179, 183, 182, 185, 186), and last the challenge progress. Clients wait for the host.
         /// </summary>
         public static void ResetEconomy()
         {
+            REPOEventPatchesReset.ResetAll();
             ProcessedByEconomy.Clear();
             EconomyAdjustedValues.Clear();
             CurrentEconomy = EconomyType.NotAssigned;
@@ -304,13 +308,27 @@ namespace REPOConomyMod
 
             if (!SemiFunc.IsMasterClientOrSingleplayer() || !SemiFunc.RunIsLevel()) return;
 
+            int level = GetCurrentLevel();
+            LevelMilestoneRewardManager.TryUnlockLevel100Pack(level);
+            REPODifficultyManager.CalculateDifficulty();
+            REPOBlackMarketManager.BeginLevelRoll();
+            REPOEventManager.PickEvents(level >= REPOConfig.ModifierStartLevel.Value);
             // A challenge's preset economy replaces the roll (ChallengeManager calls ApplyChallengeEconomy).
             if (!ChallengeManager.TryApplyEconomyPreset())
             {
                 // Seeded as the shop economy is, so the same run seed and level give the same economy.
-                RollEconomy(new System.Random(REPOSeedManager.GetCurrentHash() ^ (GetCurrentLevel() * 19349663) ^ 179179));
+                RollEconomy(new System.Random(REPOSeedManager.GetCurrentHash() ^ (level * 19349663) ^ 179179));
             }
+            // The host's own record of the economy, as clients keep it when the 179 arrives.
+            string econId = CurrentCustomEconomy != null ? CurrentCustomEconomy.id : CurrentEconomy.ToString();
+            REPOConomyMod.Stats.REPOStatsManager.EnsureInstance()?.TrackEconomyOccurrence(econId, GetEconomyName(null), GetEconomyFlavor(null), CurrentEconomyColor, level);
+            REPOBlackMarketManager.NoteEconomySeen(econId);
             SyncEconomyToClients();
+            REPOBlackMarketManager.ConsumePendingBlocksAfterGeneration();
+            REPOConomyNetworkHandler.SyncUpgradesMultiplierToClients();
+            REPOConomyNetworkHandler.SyncScalingToClients();
+            REPOConomyNetworkHandler.SyncSeedToClients(REPOSeedManager.CurrentSeed);
+            ChallengeManager.OnLevelStarted(level);
         }
 
         public static void ApplyChallengeEconomy(EconomyType type)

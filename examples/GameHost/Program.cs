@@ -72,6 +72,20 @@ while ((line = input.ReadLine()) != null)
             case "config": Game.SetConfig(w[1], w[2], string.Join(' ', w.Skip(3))); Console.WriteLine($"[host] {w[1]}.{w[2]} = {Game.Plugin.Config[w[1], w[2]].GetSerializedValue()}"); break;
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
+            case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
+            case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
+            case "extract":
+                var ep = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+                Game.Set(ep, "stateStart", true);
+                Game.Set(ep, "extractionHaul", int.Parse(w[1]));
+                Game.Call(ep, "StateComplete");
+                break;
+            case "stats": Stats(); break;
+            case "deliver":
+                foreach (byte code in w.Skip(1).Select(byte.Parse))
+                    Game.Receive(code, PhotonNetwork.SentEvents.Last(ev => ev.Code == code).Content);
+                Status();
+                break;
             default: Console.WriteLine("[host] unknown command: " + w[0]); break;
         }
     }
@@ -86,6 +100,13 @@ while ((line = input.ReadLine()) != null)
 }
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
+
+void Stats()
+{
+    var st = REPOConomyMod.Stats.REPOStatsManager.EnsureInstance().stats;
+    Console.WriteLine($"[host] challenge {(ChallengeManager.ActiveChallenge?.id ?? "none")} to {ChallengeManager.ActiveTarget}, run marked {st.activeChallengeRunStarted}, blocked {ChallengeManager.ActiveChallengeProgressBlocked}, tiers {string.Join(",", st.challengeCompletedTiers.Select(t => t.Key + ":" + t.Value))}");
+    Console.WriteLine($"[host] stats: levels played {st.totalLevelsPlayed}, max level {st.maxLevelReached}, haul {st.totalHaulCollected} (max single {st.maxSingleHaul}), economies {st.totalEconomiesTriggered} ({string.Join(",", st.economyOccurrences.Select(e => e.Key + ":" + e.Value))}), modifiers {st.totalModifiersTriggered}");
+}
 
 void Status()
 {
