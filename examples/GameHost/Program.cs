@@ -81,9 +81,10 @@ while ((line = input.ReadLine()) != null)
                 Game.Call(ep, "StateComplete");
                 break;
             case "stats": Stats(); break;
+            case "stock": ShopManager.instance.GetAllItemsFromStatsManager(); UnityHost.Tick(); break;
             case "deliver":
-                foreach (byte code in w.Skip(1).Select(byte.Parse))
-                    Game.Receive(code, PhotonNetwork.SentEvents.Last(ev => ev.Code == code).Content);
+                foreach (var ev in w.Skip(1).Select(i => PhotonNetwork.SentEvents[int.Parse(i)]))
+                    Game.Receive(ev.Code, ev.Content);
                 Status();
                 break;
             default: Console.WriteLine("[host] unknown command: " + w[0]); break;
@@ -94,9 +95,8 @@ while ((line = input.ReadLine()) != null)
         Console.WriteLine("[host] error: " + (ex.InnerException ?? ex).Message);
         if (Environment.GetEnvironmentVariable("GAMEHOST_TRACE") != null) Console.WriteLine(ex);
     }
-    foreach (var sent in PhotonNetwork.SentEvents.Skip(sentShown))
-        Console.WriteLine($"[sent] event {sent.Code} to {sent.Receivers}");
-    sentShown = PhotonNetwork.SentEvents.Count;
+    for (; sentShown < PhotonNetwork.SentEvents.Count; sentShown++)
+        Console.WriteLine($"[sent] event {PhotonNetwork.SentEvents[sentShown].Code} to {PhotonNetwork.SentEvents[sentShown].Receivers} #{sentShown}");
 }
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
