@@ -1,0 +1,96 @@
+using System;
+using System.Linq;
+using ExitGames.Client.Photon;
+using GameHost;
+using Photon.Pun;
+using Xunit;
+using static REPOConomyMod.REPOConomyPlugin;
+
+namespace REPOConomyMod.Tests
+{
+    public class EconomyTests : GameTest
+    {
+        private void Force(string key) => Set(REPOConfig.ForceEconomy[key], true);
+
+        [Fact]
+        public void LevelRollsAnEconomyThatScalesValuablesOnceAndReachesClients()
+        {
+            Set(REPOConfig.UseEventChance, false);
+            Game.LoadLevel(3);
+            var sent = PhotonNetwork.SentEvents.Last(e => e.Code == 179);
+            Assert.True(HasEconomy);
+
+            ValuableObject valuable = Game.SpawnValuable("Vase", 1000, 1000);
+            Assert.InRange(valuable.dollarValueCurrent, MathF.Round(1000 * (1 + MinPercent / 100)), MathF.Round(1000 * (1 + MaxPercent / 100)));
+            Assert.Equal(valuable.dollarValueCurrent, EconomyAdjustedValues[valuable.GetInstanceID()]);
+            valuable.DollarValueSetLogic();
+            Assert.Equal(1000f, valuable.dollarValueCurrent);
+
+            // A client that receives the host's event shows the same economy.
+            EconomyType hostEconomy = CurrentEconomy;
+            float hostMin = MinPercent, hostMax = MaxPercent;
+            CurrentEconomy = EconomyType.NotAssigned;
+            HasEconomy = false;
+            Game.Receive(179, sent.Content);
+            Assert.Equal((hostEconomy, hostMin, hostMax, true), (CurrentEconomy, MinPercent, MaxPercent, HasEconomy));
+        }
+
+        [Fact]
+        public void StableBelowStartLevelWithNoRandomEconomyOrALostChance()
+        {
+            Game.LoadLevel(1);
+            Assert.Equal(EconomyType.Stable, CurrentEconomy);
+            Assert.Equal((-5f, 10f), (MinPercent, MaxPercent));
+
+            Set(REPOConfig.ForceStableEconomy, true);
+            Game.LoadLevel(4);
+            Assert.Equal(EconomyType.Stable, CurrentEconomy);
+
+            Set(REPOConfig.ForceStableEconomy, false);
+            Set(REPOConfig.UseEventChance, true);
+            Set(REPOConfig.EventChance, 0);
+            Game.LoadLevel(5);
+            Assert.Equal(EconomyType.Stable, CurrentEconomy);
+            Assert.Equal((-9f, 18f), (MinPercent, MaxPercent));
+        }
+
+        [Fact]
+        public void ForcedEconomyWinsAndItsRangeIsClamped()
+        {
+            Force("Enable " + EconomyType.TreasureRush);
+            Set(REPOConfig.MaxClampLimit, 12f);
+            Game.LoadLevel(4);
+            Assert.Equal(EconomyType.TreasureRush, CurrentEconomy);
+            Assert.Equal(12f, MaxPercent);
+            Assert.Null(CurrentCustomEconomy);
+        }
+
+        [Fact]
+        public void ForcedCustomEconomyUsesItsOwnRangeAndIsSentAsCustom()
+        {
+            Force("Enable Custom test_boom");
+            Game.LoadLevel(4);
+            Assert.Equal("test_boom", CurrentCustomEconomy?.id);
+            Assert.Equal((40f, 60f), (MinPercent, MaxPercent));
+            Assert.Equal("Test Boom", GetEconomyName());
+            var payload = (object[])PhotonNetwork.SentEvents.Last(e => e.Code == 179).Content;
+            Assert.Equal(-1, payload[0]);
+            Assert.Equal("test_boom", payload[5]);
+        }
+
+        [Fact]
+        public void LockedRewardEconomyIsNeverPicked()
+        {
+            Set(REPOConfig.UseEventChance, false);
+            Set(REPOConfig.EnableCustomEvents, false);
+            foreach (var entry in REPOConfig.EconomyEnables)
+                Set(entry.Value, entry.Key == "Enable " + EconomyType.GlassBankDividend);
+            Game.LoadLevel(4);
+            Assert.Equal(EconomyType.Stable, CurrentEconomy);
+
+            Force("Enable " + EconomyType.GlassBankDividend);
+            Game.LoadLevel(5);
+            Assert.Equal(EconomyType.Stable, CurrentEconomy);
+        }
+    }
+}
