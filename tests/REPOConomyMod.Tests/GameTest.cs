@@ -34,6 +34,15 @@ namespace REPOConomyMod.Tests
             entry.Value = value;
         }
 
+        /// <summary>Only these modifiers stay enabled, and exactly count of them are picked.</summary>
+        protected void EnableOnlyModifiers(int count, params string[] ids)
+        {
+            foreach (var entry in REPOConfig.ModifierEnables)
+                Set(entry.Value, Array.Exists(ids, id => entry.Key == "Enable " + id));
+            Set(REPOConfig.MinModifierCount, count);
+            Set(REPOConfig.MaxModifierCount, count);
+        }
+
         public void Dispose()
         {
             for (int i = restore.Count - 1; i >= 0; i--) restore[i]();
