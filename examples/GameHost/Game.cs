@@ -73,8 +73,10 @@ namespace GameHost
         /// <summary>Loads level n of the run (levelsCompleted = n - 1) and generates it as the game does.</summary>
         public static void LoadLevel(int n)
         {
-            RunManager.instance.levelsCompleted = n - 1;
             ChangeScene(NewLevel("Level - Facility " + n));
+            RunManager.instance.levelsCompleted = n - 1;
+            // The level's first frame comes before its generation, as the scene loads.
+            UnityHost.Tick();
             LevelGenerator.Instance.Level = RunManager.instance.levelCurrent;
             RunToEnd(LevelGenerator.Instance, "Generate");
             RunToEnd(LevelGenerator.Instance, "TileGeneration");

@@ -16,6 +16,7 @@ namespace REPOConomyMod.Tests
         public void LevelRollsAnEconomyThatScalesValuablesOnceAndReachesClients()
         {
             Set(REPOConfig.UseEventChance, false);
+            Set(REPOConfig.ModifierStartLevel, 99);
             Game.LoadLevel(3);
             var sent = PhotonNetwork.SentEvents.Last(e => e.Code == 179);
             Assert.True(HasEconomy);
