@@ -118,12 +118,15 @@ namespace GameHost
 
         public static ValuableObject SpawnValuable(string name, float min, float max)
         {
+            // Built inactive and then switched on, as a prefab's fields are set before its Awake.
             GameObject go = new GameObject("Valuable " + name + " " + ++spawned);
+            go.SetActive(false);
             go.AddComponent<PhysGrabObject>();
             ValuableObject valuable = go.AddComponent<ValuableObject>();
             valuable.valuePreset = new Value();
             valuable.valuePreset.valueMin = min;
             valuable.valuePreset.valueMax = max;
+            go.SetActive(true);
             ValuableDirector.instance.valuableList.Add(valuable);
             valuable.DollarValueSetLogic();
             UnityHost.Tick();
@@ -133,6 +136,7 @@ namespace GameHost
         public static EnemyHealth SpawnEnemy(string name, int health)
         {
             GameObject go = new GameObject("Enemy - " + name + " " + ++spawned);
+            go.SetActive(false);
             EnemyParent parent = go.AddComponent<EnemyParent>();
             parent.enemyName = name;
             GameObject body = new GameObject("Enemy");
@@ -146,6 +150,7 @@ namespace GameHost
             Set(enemy, "HasHealth", true);
             Set(enemy, "EnemyParent", parent);
             Set(parent, "Enemy", enemy);
+            go.SetActive(true);
             EnemyDirector.instance.enemiesSpawned.Add(parent);
             parent.Spawn();
             Call(enemyHealth, "OnSpawn");
@@ -156,6 +161,7 @@ namespace GameHost
         public static PlayerAvatar SpawnPlayer(string name)
         {
             GameObject go = new GameObject("Player " + name);
+            go.SetActive(false);
             PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
             avatar.photonView = go.AddComponent<PhotonView>();
             Set(avatar, "playerName", name);
@@ -169,6 +175,7 @@ namespace GameHost
                 PlayerController.instance = go.AddComponent<PlayerController>();
                 PlayerController.instance.playerAvatarScript = avatar;
             }
+            go.SetActive(true);
             GameDirector.instance.PlayerList.Add(avatar);
             UnityHost.Tick();
             return avatar;

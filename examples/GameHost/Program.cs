@@ -69,7 +69,12 @@ while ((line = input.ReadLine()) != null)
             case "type": UnityHost.TypeText(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "click": UnityHost.ClickLabel(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "frames": UnityHost.Tick(int.Parse(w[1])); break;
-            case "config": Game.SetConfig(w[1], w[2], string.Join(' ', w.Skip(3))); Console.WriteLine($"[host] {w[1]}.{w[2]} = {Game.Plugin.Config[w[1], w[2]].GetSerializedValue()}"); break;
+            case "config":
+                // config [Section] Key = Value, as the line stands in the .cfg file
+                var m = System.Text.RegularExpressions.Regex.Match(line, @"\[(.+?)\]\s*(.+?)\s*=\s*(.*)$");
+                Game.SetConfig(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value.Trim());
+                Console.WriteLine($"[host] [{m.Groups[1].Value}] {m.Groups[2].Value} = {Game.Plugin.Config[m.Groups[1].Value, m.Groups[2].Value].GetSerializedValue()}");
+                break;
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
             case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
