@@ -1,4 +1,5 @@
 using System.Linq;
+using GameHost;
 using Xunit;
 
 namespace REPOConomyMod.Tests
@@ -9,6 +10,25 @@ namespace REPOConomyMod.Tests
         {
             REPOEventManager.PickEvents(allowRandom);
             return REPOEventManager.ActiveEvents.Select(e => e.id).ToArray();
+        }
+
+        [Fact]
+        public void ForcedModifiersArePickedAtLevelStartAndChangeEnemiesAndPlayers()
+        {
+            EnableOnlyModifiers(1);
+            Set(REPOConfig.ForceModifier["Enable double_enemy_health"], true);
+            Set(REPOConfig.ForceModifier["Enable double_player_damage"], true);
+            Game.LoadLevel(3);
+            Assert.Equal(new[] { "double_enemy_health", "double_player_damage" }, REPOEventManager.ActiveEvents.Select(e => e.id).OrderBy(x => x));
+
+            EnemyHealth enemy = Game.SpawnEnemy("Duck", 100);
+            Assert.Equal((200, 200), (enemy.health, Game.EnemyHealthNow(enemy)));
+            PlayerAvatar player = Game.SpawnPlayer("Alice");
+            player.playerHealth.Hurt(10, false);
+            Assert.Equal(80, Game.PlayerHealthNow(player));
+
+            Game.LoadLevel(1);
+            Assert.Empty(REPOEventManager.ActiveEvents);
         }
 
         [Fact]
@@ -45,11 +65,11 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void WithoutTheSharedPoolOnlyEnabledCategoriesArePicked()
         {
-            EnableOnlyModifiers(2, "jackpot", "empty_facility", "double_enemy_health", "health_regeneration");
+            EnableOnlyModifiers(2, "lucky_find", "feather_weight", "frozen_enemies", "health_regeneration");
             Set(REPOConfig.EnableSharedPool, false);
             Set(REPOConfig.EnableEnemyModifiers, false);
             Set(REPOConfig.EnablePlayerModifiers, false);
-            Assert.Equal(new[] { "empty_facility", "jackpot" }, Picked().OrderBy(x => x));
+            Assert.Equal(new[] { "feather_weight", "lucky_find" }, Picked().OrderBy(x => x));
         }
     }
 }
