@@ -1,0 +1,70 @@
+using System.Linq;
+using GameHost;
+using HarmonyLib;
+using REPOConomyMod.Stats;
+using UnityEngine;
+using Xunit;
+
+namespace REPOConomyMod.Tests
+{
+    public class StatsTests : GameTest
+    {
+        [Fact]
+        public void StatisticsSurviveARestart()
+        {
+            Set(REPOConfig.ForceModifier["Enable feather_weight"], true);
+            Game.LoadLevel(2);
+            Game.LoadShop();
+            Game.LoadLevel(3);
+            PlayerStatistics before = REPOStatsManager.EnsureInstance().stats;
+            Assert.Contains("feather_weight", before.discoveredModifiers);
+            Assert.NotEmpty(before.discoveredEconomies);
+            Assert.True(before.totalLevelsPlayed >= 1);
+
+            // The manager is made anew and reads its file, as at the next start of the game.
+            Object.DestroyImmediate(REPOStatsManager.instance.gameObject);
+            REPOStatsManager.instance = null;
+            PlayerStatistics after = REPOStatsManager.EnsureInstance().stats;
+            Assert.NotSame(before, after);
+            Assert.Equal(before.discoveredModifiers, after.discoveredModifiers);
+            Assert.Equal(before.economyOccurrences, after.economyOccurrences);
+            Assert.Equal((before.totalLevelsPlayed, before.maxLevelReached, before.totalHaulCollected),
+                (after.totalLevelsPlayed, after.maxLevelReached, after.totalHaulCollected));
+        }
+
+        [Fact]
+        public void ChallengeTierIsRecordedOnlyInOrderAndFromAFreshRun()
+        {
+            const string id = "pit_contract";
+            ChallengeManager.StartChallenge(id, 50);
+            Game.LoadLevel(1);
+            Assert.Equal(REPOConomyPlugin.EconomyType.BlackMarketSurge, REPOConomyPlugin.CurrentEconomy);
+            Assert.Contains("single_extraction", REPOEventManager.ActiveEvents.Select(e => e.id));
+            Game.LoadLevel(50);
+            Assert.Equal(0, ChallengeManager.GetCompletedTierCount(id));
+
+            ChallengeManager.StartChallenge(id, 10);
+            Game.LoadLevel(5);
+            Assert.True(ChallengeManager.ActiveChallengeProgressBlocked);
+            Game.LoadLevel(1);
+            Game.LoadLevel(10);
+            Assert.Equal(1, ChallengeManager.GetCompletedTierCount(id));
+            Assert.False(ChallengeManager.HasActiveChallenge);
+            Assert.False(ChallengeManager.IsRewardEconomyUnlocked(REPOConomyPlugin.EconomyType.PitContractInsurance));
+            Traverse.Create(StatsManager.instance).Field("saveFileCurrent").SetValue("REPO_SAVE_HOST");
+        }
+
+        [Fact]
+        public void LevelHundredUnlocksTheRewardPackOutsideAChallenge()
+        {
+            ChallengeManager.ClearActiveChallenge();
+            Game.LoadLevel(99);
+            Assert.False(LevelMilestoneRewardManager.IsLevel100Unlocked());
+            Game.LoadLevel(100);
+            Assert.True(LevelMilestoneRewardManager.IsLevel100Unlocked());
+            Set(REPOConfig.ForceEconomy["Enable " + REPOConomyPlugin.EconomyType.CenturionMarket], true);
+            Game.LoadLevel(101);
+            Assert.Equal(REPOConomyPlugin.EconomyType.CenturionMarket, REPOConomyPlugin.CurrentEconomy);
+        }
+    }
+}
