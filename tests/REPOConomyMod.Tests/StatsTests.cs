@@ -12,7 +12,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void StatisticsSurviveARestart()
         {
-            Set(REPOConfig.ForceModifier["Enable feather_weight"], true);
+            EnableOnlyModifiers(1, "feather_weight");
             Game.LoadLevel(2);
             Game.LoadShop();
             Game.LoadLevel(3);
