@@ -96,7 +96,7 @@ namespace GameHost
         public static void MainMenu()
         {
             ChangeScene(RunManager.instance.levelMainMenu);
-            new GameObject("Menu Page Main").AddComponent<MenuPageMain>();
+            MenuTemplates.Open(MenuPageIndex.Main);
             UnityHost.Tick(2);
         }
 
@@ -107,6 +107,7 @@ namespace GameHost
             if (run.levelCurrent != run.levelMainMenu) run.ChangeLevel(true, false);
             run.levelCurrent = null;
             UnityHost.LoadScene();
+            MenuTemplates.NewScene();
             UnityHost.Tick();
             run.levelCurrent = next;
             ValuableDirector.instance.valuableList.Clear();

@@ -25,14 +25,31 @@ public class MenuManager : MonoBehaviour
     private List<MenuPage> addedPagesOnTop = new List<MenuPage>();
     private List<MenuButton> allMenuButtons = new List<MenuButton>();
 
+    private void Awake() { instance = this; MenuTemplates.Register(this); }
     private void Update() { }
     public bool PageCheck(MenuPageIndex _menuPageIndex) => false;
     public void PageAdd(MenuPage _menuPage) { }
     public void PageRemove(MenuPage _menuPage) { }
-    public void PageSetCurrent(MenuPageIndex _menuPageIndex, MenuPage _menuPage) { }
-    public void PageCloseAllAddedOnTop() { }
+    public void PageSetCurrent(MenuPageIndex _menuPageIndex, MenuPage _menuPage) { currentMenuPageIndex = _menuPageIndex; currentMenuPage = _menuPage; }
+    public void PageCloseAllAddedOnTop()
+    {
+        foreach (MenuPage page in addedPagesOnTop) if (page != null) page.PageStateSet(MenuPage.PageState.Closing);
+        addedPagesOnTop.Clear();
+    }
     private void PageInactiveAdd(MenuPage _menuPage) { }
-    public void PagePopUp(string _headerText, Color _headerColor, string _bodyText, string _buttonText, bool richText = false) { }
+    /// <summary>The message pop-up, added on top of the current page: header, body and one button that closes it.</summary>
+    public void PagePopUp(string _headerText, Color _headerColor, string _bodyText, string _buttonText, bool richText = false)
+    {
+        PageCloseAllAddedOnTop();
+        MenuPage page = Instantiate(menuPages.Find(p => p.menuPageIndex == MenuPageIndex.PopUp).menuPage, MenuHolder.instance.transform).GetComponent<MenuPage>();
+        page.menuHeader.text = _headerText;
+        page.menuHeader.color = _headerColor;
+        page.transform.Find("Menu Scroll Box/Mask/Scroller/Popup Text").GetComponent<TextMeshProUGUI>().text = _bodyText;
+        Button button = page.GetComponentInChildren<Button>();
+        button.GetComponentInChildren<TextMeshProUGUI>().text = _buttonText;
+        button.onClick.AddListener(() => page.PageStateSet(MenuPage.PageState.Closing));
+        addedPagesOnTop.Add(page);
+    }
     public void PagePopUpTextInput(string popUpHeader, Color popUpHeaderColor, string popUpText, UnityAction<string> confirmEvent) { }
     public void MenuEffectClick(MenuClickEffectType _effectType, MenuPage _parentPage = null, float _pitch = -1f, float _volume = -1f, bool _soundOnly = false) { }
 }
@@ -59,8 +76,14 @@ public class MenuPage : MonoBehaviour
     private List<MenuScrollBox> scrollBoxes = new List<MenuScrollBox>();
 
     private IEnumerator LateStart() { yield break; }
-    private void StateClosing() { }
-    public void PageStateSet(PageState _pageState) { }
+    private void StateClosing() => Destroy(gameObject);
+    /// <summary>An inactive page is out of sight until it activates again; a closing page goes away.</summary>
+    public void PageStateSet(PageState _pageState)
+    {
+        currentPageState = _pageState;
+        if (_pageState == PageState.Closing) StateClosing();
+        else gameObject.SetActive(_pageState != PageState.Inactive);
+    }
 }
 
 public class MenuSelectableElement : MonoBehaviour

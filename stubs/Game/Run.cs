@@ -202,7 +202,7 @@ public class SemiFunc
     public static int MoonLevel() => 0;
     public static float RunGetDifficultyMultiplier1() => 0f;
     public static float RunGetDifficultyMultiplier2() => 0f;
-    public static string DollarGetString(int _value) => null;
+    public static string DollarGetString(int _value) => _value.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
     public static void CameraShakeImpact(float _strength, float _time) { }
     public static Enemy EnemyGetFromIndex(int _enemyIndex) => null;
     public static void EnemyInvestigate(Vector3 _position, float _range, bool _pathfindOnly = false) { }

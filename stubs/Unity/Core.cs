@@ -335,7 +335,29 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => Input.pending.Add(key);
         public static void TypeText(string text) => Input.pendingText += text;
-        public static void ClickLabel(string label) => pendingClicks.Add(label);
+        public static void ClickLabel(string label) { if (!ClickButton(label)) pendingClicks.Add(label); }
+
+        /// <summary>
+        /// Clicks a live, active UI Button whose text reads the label. "Setting > ON" takes the one
+        /// beside the text "Setting"; "Setting > 0.25" moves that setting's slider to a quarter of its bar.
+        /// </summary>
+        static bool ClickButton(string label)
+        {
+            int cut = label.LastIndexOf(" > ");
+            string context = cut < 0 ? null : label.Substring(0, cut), text = cut < 0 ? label : label.Substring(cut + 3);
+            foreach (var go in all.ToArray())
+            {
+                var owner = go.transform.parent?.gameObject;
+                if (!go.activeInHierarchy || context != null && (owner is null || !owner.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == context))) continue;
+                if (go.GetComponent<UI.Button>() is UI.Button button && button.interactable && go.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == text))
+                    button.onClick.Invoke();
+                else if (context != null && go.GetComponent<UI.Slider>() is UI.Slider slider && float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float at))
+                    slider.value = Mathf.Lerp(slider.minValue, slider.maxValue, at);
+                else continue;
+                return true;
+            }
+            return false;
+        }
 
         internal static bool TakeClick(string text) => text is not null && pendingClicks.Remove(text);
 

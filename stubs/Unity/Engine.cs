@@ -38,7 +38,8 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            inputString = pendingText;
+            // Backspace and Return reach typed text as '\b' and '\n', as in Unity.
+            inputString = pendingText + (pending.Contains(KeyCode.Backspace) ? "\b" : "") + (pending.Contains(KeyCode.Return) ? "\n" : "");
             pendingText = "";
             down = pending;
             pending = new HashSet<KeyCode>();
