@@ -101,7 +101,7 @@ public static class MenuTemplates
     {
         var page = Page("Menu Page Settings", MenuPageIndex.Settings, "Settings");
         page.gameObject.AddComponent<MenuPageSettings>();
-        string[] buttons = { "Graphics", "Audio", "Controls", "Back" };
+        string[] buttons = { "Gameplay", "Graphics", "Audio", "Controls", "Back" };
         for (int i = 0; i < buttons.Length; i++) Button(page.transform, "Menu Button - " + buttons[i], buttons[i], 0f, 150f - 34f * i);
     }
 
