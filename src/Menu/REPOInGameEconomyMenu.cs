@@ -144,7 +144,8 @@ namespace REPOConomyMod.Menu
 
             if (Input.GetKeyDown(toggle))
             {
-                if (isOpen) Close();
+                // A page that went with the last scene counts as closed.
+                if (isOpen && mainPage != null) Close();
                 else if (CanOpen()) Open(LastTabForScene());
             }
             else if (isOpen && Input.GetKeyDown(KeyCode.Escape))
