@@ -73,8 +73,10 @@ namespace GameHost
         /// <summary>Loads level n of the run (levelsCompleted = n - 1) and generates it as the game does.</summary>
         public static void LoadLevel(int n)
         {
-            RunManager.instance.levelsCompleted = n - 1;
             ChangeScene(NewLevel("Level - Facility " + n));
+            RunManager.instance.levelsCompleted = n - 1;
+            // The level's first frame comes before its generation, as the scene loads.
+            UnityHost.Tick();
             LevelGenerator.Instance.Level = RunManager.instance.levelCurrent;
             RunToEnd(LevelGenerator.Instance, "Generate");
             RunToEnd(LevelGenerator.Instance, "TileGeneration");
@@ -117,12 +119,15 @@ namespace GameHost
 
         public static ValuableObject SpawnValuable(string name, float min, float max)
         {
+            // Built inactive and then switched on, as a prefab's fields are set before its Awake.
             GameObject go = new GameObject("Valuable " + name + " " + ++spawned);
+            go.SetActive(false);
             go.AddComponent<PhysGrabObject>();
             ValuableObject valuable = go.AddComponent<ValuableObject>();
             valuable.valuePreset = new Value();
             valuable.valuePreset.valueMin = min;
             valuable.valuePreset.valueMax = max;
+            go.SetActive(true);
             ValuableDirector.instance.valuableList.Add(valuable);
             valuable.DollarValueSetLogic();
             UnityHost.Tick();
@@ -132,6 +137,7 @@ namespace GameHost
         public static EnemyHealth SpawnEnemy(string name, int health)
         {
             GameObject go = new GameObject("Enemy - " + name + " " + ++spawned);
+            go.SetActive(false);
             EnemyParent parent = go.AddComponent<EnemyParent>();
             parent.enemyName = name;
             GameObject body = new GameObject("Enemy");
@@ -145,6 +151,7 @@ namespace GameHost
             Set(enemy, "HasHealth", true);
             Set(enemy, "EnemyParent", parent);
             Set(parent, "Enemy", enemy);
+            go.SetActive(true);
             EnemyDirector.instance.enemiesSpawned.Add(parent);
             parent.Spawn();
             Call(enemyHealth, "OnSpawn");
@@ -155,6 +162,7 @@ namespace GameHost
         public static PlayerAvatar SpawnPlayer(string name)
         {
             GameObject go = new GameObject("Player " + name);
+            go.SetActive(false);
             PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
             avatar.photonView = go.AddComponent<PhotonView>();
             Set(avatar, "playerName", name);
@@ -168,6 +176,7 @@ namespace GameHost
                 PlayerController.instance = go.AddComponent<PlayerController>();
                 PlayerController.instance.playerAvatarScript = avatar;
             }
+            go.SetActive(true);
             GameDirector.instance.PlayerList.Add(avatar);
             UnityHost.Tick();
             return avatar;

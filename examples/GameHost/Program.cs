@@ -69,9 +69,29 @@ while ((line = input.ReadLine()) != null)
             case "type": UnityHost.TypeText(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "click": UnityHost.ClickLabel(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "frames": UnityHost.Tick(int.Parse(w[1])); break;
-            case "config": Game.SetConfig(w[1], w[2], string.Join(' ', w.Skip(3))); Console.WriteLine($"[host] {w[1]}.{w[2]} = {Game.Plugin.Config[w[1], w[2]].GetSerializedValue()}"); break;
+            case "config":
+                // config [Section] Key = Value, as the line stands in the .cfg file
+                var m = System.Text.RegularExpressions.Regex.Match(line, @"\[(.+?)\]\s*(.+?)\s*=\s*(.*)$");
+                Game.SetConfig(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value.Trim());
+                Console.WriteLine($"[host] [{m.Groups[1].Value}] {m.Groups[2].Value} = {Game.Plugin.Config[m.Groups[1].Value, m.Groups[2].Value].GetSerializedValue()}");
+                break;
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
+            case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
+            case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
+            case "extract":
+                var ep = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+                Game.Set(ep, "stateStart", true);
+                Game.Set(ep, "extractionHaul", int.Parse(w[1]));
+                Game.Call(ep, "StateComplete");
+                break;
+            case "stats": Stats(); break;
+            case "stock": ShopManager.instance.GetAllItemsFromStatsManager(); UnityHost.Tick(); break;
+            case "deliver":
+                foreach (var ev in w.Skip(1).Select(i => PhotonNetwork.SentEvents[int.Parse(i)]))
+                    Game.Receive(ev.Code, ev.Content);
+                Status();
+                break;
             default: Console.WriteLine("[host] unknown command: " + w[0]); break;
         }
     }
@@ -80,12 +100,18 @@ while ((line = input.ReadLine()) != null)
         Console.WriteLine("[host] error: " + (ex.InnerException ?? ex).Message);
         if (Environment.GetEnvironmentVariable("GAMEHOST_TRACE") != null) Console.WriteLine(ex);
     }
-    foreach (var sent in PhotonNetwork.SentEvents.Skip(sentShown))
-        Console.WriteLine($"[sent] event {sent.Code} to {sent.Receivers}");
-    sentShown = PhotonNetwork.SentEvents.Count;
+    for (; sentShown < PhotonNetwork.SentEvents.Count; sentShown++)
+        Console.WriteLine($"[sent] event {PhotonNetwork.SentEvents[sentShown].Code} to {PhotonNetwork.SentEvents[sentShown].Receivers} #{sentShown}");
 }
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
+
+void Stats()
+{
+    var st = REPOConomyMod.Stats.REPOStatsManager.EnsureInstance().stats;
+    Console.WriteLine($"[host] challenge {(ChallengeManager.ActiveChallenge?.id ?? "none")} to {ChallengeManager.ActiveTarget}, run marked {st.activeChallengeRunStarted}, blocked {ChallengeManager.ActiveChallengeProgressBlocked}, tiers {string.Join(",", st.challengeCompletedTiers.Select(t => t.Key + ":" + t.Value))}");
+    Console.WriteLine($"[host] stats: levels played {st.totalLevelsPlayed}, max level {st.maxLevelReached}, haul {st.totalHaulCollected} (max single {st.maxSingleHaul}), economies {st.totalEconomiesTriggered} ({string.Join(",", st.economyOccurrences.Select(e => e.Key + ":" + e.Value))}), modifiers {st.totalModifiersTriggered}");
+}
 
 void Status()
 {
