@@ -34,6 +34,21 @@ namespace REPOConomyMod.Tests
         }
 
         [Fact]
+        public void PhoneMenuShowsTheLevelsModifiersAndEconomyAndTheShopItsBlackMarket()
+        {
+            EnableOnlyModifiers(1, "feather_weight");
+            Game.LoadLevel(4);
+            Assert.Contains("Feather Weight", Game.Screen());
+            Click("Economy");
+            Assert.Contains(REPOConomyPlugin.GetEconomyName(), Game.Screen());
+
+            Game.LoadShop();
+            UnityHost.PressKey(REPOConfig.BlackMarketHotkey.Value);
+            UnityHost.Tick();
+            Assert.Contains("Black Market", Game.Screen());
+        }
+
+        [Fact]
         public void SliderTakesItsValueWithinTheRangeAndTextFieldOnSubmit()
         {
             Set(REPOConfig.EventStartLevel, 2);
