@@ -102,20 +102,27 @@ namespace GameHost
             UnityHost.Tick(2);
         }
 
-        /// <summary>Leaving the current level: the game's ChangeLevel, a loading frame, then the new scene.</summary>
+        /// <summary>Leaving the current level: the game's ChangeLevel, then the new scene. Between two
+        /// levels the run passes through its lobby, as the game's runs do.</summary>
         static void ChangeScene(Level next)
         {
             RunManager run = RunManager.instance;
+            if (SemiFunc.RunIsLevel() && !IsMenuLevel(next))
+            {
+                ChangeScene(run.levelLobby);
+                UnityHost.Tick();
+            }
             if (run.levelCurrent != run.levelMainMenu) run.ChangeLevel(true, false);
-            run.levelCurrent = null;
             UnityHost.LoadScene();
             MenuTemplates.NewScene();
-            UnityHost.Tick();
             run.levelCurrent = next;
             ValuableDirector.instance.valuableList.Clear();
             EnemyDirector.instance.enemiesSpawned.Clear();
             GameDirector.instance.PlayerList.Clear();
         }
+
+        static bool IsMenuLevel(Level level) => level == RunManager.instance.levelShop || level == RunManager.instance.levelLobby
+            || level == RunManager.instance.levelMainMenu || level == RunManager.instance.levelLobbyMenu || level == RunManager.instance.levelArena;
 
         public static ValuableObject SpawnValuable(string name, float min, float max)
         {

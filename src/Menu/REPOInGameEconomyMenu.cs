@@ -76,9 +76,10 @@ namespace REPOConomyMod.Menu
         private REPOPopupPage pendingRefreshPage;
         private int refreshFramesLeft;
 
+        // A page that went with the last scene counts as closed.
         public static bool IsOpen
         {
-            get { return instance != null && instance.isOpen; }
+            get { return instance != null && instance.isOpen && instance.mainPage != null; }
         }
 
         public static void EnsureInstance()
