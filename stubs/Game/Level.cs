@@ -29,11 +29,38 @@ public class LevelGenerator : MonoBehaviour
 
     private IEnumerator Generate() { yield break; }
     private IEnumerator StartRoomGeneration() { yield break; }
-    private IEnumerator TileGeneration() { yield break; }
+    private IEnumerator TileGeneration() => new TileGenerationRoutine { generator = this };
     private IEnumerator ModuleGeneration() { yield break; }
     private void PlayerSpawn() { }
     private IEnumerator EnemySetup() { yield break; }
     private void GenerateDone() { }
+
+    // TileGeneration's coroutine written out in the layout of the game's compiled one, which the
+    // mod's transpiler reads: the step in local 0, the generator in local 1, ModuleAmount read
+    // against 3 in the first step, ExtractionAmount read right after the step is reset to -1.
+    private sealed class TileGenerationRoutine : IEnumerator
+    {
+        public LevelGenerator generator;
+        private int step;
+
+        public object Current => null;
+        public void Reset() { }
+
+        public bool MoveNext()
+        {
+            int current = step;
+            LevelGenerator owner = generator;
+            if (current == 0)
+            {
+                int rows = owner.ModuleAmount / 3;
+                step = 1;
+                return true;
+            }
+            step = -1;
+            int extractions = owner.ExtractionAmount;
+            return false;
+        }
+    }
 }
 
 public class Module : MonoBehaviour
