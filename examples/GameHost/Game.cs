@@ -20,7 +20,36 @@ namespace GameHost
         public static string ConfigDir { get; private set; }
         public static string DataDir { get; private set; }
         static GameObject world;
+        static Transform prefabs;
         static int spawned;
+
+        // The game's data that the mod reads (sizes in ValuableVolume.Type order, prices in dollars).
+        static readonly (string name, ValuableVolume.Type size, float min, float max)[] ValuableData =
+        {
+            ("Ring", ValuableVolume.Type.Tiny, 500f, 1000f), ("Vase", ValuableVolume.Type.Small, 1000f, 2000f),
+            ("Clock", ValuableVolume.Type.Medium, 2000f, 4000f), ("Statue", ValuableVolume.Type.Big, 4000f, 7000f),
+            ("Painting", ValuableVolume.Type.Wide, 3000f, 6000f), ("Lamp", ValuableVolume.Type.Tall, 2500f, 5000f),
+            ("Wardrobe", ValuableVolume.Type.VeryTall, 6000f, 10000f),
+        };
+        static readonly (string name, int health, int difficulty)[] EnemyData = { ("Crawler", 100, 1), ("Watcher", 120, 1), ("Stalker", 200, 2), ("Brute", 400, 3) };
+        static readonly (string name, SemiFunc.itemType type, float min, float max, int inShop)[] ItemData =
+        {
+            ("Item Upgrade Player Health", SemiFunc.itemType.item_upgrade, 4000f, 6000f, 2),
+            ("Item Upgrade Player Energy", SemiFunc.itemType.item_upgrade, 3000f, 5000f, 2),
+            ("Item Health Pack", SemiFunc.itemType.healthPack, 1500f, 2500f, 2),
+            ("Item Power Crystal", SemiFunc.itemType.power_crystal, 1000f, 2000f, 2),
+            ("Item Player Upgrade", SemiFunc.itemType.player_upgrade, 5000f, 8000f, 1),
+        };
+        // Per level: picks per enemy difficulty, the valuables its director holds, volumes per size.
+        static readonly int[] EnemyPicks = { 2, 1, 1 };
+        const int LevelValuableAmount = 10, VolumesPerSize = 3, ShopVolumes = 10;
+        // The upgrade kinds: the StatsManager count (playerUpgrade...) and the PunManager method (Update...RightAway).
+        static readonly Dictionary<string, string> UpgradeMethods = new Dictionary<string, string>
+        {
+            ["Health"] = "Health", ["Stamina"] = "Energy", ["ExtraJump"] = "ExtraJump", ["Launch"] = "TumbleLaunch",
+            ["Speed"] = "SprintSpeed", ["Strength"] = "GrabStrength", ["Range"] = "GrabRange", ["Throw"] = "ThrowStrength",
+            ["CrouchRest"] = "CrouchRest", ["TumbleWings"] = "TumbleWings", ["TumbleClimb"] = "TumbleClimb", ["DeathHeadBattery"] = "DeathHeadBattery",
+        };
 
         /// <summary>Sets the folders, builds the game's managers and loads the plug-in (once per process).</summary>
         public static void Start(string root)
@@ -44,6 +73,7 @@ namespace GameHost
             run.levelCurrent = run.levelMainMenu;
             GameManager.instance = world.AddComponent<GameManager>();
             GameDirector.instance = world.AddComponent<GameDirector>();
+            DataDirector.instance = world.AddComponent<DataDirector>();
             StatsManager.instance = world.AddComponent<StatsManager>();
             Set(StatsManager.instance, "saveFileCurrent", "REPO_SAVE_HOST");
             ValuableDirector.instance = world.AddComponent<ValuableDirector>();
@@ -55,6 +85,8 @@ namespace GameHost
             ShopManager.instance = world.AddComponent<ShopManager>();
             MenuManager.instance = world.AddComponent<MenuManager>();
             world.AddComponent<PunManager>();
+            ShopManager.instance.totalCurrency = 30;
+            AddGameData();
 
             GameObject loader = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(loader);
@@ -70,26 +102,162 @@ namespace GameHost
             return level;
         }
 
-        /// <summary>Loads level n of the run (levelsCompleted = n - 1) and generates it as the game does.</summary>
+        static Value NewValue(float min, float max) => new Value { valueMin = min, valueMax = max };
+
+        static GameObject Prefab(string name)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(prefabs);
+            return go;
+        }
+
+        /// <summary>The run's levels sharing one valuable preset; valuable, enemy and item prefabs
+        /// (under an inactive root: assets are not in the scene); the enemy setups per difficulty;
+        /// the shop's items in StatsManager.itemDictionary.</summary>
+        static void AddGameData()
+        {
+            GameObject root = new GameObject("Prefabs");
+            root.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(root);
+            prefabs = root.transform;
+
+            LevelValuables preset = new LevelValuables { name = "Valuables - Generic" };
+            var bySize = new[] { preset.tiny, preset.small, preset.medium, preset.big, preset.wide, preset.tall, preset.veryTall };
+            foreach (var (name, size, min, max) in ValuableData)
+            {
+                GameObject go = Prefab("Valuable " + name);
+                go.AddComponent<PhysGrabObject>();
+                ValuableObject valuable = go.AddComponent<ValuableObject>();
+                valuable.volumeType = size;
+                valuable.valuePreset = NewValue(min, max);
+                bySize[(int)size].Add(new PrefabRef { Prefab = go, PrefabName = go.name });
+            }
+            foreach (string name in new[] { "Level - Manor", "Level - Station", "Level - Museum" })
+            {
+                Level level = NewLevel(name);
+                level.ValuablePresets.Add(preset);
+                Get<List<Level>>(RunManager.instance, "levels").Add(level);
+            }
+
+            EnemyDirector director = EnemyDirector.instance;
+            var byDifficulty = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 };
+            foreach (var (name, health, difficulty) in EnemyData)
+            {
+                GameObject go = EnemyObject(name, health);
+                go.transform.SetParent(prefabs);
+                go.SetActive(true);
+                EnemySetup setup = new EnemySetup { name = "Enemy - " + name };
+                setup.spawnObjects.Add(new PrefabRef { Prefab = go, PrefabName = go.name });
+                byDifficulty[difficulty - 1].Add(setup);
+            }
+
+            foreach (var (name, type, min, max, inShop) in ItemData)
+            {
+                Item item = new Item { name = name, itemName = name, itemType = type, value = NewValue(min, max), maxAmountInShop = inShop };
+                GameObject go = Prefab(name);
+                go.AddComponent<ItemAttributes>().item = item;
+                item.prefab = new PrefabRef { Prefab = go, PrefabName = name };
+                StatsManager.instance.itemDictionary[name] = item;
+            }
+        }
+
+        /// <summary>Loads level n of the run (levelsCompleted = n - 1) as the game does: the run picks
+        /// the level (the mod's SetRunLevel resolves its seed), works out the moon, the scene gets its
+        /// valuable volumes, then the generator's steps, the enemies and the valuables.</summary>
         public static void LoadLevel(int n)
         {
-            RunManager.instance.levelsCompleted = n - 1;
-            ChangeScene(NewLevel("Level - Facility " + n));
-            LevelGenerator.Instance.Level = RunManager.instance.levelCurrent;
-            RunToEnd(LevelGenerator.Instance, "Generate");
-            RunToEnd(LevelGenerator.Instance, "TileGeneration");
-            RunToEnd(ValuableDirector.instance, "SetupHost");
-            Call(LevelGenerator.Instance, "GenerateDone");
-            LevelGenerator.Instance.Generated = true;
+            RunManager run = RunManager.instance;
+            run.levelsCompleted = n - 1;
+            ChangeScene(null);
+            Call(run, "SetRunLevel");
+            int moon = (int)Call(run, "CalculateMoonLevel", run.levelsCompleted);
+            Set(run, "moonLevelChanged", moon != Get<int>(run, "moonLevel"));
+            Set(run, "moonLevel", moon);
+
+            Transform scene = new GameObject("Level").transform;
+            for (int size = 0; size < 7; size++)
+                for (int i = 0; i < VolumesPerSize; i++)
+                {
+                    GameObject volume = new GameObject($"Valuable Volume {(ValuableVolume.Type)size} {i + 1}");
+                    volume.transform.SetParent(scene);
+                    volume.transform.position = new Vector3(i * 4f, 0f, size * 4f);
+                    volume.AddComponent<ValuableVolume>().VolumeType = (ValuableVolume.Type)size;
+                }
+
+            LevelGenerator generator = LevelGenerator.Instance;
+            generator.Level = run.levelCurrent;
+            RunToEnd(generator, "Generate");
+            RunToEnd(generator, "TileGeneration");
+            RunToEnd(generator, "EnemySetup");
+            SpawnLevelEnemies();
+            ValuableDirector director = ValuableDirector.instance;
+            Set(director, "totalMaxAmount", LevelValuableAmount);
+            RunToEnd(director, "SetupHost");
+            foreach (ValuableObject valuable in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
+                if (!director.valuableList.Contains(valuable)) ValuableSpawned(valuable);
+            Call(generator, "GenerateDone");
+            generator.Generated = true;
             UnityHost.Tick(2);
         }
 
+        /// <summary>The game's AmountSetup (the picks per difficulty through PickEnemies, then its
+        /// postfixes), then a spawn for each entry of the enemy list.</summary>
+        static void SpawnLevelEnemies()
+        {
+            EnemyDirector director = EnemyDirector.instance;
+            var list = Get<List<EnemySetup>>(director, "enemyList");
+            list.Clear();
+            Get<List<EnemySetup>>(director, "enemyListCurrent").Clear();
+            var byDifficulty = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 };
+            for (int d = 0; d < 3; d++)
+                for (int i = 0; i < EnemyPicks[d]; i++) Call(director, "PickEnemies", byDifficulty[d]);
+            Set(director, "totalAmount", list.Count);
+            director.AmountSetup();
+            int spot = 0;
+            foreach (EnemySetup setup in list.ToList())
+                foreach (PrefabRef spawnObject in setup.spawnObjects)
+                    EnemySpawned(UnityEngine.Object.Instantiate(spawnObject.Prefab, new Vector3(spot++ * 6f, 0f, 40f), Quaternion.identity));
+        }
+
+        /// <summary>The shop as the game opens it: the scene's item volumes, ShopInitialize, the items
+        /// from the stats manager, the volumes, then an item on each volume, priced by
+        /// ItemAttributes.GetValue.</summary>
         public static void LoadShop()
         {
             ChangeScene(RunManager.instance.levelShop);
-            ShopManager.instance.ShopInitialize();
+            Transform scene = new GameObject("Shop").transform;
+            for (int i = 0; i < ShopVolumes; i++)
+            {
+                GameObject volume = new GameObject("Item Volume " + (i + 1));
+                volume.transform.SetParent(scene);
+                volume.transform.position = new Vector3(i * 2f, 0f, 0f);
+                volume.AddComponent<ItemVolume>();
+            }
+            ShopManager shop = ShopManager.instance;
+            shop.ShopInitialize();
+            shop.GetAllItemsFromStatsManager();
+            shop.GetAllItemVolumesInScene();
+            var stock = new[] { "potentialItemUpgrades", "potentialItemHealthPacks", "potentialItemConsumables", "potentialItems" }
+                .SelectMany(f => Get<List<Item>>(shop, f)).ToList();
+            var volumes = Get<List<ItemVolume>>(shop, "itemVolumes");
+            for (int i = 0; i < volumes.Count && i < stock.Count; i++)
+            {
+                GameObject go = UnityEngine.Object.Instantiate(stock[i].prefab.Prefab, volumes[i].transform.position, Quaternion.identity);
+                ItemAttributes attributes = go.GetComponent<ItemAttributes>();
+                Set(attributes, "shopItem", true);
+                Set(attributes, "itemName", stock[i].itemName);
+                attributes.GetValue();
+            }
             UnityHost.Tick(2);
         }
+
+        /// <summary>The items on the shop's shelves and their prices.</summary>
+        public static List<(string name, int price)> ShopStock() =>
+            UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Select(a => (a.item.itemName, Get<int>(a, "value"))).ToList();
+
+        /// <summary>Lists a plug-in as loaded, as BepInEx's chainloader would for another mod.</summary>
+        public static void RegisterPlugin(string guid) =>
+            Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
 
         public static void LoadLobby() { ChangeScene(RunManager.instance.levelLobby); UnityHost.Tick(2); }
 
@@ -105,6 +273,7 @@ namespace GameHost
         {
             RunManager run = RunManager.instance;
             if (run.levelCurrent != run.levelMainMenu) run.ChangeLevel(true, false);
+            if (SemiFunc.RunIsLevel()) Set(run, "previousRunLevel", run.levelCurrent);
             run.levelCurrent = null;
             UnityHost.LoadScene();
             UnityHost.Tick();
@@ -119,18 +288,33 @@ namespace GameHost
             GameObject go = new GameObject("Valuable " + name + " " + ++spawned);
             go.AddComponent<PhysGrabObject>();
             ValuableObject valuable = go.AddComponent<ValuableObject>();
-            valuable.valuePreset = new Value();
-            valuable.valuePreset.valueMin = min;
-            valuable.valuePreset.valueMax = max;
-            ValuableDirector.instance.valuableList.Add(valuable);
-            valuable.DollarValueSetLogic();
+            valuable.valuePreset = NewValue(min, max);
+            ValuableSpawned(valuable);
             UnityHost.Tick();
             return valuable;
         }
 
+        static void ValuableSpawned(ValuableObject valuable)
+        {
+            ValuableDirector.instance.valuableList.Add(valuable);
+            valuable.DollarValueSetLogic();
+        }
+
         public static EnemyHealth SpawnEnemy(string name, int health)
         {
-            GameObject go = new GameObject("Enemy - " + name + " " + ++spawned);
+            GameObject go = EnemyObject(name, health);
+            go.name += " " + ++spawned;
+            go.SetActive(true);
+            EnemyHealth enemyHealth = EnemySpawned(go);
+            UnityHost.Tick();
+            return enemyHealth;
+        }
+
+        /// <summary>An enemy built inactive, so that its Awake runs once it is complete.</summary>
+        static GameObject EnemyObject(string name, int health)
+        {
+            GameObject go = new GameObject("Enemy - " + name);
+            go.SetActive(false);
             EnemyParent parent = go.AddComponent<EnemyParent>();
             parent.enemyName = name;
             GameObject body = new GameObject("Enemy");
@@ -144,10 +328,16 @@ namespace GameHost
             Set(enemy, "HasHealth", true);
             Set(enemy, "EnemyParent", parent);
             Set(parent, "Enemy", enemy);
+            return go;
+        }
+
+        static EnemyHealth EnemySpawned(GameObject go)
+        {
+            EnemyParent parent = go.GetComponent<EnemyParent>();
+            EnemyHealth enemyHealth = go.GetComponentInChildren<EnemyHealth>();
             EnemyDirector.instance.enemiesSpawned.Add(parent);
             parent.Spawn();
             Call(enemyHealth, "OnSpawn");
-            UnityHost.Tick();
             return enemyHealth;
         }
 

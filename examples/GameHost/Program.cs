@@ -28,8 +28,8 @@ while ((line = input.ReadLine()) != null)
     {
         switch (w[0])
         {
-            case "level": Game.LoadLevel(int.Parse(w[1])); Clear(); Status(); break;
-            case "shop": Game.LoadShop(); Clear(); Status(); break;
+            case "level": Game.LoadLevel(int.Parse(w[1])); Clear(); Status(); Stock(); break;
+            case "shop": Game.LoadShop(); Clear(); Status(); Stock(); break;
             case "lobby": Game.LoadLobby(); Clear(); Status(); break;
             case "menu": Game.MainMenu(); Clear(); break;
             case "valuable":
@@ -72,6 +72,7 @@ while ((line = input.ReadLine()) != null)
             case "config": Game.SetConfig(w[1], w[2], string.Join(' ', w.Skip(3))); Console.WriteLine($"[host] {w[1]}.{w[2]} = {Game.Plugin.Config[w[1], w[2]].GetSerializedValue()}"); break;
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
+            case "plugin": Game.RegisterPlugin(w[1]); Console.WriteLine($"[host] plug-in {w[1]} listed as loaded"); break;
             default: Console.WriteLine("[host] unknown command: " + w[0]); break;
         }
     }
@@ -86,6 +87,19 @@ while ((line = input.ReadLine()) != null)
 }
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
+
+// What the level or shop holds: its valuables and enemies, or the items on the shelves.
+void Stock()
+{
+    if (SemiFunc.RunIsShop())
+    {
+        Console.WriteLine("[host] shop: " + string.Join(", ", Game.ShopStock().Select(i => $"{i.name} ${i.price}K")));
+        return;
+    }
+    Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, modules {Game.Get<int>(LevelGenerator.Instance, "ModuleAmount")}, extractions {Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount")}, moon {Game.Get<int>(RunManager.instance, "moonLevel")}");
+    Console.WriteLine("[host] valuables: " + string.Join(", ", ValuableDirector.instance.valuableList.Select(v => $"{v.name.Replace("(Clone)", "")}@{v.transform.position.x:F0},{v.transform.position.z:F0} ${v.dollarValueCurrent:F0}")));
+    Console.WriteLine("[host] enemies: " + string.Join(", ", EnemyDirector.instance.enemiesSpawned.Select(p => $"{p.enemyName} {p.GetComponentInChildren<EnemyHealth>().health}hp")));
+}
 
 void Status()
 {

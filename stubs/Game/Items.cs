@@ -23,7 +23,16 @@ public class ItemAttributes : MonoBehaviour
     private bool shopItem;
     private int value;
 
-    public void GetValue() { value = Mathf.RoundToInt(item.value.valueMax); }
+    // A roll in the item's range, in thousands, through the shop's value getter of its kind.
+    public void GetValue()
+    {
+        float price = Random.Range(item.value.valueMin, item.value.valueMax) / 1000f;
+        ShopManager shop = ShopManager.instance;
+        if (item.itemType == SemiFunc.itemType.item_upgrade) price = shop.UpgradeValueGet(price, item);
+        else if (item.itemType == SemiFunc.itemType.healthPack) price = shop.HealthPackValueGet(price);
+        else if (item.itemType == SemiFunc.itemType.power_crystal) price = shop.CrystalValueGet(price);
+        value = Mathf.RoundToInt(price);
+    }
 }
 
 public class ItemVolume : MonoBehaviour

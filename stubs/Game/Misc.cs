@@ -36,5 +36,13 @@ public class ParticleScriptExplosion : MonoBehaviour
 
 public static class ListExtension
 {
-    public static void Shuffle<T>(this IList<T> list) { }
+    // In place, drawn from Unity's Random (which the mod seeds before each shuffle).
+    public static void Shuffle<T>(this IList<T> list)
+    {
+        for (int i = list.Count - 1; i > 0; i--)
+        {
+            int k = Random.Range(0, i + 1);
+            (list[i], list[k]) = (list[k], list[i]);
+        }
+    }
 }

@@ -55,7 +55,7 @@ public class ValuableDirector : MonoBehaviour
     public AnimationCurve cosmeticWorldObjectsSpawnCurve;
 
     private IEnumerator SetupHost() { yield break; }
-    private void SpawnValuable(PrefabRef _valuable, ValuableVolume _volume) { }
+    private void SpawnValuable(PrefabRef _valuable, ValuableVolume _volume) => Instantiate(_valuable.Prefab, _volume.transform.position, _volume.transform.rotation);
     private void SpawnCosmeticWorldObject(SemiFunc.Rarity _rarity, int[] _volumeIndex, List<ValuableVolume>[] _volumes) { }
     public void VolumesAndSwitchSetup() { }
     public int CosmeticWorldObjectLevelLoopsGet() => 0;
