@@ -73,6 +73,21 @@ while ((line = input.ReadLine()) != null)
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
             case "plugin": Game.RegisterPlugin(w[1]); Console.WriteLine($"[host] plug-in {w[1]} listed as loaded"); break;
+            case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
+            case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
+            case "extract":
+                var ep = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+                Game.Set(ep, "stateStart", true);
+                Game.Set(ep, "extractionHaul", int.Parse(w[1]));
+                Game.Call(ep, "StateComplete");
+                break;
+            case "stats": Stats(); break;
+            case "stock": ShopManager.instance.GetAllItemsFromStatsManager(); UnityHost.Tick(); break;
+            case "deliver":
+                foreach (var ev in w.Skip(1).Select(i => PhotonNetwork.SentEvents[int.Parse(i)]))
+                    Game.Receive(ev.Code, ev.Content);
+                Status();
+                break;
             default: Console.WriteLine("[host] unknown command: " + w[0]); break;
         }
     }
@@ -81,9 +96,8 @@ while ((line = input.ReadLine()) != null)
         Console.WriteLine("[host] error: " + (ex.InnerException ?? ex).Message);
         if (Environment.GetEnvironmentVariable("GAMEHOST_TRACE") != null) Console.WriteLine(ex);
     }
-    foreach (var sent in PhotonNetwork.SentEvents.Skip(sentShown))
-        Console.WriteLine($"[sent] event {sent.Code} to {sent.Receivers}");
-    sentShown = PhotonNetwork.SentEvents.Count;
+    for (; sentShown < PhotonNetwork.SentEvents.Count; sentShown++)
+        Console.WriteLine($"[sent] event {PhotonNetwork.SentEvents[sentShown].Code} to {PhotonNetwork.SentEvents[sentShown].Receivers} #{sentShown}");
 }
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
@@ -99,6 +113,13 @@ void Stock()
     Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, modules {Game.Get<int>(LevelGenerator.Instance, "ModuleAmount")}, extractions {Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount")}, moon {Game.Get<int>(RunManager.instance, "moonLevel")}");
     Console.WriteLine("[host] valuables: " + string.Join(", ", ValuableDirector.instance.valuableList.Select(v => $"{v.name.Replace("(Clone)", "")}@{v.transform.position.x:F0},{v.transform.position.z:F0} ${v.dollarValueCurrent:F0}")));
     Console.WriteLine("[host] enemies: " + string.Join(", ", EnemyDirector.instance.enemiesSpawned.Select(p => $"{p.enemyName} {p.GetComponentInChildren<EnemyHealth>().health}hp")));
+}
+
+void Stats()
+{
+    var st = REPOConomyMod.Stats.REPOStatsManager.EnsureInstance().stats;
+    Console.WriteLine($"[host] challenge {(ChallengeManager.ActiveChallenge?.id ?? "none")} to {ChallengeManager.ActiveTarget}, run marked {st.activeChallengeRunStarted}, blocked {ChallengeManager.ActiveChallengeProgressBlocked}, tiers {string.Join(",", st.challengeCompletedTiers.Select(t => t.Key + ":" + t.Value))}");
+    Console.WriteLine($"[host] stats: levels played {st.totalLevelsPlayed}, max level {st.maxLevelReached}, haul {st.totalHaulCollected} (max single {st.maxSingleHaul}), economies {st.totalEconomiesTriggered} ({string.Join(",", st.economyOccurrences.Select(e => e.Key + ":" + e.Value))}), modifiers {st.totalModifiersTriggered}");
 }
 
 void Status()
