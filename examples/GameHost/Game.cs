@@ -21,6 +21,7 @@ namespace GameHost
         public static string DataDir { get; private set; }
         static GameObject world;
         static Transform prefabs;
+        static readonly List<(EnemySetup setup, int difficulty)> enemySetups = new List<(EnemySetup, int)>();
         static int spawned;
 
         // The game's data that the mod reads (sizes in ValuableVolume.Type order, prices in dollars).
@@ -139,8 +140,6 @@ namespace GameHost
                 Get<List<Level>>(RunManager.instance, "levels").Add(level);
             }
 
-            EnemyDirector director = EnemyDirector.instance;
-            var byDifficulty = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 };
             foreach (var (name, health, difficulty) in EnemyData)
             {
                 GameObject go = EnemyObject(name, health);
@@ -148,7 +147,7 @@ namespace GameHost
                 go.SetActive(true);
                 EnemySetup setup = new EnemySetup { name = "Enemy - " + name };
                 setup.spawnObjects.Add(new PrefabRef { Prefab = go, PrefabName = go.name });
-                byDifficulty[difficulty - 1].Add(setup);
+                enemySetups.Add((setup, difficulty));
             }
 
             foreach (var (name, type, min, max, inShop) in ItemData)
@@ -162,8 +161,9 @@ namespace GameHost
         }
 
         /// <summary>Loads level n of the run (levelsCompleted = n - 1) as the game does: the run picks
-        /// the level (the mod's SetRunLevel resolves its seed), works out the moon, the scene gets its
-        /// valuable volumes, then the generator's steps, the enemies and the valuables.</summary>
+        /// the level (the mod's SetRunLevel resolves its seed) and its moon, the scene's first frame (the
+        /// mod starts the level: economy, modifiers), the scene's valuable volumes, then the
+        /// generator's steps, the enemies and the valuables (the game generates over frames).</summary>
         public static void LoadLevel(int n)
         {
             RunManager run = RunManager.instance;
@@ -173,6 +173,7 @@ namespace GameHost
             int moon = (int)Call(run, "CalculateMoonLevel", run.levelsCompleted);
             Set(run, "moonLevelChanged", moon != Get<int>(run, "moonLevel"));
             Set(run, "moonLevel", moon);
+            UnityHost.Tick();
 
             Transform scene = new GameObject("Level").transform;
             for (int size = 0; size < 7; size++)
@@ -200,8 +201,9 @@ namespace GameHost
             UnityHost.Tick(2);
         }
 
-        /// <summary>The game's AmountSetup (the picks per difficulty through PickEnemies, then its
-        /// postfixes), then a spawn for each entry of the enemy list.</summary>
+        /// <summary>The level's director starts from the scene's setups (the mod shuffles them in
+        /// place); the game's AmountSetup: the picks per difficulty through PickEnemies, then its
+        /// postfixes; then a spawn for each entry of the enemy list.</summary>
         static void SpawnLevelEnemies()
         {
             EnemyDirector director = EnemyDirector.instance;
@@ -210,7 +212,11 @@ namespace GameHost
             Get<List<EnemySetup>>(director, "enemyListCurrent").Clear();
             var byDifficulty = new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 };
             for (int d = 0; d < 3; d++)
+            {
+                byDifficulty[d].Clear();
+                byDifficulty[d].AddRange(enemySetups.Where(e => e.difficulty == d + 1).Select(e => e.setup));
                 for (int i = 0; i < EnemyPicks[d]; i++) Call(director, "PickEnemies", byDifficulty[d]);
+            }
             Set(director, "totalAmount", list.Count);
             director.AmountSetup();
             int spot = 0;
