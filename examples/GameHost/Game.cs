@@ -357,13 +357,24 @@ namespace GameHost
             Set(avatar, "isLocal", GameDirector.instance.PlayerList.Count == 0);
             avatar.playerHealth = go.AddComponent<PlayerHealth>();
             avatar.playerHealth.playerAvatar = avatar;
+            avatar.physGrabber = go.AddComponent<PhysGrabber>();
+            avatar.physGrabber.playerAvatar = avatar;
+            PlayerTumble tumble = go.AddComponent<PlayerTumble>();
+            tumble.playerAvatar = avatar;
+            Set(avatar, "tumble", tumble);
             if (GameDirector.instance.PlayerList.Count == 0)
             {
                 PlayerAvatar.instance = avatar;
                 PlayerController.instance = go.AddComponent<PlayerController>();
                 PlayerController.instance.playerAvatarScript = avatar;
+                PlayerController.instance.StartCoroutine((IEnumerator)Call(PlayerController.instance, "LateStart"));
             }
             GameDirector.instance.PlayerList.Add(avatar);
+            // The game's start of a player: its late starts, the health fetch, the tumble setup.
+            avatar.StartCoroutine((IEnumerator)Call(avatar, "LateStart"));
+            avatar.StartCoroutine((IEnumerator)Call(avatar.playerHealth, "Fetch"));
+            avatar.StartCoroutine((IEnumerator)Call(avatar.physGrabber, "LateStart"));
+            Call(tumble, "SetupDone");
             UnityHost.Tick();
             return avatar;
         }
@@ -371,16 +382,15 @@ namespace GameHost
         public static int EnemyHealthNow(EnemyHealth enemy) => Get<int>(enemy, "healthCurrent");
         public static int PlayerHealthNow(PlayerAvatar player) => Get<int>(player.playerHealth, "health");
 
-        /// <summary>An upgrade bought: the game's StatsManager count goes up and PunManager applies it.</summary>
+        /// <summary>An upgrade bought (kind as in StatsManager's playerUpgrade... counts, e.g. Health,
+        /// Stamina, Launch): PunManager applies one level to the player, then the count goes up.</summary>
         public static void BuyUpgrade(string kind, PlayerAvatar player)
         {
             string steamID = Get<string>(player, "steamID");
-            var field = typeof(StatsManager).GetField("playerUpgrade" + kind);
-            var counts = (Dictionary<string, int>)field.GetValue(StatsManager.instance);
+            var counts = (Dictionary<string, int>)typeof(StatsManager).GetField("playerUpgrade" + kind).GetValue(StatsManager.instance);
+            PunManager pun = UnityEngine.Object.FindObjectOfType<PunManager>();
+            Call(pun, "Update" + UpgradeMethods[kind] + "RightAway", steamID, 1);
             counts[steamID] = counts.TryGetValue(steamID, out int n) ? n + 1 : 1;
-            UnityEngine.Object.FindObjectOfType<PunManager>().GetType()
-                .GetMethod("Update" + kind + "RightAway")
-                .Invoke(UnityEngine.Object.FindObjectOfType<PunManager>(), new object[] { steamID, counts[steamID] });
             UnityHost.Tick();
         }
 

@@ -46,6 +46,7 @@ while ((line = input.ReadLine()) != null)
                 var p = Game.SpawnPlayer(w[1]);
                 players.Add(p);
                 Console.WriteLine($"[host] player {w[1]} #{players.Count}: health {Game.PlayerHealthNow(p)}");
+                Upgrades(p);
                 break;
             case "hurt" when w[1] == "enemy":
                 var he = enemies[int.Parse(w[2]) - 1];
@@ -63,13 +64,19 @@ while ((line = input.ReadLine()) != null)
                 Console.WriteLine($"[host] player #{w[1]} health {Game.PlayerHealthNow(pp)}");
                 break;
             case "upgrade":
-                Game.BuyUpgrade(w[1], players[(w.Length > 2 ? int.Parse(w[2]) : 1) - 1]);
+                var up = players[(w.Length > 2 ? int.Parse(w[2]) : 1) - 1];
+                Game.BuyUpgrade(w[1], up);
+                Upgrades(up);
                 break;
             case "key": UnityHost.PressKey(Enum.Parse<KeyCode>(w[1])); UnityHost.Tick(); break;
             case "type": UnityHost.TypeText(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "click": UnityHost.ClickLabel(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "frames": UnityHost.Tick(int.Parse(w[1])); break;
-            case "config": Game.SetConfig(w[1], w[2], string.Join(' ', w.Skip(3))); Console.WriteLine($"[host] {w[1]}.{w[2]} = {Game.Plugin.Config[w[1], w[2]].GetSerializedValue()}"); break;
+            case "config": // config Section_With_Spaces Key value
+                string section = w[1].Replace('_', ' ');
+                Game.SetConfig(section, w[2], string.Join(' ', w.Skip(3)));
+                Console.WriteLine($"[host] {section}.{w[2]} = {Game.Plugin.Config[section, w[2]].GetSerializedValue()}");
+                break;
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
             case "plugin": Game.RegisterPlugin(w[1]); Console.WriteLine($"[host] plug-in {w[1]} listed as loaded"); break;
@@ -113,6 +120,17 @@ void Stock()
     Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, modules {Game.Get<int>(LevelGenerator.Instance, "ModuleAmount")}, extractions {Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount")}, moon {Game.Get<int>(RunManager.instance, "moonLevel")}");
     Console.WriteLine("[host] valuables: " + string.Join(", ", ValuableDirector.instance.valuableList.Select(v => $"{v.name.Replace("(Clone)", "")}@{v.transform.position.x:F0},{v.transform.position.z:F0} ${v.dollarValueCurrent:F0}")));
     Console.WriteLine("[host] enemies: " + string.Join(", ", EnemyDirector.instance.enemiesSpawned.Select(p => $"{p.enemyName} {p.GetComponentInChildren<EnemyHealth>().health}hp")));
+}
+
+// What a player's upgrades have set: the fields the game and the mod change per level.
+void Upgrades(PlayerAvatar p)
+{
+    var c = p == PlayerController.instance?.playerAvatarScript ? PlayerController.instance : null;
+    var g = p.physGrabber;
+    Console.WriteLine($"[host] player {p.name}: max health {Game.Get<int>(p.playerHealth, "maxHealth")}"
+        + (c ? $", energy {c.EnergyStart:0.##}, extra jumps {Game.Get<int>(c, "JumpExtra")}, sprint {c.SprintSpeed:0.##}" : "")
+        + $", grab strength {g.grabStrength:0.##}, range {g.grabRange:0.##}, throw {g.throwStrength:0.##}, tumble launch {Game.Get<int>(p.GetComponent<PlayerTumble>(), "tumbleLaunch")}"
+        + $", climb {Game.Get<float>(p, "upgradeTumbleClimb"):0.##}, wings {Game.Get<float>(p, "upgradeTumbleWings"):0.##}, head battery {Game.Get<float>(p, "upgradeDeathHeadBattery"):0.##}, crouch rest {Game.Get<float>(p, "upgradeCrouchRest"):0.##}");
 }
 
 void Stats()

@@ -17,7 +17,7 @@ public class PlayerAvatar : MonoBehaviour
     private bool deadSet;
     private bool spectating;
     private string playerName;
-    private string steamID;
+    internal string steamID;
     private Rigidbody rb;
     private PlayerTumble tumble;
     private float upgradeTumbleClimb;

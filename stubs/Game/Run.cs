@@ -30,7 +30,7 @@ public class RunManager : MonoBehaviour
     private List<Level> levels = new List<Level>();
     private Level previousRunLevel;
     private bool levelIsShop;
-    private int moonLevel;
+    internal int moonLevel;
     private bool moonLevelChanged;
     private int cosmeticWorldObjectBadLuckCount;
 
@@ -199,7 +199,7 @@ public class SemiFunc
     public static bool RunIsArena() => RunManager.instance != null && LevelIs(RunManager.instance.levelArena);
     public static bool MenuLevel() => RunManager.instance != null && (LevelIs(RunManager.instance.levelMainMenu) || LevelIs(RunManager.instance.levelLobbyMenu));
     public static bool RunIsLevel() => RunManager.instance != null && RunManager.instance.levelCurrent != null && !RunIsShop() && !RunIsLobby() && !RunIsArena() && !MenuLevel();
-    public static int MoonLevel() => 0;
+    public static int MoonLevel() => RunManager.instance.moonLevel;
     public static float RunGetDifficultyMultiplier1() => 0f;
     public static float RunGetDifficultyMultiplier2() => 0f;
     public static string DollarGetString(int _value) => null;
@@ -207,10 +207,10 @@ public class SemiFunc
     public static Enemy EnemyGetFromIndex(int _enemyIndex) => null;
     public static void EnemyInvestigate(Vector3 _position, float _range, bool _pathfindOnly = false) { }
     public static List<LevelPoint> LevelPointsGetPlayerDistance(Vector3 _position, float _minDistance, float _maxDistance, bool _startRoomOnly = false) => new List<LevelPoint>();
-    public static PlayerAvatar PlayerAvatarLocal() => null;
-    public static PlayerAvatar PlayerAvatarGetFromSteamID(string _steamID) => null;
-    public static string PlayerGetSteamID(PlayerAvatar _player) => null;
-    public static List<PlayerAvatar> PlayerGetAll() => new List<PlayerAvatar>();
+    public static PlayerAvatar PlayerAvatarLocal() => PlayerAvatar.instance;
+    public static PlayerAvatar PlayerAvatarGetFromSteamID(string _steamID) => GameDirector.instance.PlayerList.Find(p => p.steamID == _steamID);
+    public static string PlayerGetSteamID(PlayerAvatar _player) => _player.steamID;
+    public static List<PlayerAvatar> PlayerGetAll() => new List<PlayerAvatar>(GameDirector.instance.PlayerList);
     public static List<PlayerAvatar> PlayerGetAllPlayerAvatarWithinRange(float range, Vector3 position, bool doRaycastCheck = false, LayerMask layerMask = default) => new List<PlayerAvatar>();
     public static void MenuActionHostGame() { }
     public static void MenuActionSingleplayerGame() { }
