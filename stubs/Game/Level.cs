@@ -37,7 +37,7 @@ public class LevelGenerator : MonoBehaviour
 
     // TileGeneration's coroutine written out in the layout of the game's compiled one, which the
     // mod's transpiler reads: the step in local 0, the generator in local 1, ModuleAmount read
-    // against 3 in the first step, ExtractionAmount read right after the step is reset to -1.
+    // against 3 in the first step, ExtractionAmount read right after the step is set to -1.
     private sealed class TileGenerationRoutine : IEnumerator
     {
         public LevelGenerator generator;
@@ -52,8 +52,8 @@ public class LevelGenerator : MonoBehaviour
             LevelGenerator owner = generator;
             if (current == 0)
             {
+                step = current + 1;
                 int rows = owner.ModuleAmount / 3;
-                step = 1;
                 return true;
             }
             step = -1;
