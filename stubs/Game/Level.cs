@@ -36,8 +36,9 @@ public class LevelGenerator : MonoBehaviour
     private void GenerateDone() { }
 
     // TileGeneration's coroutine written out in the layout of the game's compiled one, which the
-    // mod's transpiler reads: the step in local 0, the generator in local 1, ModuleAmount read
-    // against 3 in the first step, ExtractionAmount read right after the step is set to -1.
+    // mod's transpiler reads (debug or optimised build alike): the step in local 0 (read twice, so
+    // it stays a local), the generator in local 1, ModuleAmount read against 3 in the first step,
+    // ExtractionAmount read right after the step is set to -1.
     private sealed class TileGenerationRoutine : IEnumerator
     {
         public LevelGenerator generator;
