@@ -167,8 +167,8 @@ namespace GameHost
         public static void LoadLevel(int n)
         {
             RunManager run = RunManager.instance;
-            run.levelsCompleted = n - 1;
             ChangeScene(null);
+            run.levelsCompleted = n - 1;
             Call(run, "SetRunLevel");
             int moon = (int)Call(run, "CalculateMoonLevel", run.levelsCompleted);
             Set(run, "moonLevelChanged", moon != Get<int>(run, "moonLevel"));
@@ -291,10 +291,13 @@ namespace GameHost
 
         public static ValuableObject SpawnValuable(string name, float min, float max)
         {
+            // Built inactive and then switched on, as a prefab's fields are set before its Awake.
             GameObject go = new GameObject("Valuable " + name + " " + ++spawned);
+            go.SetActive(false);
             go.AddComponent<PhysGrabObject>();
             ValuableObject valuable = go.AddComponent<ValuableObject>();
             valuable.valuePreset = NewValue(min, max);
+            go.SetActive(true);
             ValuableSpawned(valuable);
             UnityHost.Tick();
             return valuable;
@@ -350,6 +353,7 @@ namespace GameHost
         public static PlayerAvatar SpawnPlayer(string name)
         {
             GameObject go = new GameObject("Player " + name);
+            go.SetActive(false);
             PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
             avatar.photonView = go.AddComponent<PhotonView>();
             Set(avatar, "playerName", name);
@@ -367,10 +371,12 @@ namespace GameHost
                 PlayerAvatar.instance = avatar;
                 PlayerController.instance = go.AddComponent<PlayerController>();
                 PlayerController.instance.playerAvatarScript = avatar;
-                PlayerController.instance.StartCoroutine((IEnumerator)Call(PlayerController.instance, "LateStart"));
             }
+            go.SetActive(true);
             GameDirector.instance.PlayerList.Add(avatar);
             // The game's start of a player: its late starts, the health fetch, the tumble setup.
+            if (PlayerController.instance.playerAvatarScript == avatar)
+                PlayerController.instance.StartCoroutine((IEnumerator)Call(PlayerController.instance, "LateStart"));
             avatar.StartCoroutine((IEnumerator)Call(avatar, "LateStart"));
             avatar.StartCoroutine((IEnumerator)Call(avatar.playerHealth, "Fetch"));
             avatar.StartCoroutine((IEnumerator)Call(avatar.physGrabber, "LateStart"));

@@ -72,10 +72,11 @@ while ((line = input.ReadLine()) != null)
             case "type": UnityHost.TypeText(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "click": UnityHost.ClickLabel(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
             case "frames": UnityHost.Tick(int.Parse(w[1])); break;
-            case "config": // config Section_With_Spaces Key value
-                string section = w[1].Replace('_', ' ');
-                Game.SetConfig(section, w[2], string.Join(' ', w.Skip(3)));
-                Console.WriteLine($"[host] {section}.{w[2]} = {Game.Plugin.Config[section, w[2]].GetSerializedValue()}");
+            case "config":
+                // config [Section] Key = Value, as the line stands in the .cfg file
+                var m = System.Text.RegularExpressions.Regex.Match(line, @"\[(.+?)\]\s*(.+?)\s*=\s*(.*)$");
+                Game.SetConfig(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value.Trim());
+                Console.WriteLine($"[host] [{m.Groups[1].Value}] {m.Groups[2].Value} = {Game.Plugin.Config[m.Groups[1].Value, m.Groups[2].Value].GetSerializedValue()}");
                 break;
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
