@@ -270,7 +270,7 @@ namespace GameHost
         public static void MainMenu()
         {
             ChangeScene(RunManager.instance.levelMainMenu);
-            new GameObject("Menu Page Main").AddComponent<MenuPageMain>();
+            MenuTemplates.Open(MenuPageIndex.Main);
             UnityHost.Tick(2);
         }
 
@@ -282,6 +282,7 @@ namespace GameHost
             if (SemiFunc.RunIsLevel()) Set(run, "previousRunLevel", run.levelCurrent);
             run.levelCurrent = null;
             UnityHost.LoadScene();
+            MenuTemplates.NewScene();
             UnityHost.Tick();
             run.levelCurrent = next;
             ValuableDirector.instance.valuableList.Clear();
