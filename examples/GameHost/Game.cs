@@ -163,7 +163,8 @@ namespace GameHost
         /// <summary>Loads level n of the run (levelsCompleted = n - 1) as the game does: the run picks
         /// the level (the mod's SetRunLevel resolves its seed) and its moon, the scene's first frame (the
         /// mod starts the level: economy, modifiers), the scene's valuable volumes, then the
-        /// generator's steps, the enemies and the valuables (the game generates over frames).</summary>
+        /// generator's steps, the valuables, then the enemies (their orb seeds come after the
+        /// valuable stream's reset), as the game generates over frames.</summary>
         public static void LoadLevel(int n)
         {
             RunManager run = RunManager.instance;
@@ -189,13 +190,13 @@ namespace GameHost
             generator.Level = run.levelCurrent;
             RunToEnd(generator, "Generate");
             RunToEnd(generator, "TileGeneration");
-            RunToEnd(generator, "EnemySetup");
-            SpawnLevelEnemies();
             ValuableDirector director = ValuableDirector.instance;
             Set(director, "totalMaxAmount", LevelValuableAmount);
             RunToEnd(director, "SetupHost");
             foreach (ValuableObject valuable in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
                 if (!director.valuableList.Contains(valuable)) ValuableSpawned(valuable);
+            RunToEnd(generator, "EnemySetup");
+            SpawnLevelEnemies();
             Call(generator, "GenerateDone");
             generator.Generated = true;
             UnityHost.Tick(2);

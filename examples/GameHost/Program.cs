@@ -28,7 +28,11 @@ while ((line = input.ReadLine()) != null)
     {
         switch (w[0])
         {
-            case "level": Game.LoadLevel(int.Parse(w[1])); Clear(); Status(); Stock(); break;
+            case "level": // the level's enemies and valuables are then numbered as if spawned by commands
+                Game.LoadLevel(int.Parse(w[1])); Clear(); Status(); Stock();
+                enemies.AddRange(EnemyDirector.instance.enemiesSpawned.Select(e => e.GetComponentInChildren<EnemyHealth>()));
+                valuables.AddRange(ValuableDirector.instance.valuableList);
+                break;
             case "shop": Game.LoadShop(); Clear(); Status(); Stock(); break;
             case "lobby": Game.LoadLobby(); Clear(); Status(); break;
             case "menu": Game.MainMenu(); Clear(); break;
