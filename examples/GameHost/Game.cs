@@ -77,7 +77,8 @@ namespace GameHost
             DataDirector.instance = world.AddComponent<DataDirector>();
             StatsManager.instance = world.AddComponent<StatsManager>();
             Set(StatsManager.instance, "saveFileCurrent", "REPO_SAVE_HOST");
-            ValuableDirector.instance = world.AddComponent<ValuableDirector>();
+            ValuableDirector valuables = ValuableDirector.instance = world.AddComponent<ValuableDirector>();
+            (valuables.tinyChance, valuables.smallChance, valuables.mediumChance, valuables.bigChance, valuables.wideChance, valuables.tallChance, valuables.veryTallChance) = (5, 5, 4, 3, 2, 2, 1);
             foreach (FieldInfo curve in typeof(ValuableDirector).GetFields().Where(f => f.FieldType == typeof(AnimationCurve)))
                 curve.SetValue(ValuableDirector.instance, new AnimationCurve(new Keyframe(0f, curve.Name.StartsWith("totalMaxValue") ? 50000f : 4f)));
             EnemyDirector.instance = world.AddComponent<EnemyDirector>();
