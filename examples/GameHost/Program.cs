@@ -28,8 +28,12 @@ while ((line = input.ReadLine()) != null)
     {
         switch (w[0])
         {
-            case "level": Game.LoadLevel(int.Parse(w[1])); Clear(); Status(); break;
-            case "shop": Game.LoadShop(); Clear(); Status(); break;
+            case "level": // the level's enemies and valuables are then numbered as if spawned by commands
+                Game.LoadLevel(int.Parse(w[1])); Clear(); Status(); Stock();
+                enemies.AddRange(EnemyDirector.instance.enemiesSpawned.Select(e => e.GetComponentInChildren<EnemyHealth>()));
+                valuables.AddRange(ValuableDirector.instance.valuableList);
+                break;
+            case "shop": Game.LoadShop(); Clear(); Status(); Stock(); break;
             case "lobby": Game.LoadLobby(); Clear(); Status(); break;
             case "menu": Game.MainMenu(); Clear(); break;
             case "valuable":
@@ -46,6 +50,7 @@ while ((line = input.ReadLine()) != null)
                 var p = Game.SpawnPlayer(w[1]);
                 players.Add(p);
                 Console.WriteLine($"[host] player {w[1]} #{players.Count}: health {Game.PlayerHealthNow(p)}");
+                Upgrades(p);
                 break;
             case "hurt" when w[1] == "enemy":
                 var he = enemies[int.Parse(w[2]) - 1];
@@ -63,7 +68,9 @@ while ((line = input.ReadLine()) != null)
                 Console.WriteLine($"[host] player #{w[1]} health {Game.PlayerHealthNow(pp)}");
                 break;
             case "upgrade":
-                Game.BuyUpgrade(w[1], players[(w.Length > 2 ? int.Parse(w[2]) : 1) - 1]);
+                var up = players[(w.Length > 2 ? int.Parse(w[2]) : 1) - 1];
+                Game.BuyUpgrade(w[1], up);
+                Upgrades(up);
                 break;
             case "key": UnityHost.PressKey(Enum.Parse<KeyCode>(w[1])); UnityHost.Tick(); break;
             case "type": UnityHost.TypeText(string.Join(' ', w.Skip(1))); UnityHost.Tick(); break;
@@ -77,6 +84,7 @@ while ((line = input.ReadLine()) != null)
                 break;
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
+            case "plugin": Game.RegisterPlugin(w[1]); Console.WriteLine($"[host] plug-in {w[1]} listed as loaded"); break;
             case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
             case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
             case "extract":
@@ -105,6 +113,30 @@ while ((line = input.ReadLine()) != null)
 }
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
+
+// What the level or shop holds: its valuables and enemies, or the items on the shelves.
+void Stock()
+{
+    if (SemiFunc.RunIsShop())
+    {
+        Console.WriteLine("[host] shop: " + string.Join(", ", Game.ShopStock().Select(i => $"{i.name} ${i.price}K")));
+        return;
+    }
+    Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, modules {Game.Get<int>(LevelGenerator.Instance, "ModuleAmount")}, extractions {Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount")}, moon {Game.Get<int>(RunManager.instance, "moonLevel")}");
+    Console.WriteLine("[host] valuables: " + string.Join(", ", ValuableDirector.instance.valuableList.Select(v => $"{v.name.Replace("(Clone)", "")}@{v.transform.position.x:F0},{v.transform.position.z:F0} ${v.dollarValueCurrent:F0}")));
+    Console.WriteLine("[host] enemies: " + string.Join(", ", EnemyDirector.instance.enemiesSpawned.Select(p => $"{p.enemyName} {p.GetComponentInChildren<EnemyHealth>().health}hp")));
+}
+
+// What a player's upgrades have set: the fields the game and the mod change per level.
+void Upgrades(PlayerAvatar p)
+{
+    var c = p == PlayerController.instance?.playerAvatarScript ? PlayerController.instance : null;
+    var g = p.physGrabber;
+    Console.WriteLine($"[host] player {p.name}: max health {Game.Get<int>(p.playerHealth, "maxHealth")}"
+        + (c ? $", energy {c.EnergyStart:0.##}, extra jumps {Game.Get<int>(c, "JumpExtra")}, sprint {c.SprintSpeed:0.##}" : "")
+        + $", grab strength {g.grabStrength:0.##}, range {g.grabRange:0.##}, throw {g.throwStrength:0.##}, tumble launch {Game.Get<int>(p.GetComponent<PlayerTumble>(), "tumbleLaunch")}"
+        + $", climb {Game.Get<float>(p, "upgradeTumbleClimb"):0.##}, wings {Game.Get<float>(p, "upgradeTumbleWings"):0.##}, head battery {Game.Get<float>(p, "upgradeDeathHeadBattery"):0.##}, crouch rest {Game.Get<float>(p, "upgradeCrouchRest"):0.##}");
+}
 
 void Stats()
 {
