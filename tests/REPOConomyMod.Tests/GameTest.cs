@@ -24,6 +24,8 @@ namespace REPOConomyMod.Tests
             Directory.CreateDirectory(Path.Combine(Root, "config", "CustomEvents"));
             File.WriteAllText(Path.Combine(Root, "config", "CustomEvents", "test.json"),
                 "[{\"id\":\"test_boom\",\"name_en\":\"Test Boom\",\"desc_en\":\"Everything sells.\",\"color\":[1,0.5,0],\"min\":40,\"max\":60,\"useDelta\":false}]");
+            // Another mod listed as loaded, as BepInEx lists it before any plug-in starts.
+            Game.RegisterPlugin("SampleDev.ItemBundles");
             Game.Start(Root);
         }
 

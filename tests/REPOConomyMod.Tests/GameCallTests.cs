@@ -1,0 +1,91 @@
+using System.IO;
+using System.Linq;
+using GameHost;
+using REPOConomyPlus;
+using Xunit;
+
+namespace REPOConomyMod.Tests
+{
+    public class GameCallTests : GameTest
+    {
+        private static string[] LevelContent() =>
+            ValuableDirector.instance.valuableList.Select(v => $"{v.name} {v.transform.position} {v.dollarValueCurrent}")
+                .Concat(EnemyDirector.instance.enemiesSpawned.Select(e => e.enemyName)).ToArray();
+
+        [Fact]
+        public void ReplayedLevelAndShopGiveTheSameContentFromTheRememberedSeed()
+        {
+            Game.LoadLevel(3);
+            string seed = REPOSeedManager.CurrentSeed;
+            var level = LevelContent();
+            Assert.NotEmpty(level);
+            Game.LoadShop();
+            var stock = Game.ShopStock();
+            Assert.NotEmpty(stock);
+
+            Game.LoadLevel(3);
+            Assert.Equal(seed, REPOSeedManager.CurrentSeed);
+            Assert.Equal(level, LevelContent());
+            Game.LoadShop();
+            Assert.Equal(stock.OrderBy(s => s.name), Game.ShopStock().OrderBy(s => s.name));
+            Assert.Contains("L|2|" + seed, File.ReadAllText(Path.Combine(Game.DataDir, "REPOConomyPlus", "Seeds", "REPO_SAVE_HOST.txt")));
+        }
+
+        [Fact]
+        public void CustomSeedIsUsedAsWrittenWhenNotRemembered()
+        {
+            Set(REPOConfig.SeedPersistence, false);
+            Set(REPOConfig.RandomizeSeedEachLevel, false);
+            Set(REPOConfig.UseCustomSeed, true);
+            Set(REPOConfig.CustomSeedValue, "ABC123");
+            Game.LoadLevel(2);
+            var first = LevelContent();
+            Assert.Equal("ABC123", REPOSeedManager.CurrentSeed);
+            Game.LoadLevel(2);
+            Assert.Equal(first, LevelContent());
+        }
+
+        [Fact]
+        public void ShopPricesFollowTheShopEconomy()
+        {
+            Game.LoadLevel(2);
+            Game.LoadShop();
+            Assert.True(REPOConomyPlugin.HasShopEconomy);
+            var stock = Game.ShopStock();
+            float m = REPOConomyPlugin.ShopHealthPackMultiplier;
+            Assert.All(stock.Where(s => s.name == "Item Health Pack"), s => Assert.InRange(s.price, (int)System.Math.Round(1.5f * m), (int)System.Math.Round(2.5f * m)));
+            Assert.Contains(stock, s => s.name == "Item Health Pack");
+        }
+
+        [Fact]
+        public void LevelMoonMapValueAndEnemyHealthScaleWithTheLevel()
+        {
+            Set(REPOConfig.ModifierStartLevel, 999);
+            Game.LoadLevel(40);
+            Assert.Equal(LevelScalingImprovements.GetScaledModuleAmount(39), Game.Get<int>(LevelGenerator.Instance, "ModuleAmount"));
+            Assert.Equal(LevelScalingImprovements.GetScaledExtractionAmount(39), Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount"));
+            Assert.True(Game.Get<int>(RunManager.instance, "moonLevel") > 0);
+            Assert.True(Game.Get<float>(ValuableDirector.instance, "totalMaxValue") > 50000f);
+            EnemyHealth enemy = Game.SpawnEnemy("Duck", 100);
+            Assert.Equal(UnityEngine.Mathf.RoundToInt(100 * EnemyScaling.GetEnemyHPMultiplier()), enemy.health);
+            Assert.True(enemy.health > 100);
+        }
+
+        [Fact]
+        public void UpgradeMultiplierAppliesOnPurchaseAndAtSpawn()
+        {
+            Set(REPOConfig.GlobalUpgradesMultiplier, 2f);
+            Game.LoadLevel(1);
+            PlayerAvatar player = Game.SpawnPlayer("Ann");
+            Game.BuyUpgrade("Health", player);
+            Assert.Equal(120, Game.Get<int>(player.playerHealth, "maxHealth"));
+        }
+
+        [Fact]
+        public void OtherModListedAsLoadedIsSeenAndItsShopFallsBackToTheGamesItems()
+        {
+            Assert.True(ItemBundlesCompat.IsInstalled);
+            Assert.Same(StatsManager.instance.itemDictionary, ItemBundlesCompat.GetShopItems());
+        }
+    }
+}
