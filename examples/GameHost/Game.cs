@@ -259,6 +259,20 @@ namespace GameHost
             UnityHost.Tick(2);
         }
 
+        /// <summary>An extraction completes with this haul: it goes to the run's haul and, in
+        /// thousands, to its currency.</summary>
+        public static void Extract(int haul)
+        {
+            ExtractionPoint point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
+            Set(point, "stateStart", true);
+            Set(point, "extractionHaul", haul);
+            Call(point, "StateComplete");
+            var runStats = StatsManager.instance.runStats;
+            runStats["totalHaul"] = runStats.GetValueOrDefault("totalHaul") + haul;
+            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + haul / 1000);
+            UnityHost.Tick();
+        }
+
         /// <summary>The items on the shop's shelves and their prices.</summary>
         public static List<(string name, int price)> ShopStock() =>
             UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Select(a => (a.item.itemName, Get<int>(a, "value"))).ToList();

@@ -87,12 +87,7 @@ while ((line = input.ReadLine()) != null)
             case "plugin": Game.RegisterPlugin(w[1]); Console.WriteLine($"[host] plug-in {w[1]} listed as loaded"); break;
             case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
             case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
-            case "extract":
-                var ep = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
-                Game.Set(ep, "stateStart", true);
-                Game.Set(ep, "extractionHaul", int.Parse(w[1]));
-                Game.Call(ep, "StateComplete");
-                break;
+            case "extract": Game.Extract(int.Parse(w[1])); Stats(); break;
             case "stats": Stats(); break;
             case "stock": ShopManager.instance.GetAllItemsFromStatsManager(); UnityHost.Tick(); break;
             case "deliver":

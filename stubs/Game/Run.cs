@@ -216,8 +216,8 @@ public class SemiFunc
     public static void MenuActionSingleplayerGame() { }
     public static void ShopUpdateCost() { }
     public static int StatGetItemsPurchased(string _itemName) => 0;
-    public static int StatGetRunCurrency() => 0;
-    public static void StatSetRunCurrency(int _value) { }
+    public static int StatGetRunCurrency() => StatsManager.instance.runStats.TryGetValue("currency", out int c) ? c : 0;
+    public static void StatSetRunCurrency(int _value) => StatsManager.instance.runStats["currency"] = _value;
     public static void UIBigMessage(string _message, string _emoji, float _size, Color _colorMain, Color _colorFlash) { }
     public static float InputMovementY() => 0f;
     public static float InputScrollY() => 0f;

@@ -16,7 +16,7 @@ namespace REPOConomyMod.Tests
         public void LevelRollsAnEconomyThatScalesValuablesOnceAndReachesClients()
         {
             Set(REPOConfig.UseEventChance, false);
-            Set(REPOConfig.ModifierStartLevel, 99);
+            EnableOnlyModifiers(1);
             Game.LoadLevel(3);
             var sent = PhotonNetwork.SentEvents.Last(e => e.Code == 179);
             Assert.True(HasEconomy);

@@ -60,7 +60,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void LevelMoonMapValueAndEnemyHealthScaleWithTheLevel()
         {
-            Set(REPOConfig.ModifierStartLevel, 999);
+            EnableOnlyModifiers(1);
             Game.LoadLevel(40);
             Assert.Equal(LevelScalingImprovements.GetScaledModuleAmount(39), Game.Get<int>(LevelGenerator.Instance, "ModuleAmount"));
             Assert.Equal(LevelScalingImprovements.GetScaledExtractionAmount(39), Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount"));

@@ -45,6 +45,32 @@ namespace REPOConomyMod.Tests
         }
 
         [Fact]
+        public void ReserveBoughtInTheBlackMarketBlocksTheNextRollOnce()
+        {
+            EnableOnlyModifiers(1, "brawler");
+            Game.LoadLevel(2);
+            Assert.Equal(new[] { "brawler" }, REPOEventManager.ActiveEvents.Select(e => e.id));
+            Game.Extract(200000);
+            Game.LoadShop();
+            UnityHost.PressKey(REPOConfig.BlackMarketHotkey.Value);
+            UnityHost.Tick();
+            foreach (string prefix in new[] { "Modifier - from", "$" })
+            {
+                UnityHost.ClickLabel(Game.Screen().First(t => t.StartsWith(prefix) && (prefix != "$" || t.EndsWith("Brawler"))));
+                UnityHost.Tick();
+            }
+            UnityHost.Tick(30);
+
+            // From now on brawler comes only forced, so nothing else can fill its slot.
+            Set(REPOConfig.ModifierEnables["Enable brawler"], false);
+            Set(REPOConfig.ForceModifier["Enable brawler"], true);
+            Game.LoadLevel(3);
+            Assert.Empty(REPOEventManager.ActiveEvents);
+            Game.LoadLevel(4);
+            Assert.Equal(new[] { "brawler" }, REPOEventManager.ActiveEvents.Select(e => e.id));
+        }
+
+        [Fact]
         public void NoModifiersBelowTheModifierStartLevelNotEvenForcedOnes()
         {
             Set(REPOConfig.ForceModifier["Enable super_jump"], true);
