@@ -89,7 +89,6 @@ while ((line = input.ReadLine()) != null)
             case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
             case "extract": Game.Extract(int.Parse(w[1])); Stats(); break;
             case "stats": Stats(); break;
-            case "stock": ShopManager.instance.GetAllItemsFromStatsManager(); UnityHost.Tick(); break;
             case "deliver":
                 foreach (var ev in w.Skip(1).Select(i => PhotonNetwork.SentEvents[int.Parse(i)]))
                     Game.Receive(ev.Code, ev.Content);
