@@ -8,6 +8,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using ExitGames.Client.Photon;
+using HarmonyLib;
 using Photon.Pun;
 using REPOConomyMod;
 using UnityEngine;
@@ -455,13 +456,8 @@ namespace GameHost
             }
         }
 
-        public static object Call(object target, string method, params object[] args) =>
-            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
-
-        public static void Set(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
-
-        public static T Get<T>(object target, string field) =>
-            (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
+        public static object Call(object target, string method, params object[] args) => AccessTools.Method(target.GetType(), method).Invoke(target, args);
+        public static void Set(object target, string field, object value) => Traverse.Create(target).Field(field).SetValue(value);
+        public static T Get<T>(object target, string field) => Traverse.Create(target).Field<T>(field).Value;
     }
 }
