@@ -88,7 +88,6 @@ namespace GameHost
             ShopManager.instance = world.AddComponent<ShopManager>();
             MenuManager.instance = world.AddComponent<MenuManager>();
             world.AddComponent<PunManager>();
-            ShopManager.instance.totalCurrency = 30;
             AddGameData();
 
             GameObject loader = new GameObject("BepInEx_Manager");
@@ -243,6 +242,7 @@ namespace GameHost
                 volume.AddComponent<ItemVolume>();
             }
             ShopManager shop = ShopManager.instance;
+            shop.totalCurrency = SemiFunc.StatGetRunCurrency();
             shop.ShopInitialize();
             shop.GetAllItemsFromStatsManager();
             shop.GetAllItemVolumesInScene();

@@ -148,7 +148,7 @@ public class REPOPopupPage : REPOElement
 
     /// <summary>
     /// Closes and destroys the page. If it was the current page, the open page under it becomes
-    /// current again (closed popups under it are passed over).
+    /// current again (closed or destroyed popups under it are passed over).
     /// </summary>
     public void ClosePage(bool closePagesAddedOnTop = false)
     {
@@ -174,8 +174,11 @@ public class REPOPopupPage : REPOElement
 
     private static MenuPage OpenPageUnder(MenuPage page)
     {
+        // A popup closed in an earlier frame is destroyed and compares equal to null, but its
+        // fields still lead further down.
         MenuPage under = pageUnderThisPageField?.GetValue(page) as MenuPage;
-        REPOPopupPage popup = under != null ? under.GetComponent<REPOPopupPage>() : null;
-        return popup != null && popup.closed ? OpenPageUnder(under) : under;
+        if (under is null) return null;
+        REPOPopupPage popup = under == null ? null : under.GetComponent<REPOPopupPage>();
+        return under == null || (popup != null && popup.closed) ? OpenPageUnder(under) : under;
     }
 }

@@ -90,14 +90,14 @@ public class PlayerHealth : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
     private int health = 100;
-    private int maxHealth = 100;
+    internal int maxHealth = 100;
 
     private void Awake() { }
     private IEnumerator Fetch() { yield break; }
     private void Update() { }
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { health -= damage; }
     public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) { }
-    public void Heal(int healAmount, bool effect = true) { }
+    public void Heal(int healAmount, bool effect = true) { health = Mathf.Min(health + healAmount, maxHealth); }
     public void HealOther(int healAmount, bool effect) { }
     public void InvincibleSet(float _time) { }
     public void Death() { }

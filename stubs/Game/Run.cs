@@ -153,7 +153,8 @@ public class StatsManager : MonoBehaviour
 
 public class PunManager : MonoBehaviour
 {
-    public void UpdateHealthRightAway(string _steamID, int value) { }
+    // The health upgrade's result is only seen here: each level adds 20 max HP.
+    public void UpdateHealthRightAway(string _steamID, int value) { var health = SemiFunc.PlayerAvatarGetFromSteamID(_steamID)?.playerHealth; if (health != null) health.maxHealth += 20 * value; }
     public void UpdateEnergyRightAway(string _steamID, int value) { }
     public void UpdateExtraJumpRightAway(string _steamID, int value) { }
     public void UpdateTumbleLaunchRightAway(string _steamID, int value) { }

@@ -32,6 +32,7 @@ namespace REPOConomyMod.Tests
             float hostMin = MinPercent, hostMax = MaxPercent;
             CurrentEconomy = EconomyType.NotAssigned;
             HasEconomy = false;
+            MinPercent = MaxPercent = 0f;
             Game.Receive(179, sent.Content);
             Assert.Equal((hostEconomy, hostMin, hostMax, true), (CurrentEconomy, MinPercent, MaxPercent, HasEconomy));
         }
@@ -49,7 +50,12 @@ namespace REPOConomyMod.Tests
 
             Set(REPOConfig.ForceStableEconomy, false);
             Set(REPOConfig.UseEventChance, true);
-            Set(REPOConfig.EventChance, 0);
+            Set(REPOConfig.EventChance, 1);
+            // A written seed, so that the 1% chance is not met by luck.
+            Set(REPOConfig.SeedPersistence, false);
+            Set(REPOConfig.RandomizeSeedEachLevel, false);
+            Set(REPOConfig.UseCustomSeed, true);
+            Set(REPOConfig.CustomSeedValue, "CHANCE");
             Game.LoadLevel(5);
             Assert.Equal(EconomyType.Stable, CurrentEconomy);
             Assert.Equal((-9f, 18f), (MinPercent, MaxPercent));

@@ -15,6 +15,8 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void ReplayedLevelAndShopGiveTheSameContentFromTheRememberedSeed()
         {
+            // The shop stocks what the run can pay for.
+            SemiFunc.StatSetRunCurrency(100);
             Game.LoadLevel(3);
             string seed = REPOSeedManager.CurrentSeed;
             var level = LevelContent();
@@ -48,13 +50,19 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void ShopPricesFollowTheShopEconomy()
         {
+            Set(REPOConfig.ForceEconomy["Enable Shop " + ShopEconomyType.MedicalCrisis], true);
+            // A written seed, so that the shop's shelves hold health packs.
+            Set(REPOConfig.SeedPersistence, false);
+            Set(REPOConfig.RandomizeSeedEachLevel, false);
+            Set(REPOConfig.UseCustomSeed, true);
+            Set(REPOConfig.CustomSeedValue, "SHOP");
             Game.LoadLevel(2);
             Game.LoadShop();
-            Assert.True(REPOConomyPlugin.HasShopEconomy);
-            var stock = Game.ShopStock();
+            Assert.Equal(ShopEconomyType.MedicalCrisis, REPOConomyPlugin.CurrentShopEconomy);
             float m = REPOConomyPlugin.ShopHealthPackMultiplier;
-            Assert.All(stock.Where(s => s.name == "Item Health Pack"), s => Assert.InRange(s.price, (int)System.Math.Round(1.5f * m), (int)System.Math.Round(2.5f * m)));
-            Assert.Contains(stock, s => s.name == "Item Health Pack");
+            var packs = Game.ShopStock().Where(s => s.name == "Item Health Pack").ToList();
+            Assert.NotEmpty(packs);
+            Assert.All(packs, s => Assert.InRange(s.price, (int)System.Math.Round(1.5f * m), (int)System.Math.Round(2.5f * m)));
         }
 
         [Fact]
@@ -72,13 +80,13 @@ namespace REPOConomyMod.Tests
         }
 
         [Fact]
-        public void UpgradeMultiplierAppliesOnPurchaseAndAtSpawn()
+        public void UpgradeMultiplierScalesWhatAnUpgradeAdds()
         {
             Set(REPOConfig.GlobalUpgradesMultiplier, 2f);
             Game.LoadLevel(1);
             PlayerAvatar player = Game.SpawnPlayer("Ann");
             Game.BuyUpgrade("Health", player);
-            Assert.Equal(120, Game.Get<int>(player.playerHealth, "maxHealth"));
+            Assert.Equal(140, Game.Get<int>(player.playerHealth, "maxHealth"));
         }
 
         [Fact]

@@ -51,6 +51,9 @@ namespace REPOConomyMod.Tests
             Assert.Equal(1, ChallengeManager.GetCompletedTierCount(id));
             Assert.False(ChallengeManager.HasActiveChallenge);
             Assert.False(ChallengeManager.IsRewardEconomyUnlocked(REPOConomyPlugin.EconomyType.PitContractInsurance));
+            // The finished run returns to the menu and deletes its save; then a new save is played.
+            UnityHost.Tick(10, 1f);
+            Assert.Equal("", Traverse.Create(StatsManager.instance).Field("saveFileCurrent").GetValue<string>());
             Traverse.Create(StatsManager.instance).Field("saveFileCurrent").SetValue("REPO_SAVE_HOST");
         }
 
@@ -62,6 +65,8 @@ namespace REPOConomyMod.Tests
             Assert.False(LevelMilestoneRewardManager.IsLevel100Unlocked());
             Game.LoadLevel(100);
             Assert.True(LevelMilestoneRewardManager.IsLevel100Unlocked());
+            // The run returns to the menu with the news before the next one.
+            UnityHost.Tick(60, 1f);
             Set(REPOConfig.ForceEconomy["Enable " + REPOConomyPlugin.EconomyType.CenturionMarket], true);
             Game.LoadLevel(101);
             Assert.Equal(REPOConomyPlugin.EconomyType.CenturionMarket, REPOConomyPlugin.CurrentEconomy);
