@@ -1,5 +1,5 @@
 // Stand-in for Photon PUN / Realtime / ExitGames: the local player alone in an offline room, master client.
-// What would go over the network is kept in SentEvents / SentRpcs for the host to print.
+// Raised events are kept in SentEvents for the host to print; RPCs run on the local player only.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,24 +10,19 @@ using UnityEngine;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, MasterClient }
 
     public sealed record SentEvent(byte Code, object Content, ReceiverGroup Receivers, int[] TargetActors);
-    public sealed record SentRpc(int ViewID, string MethodName, RpcTarget Target, object[] Parameters);
 
     public static partial class PhotonNetwork
     {
-        public static Player LocalPlayer { get; } = new Player(1, "Player", true);
-        public static Room CurrentRoom { get; } = new Room("OfflineRoom", LocalPlayer);
-        public static bool OfflineMode => true;
-        public static bool IsConnected => true;
+        public static Player LocalPlayer { get; } = new Player(1, "Player");
+        public static Room CurrentRoom { get; } = new Room(LocalPlayer);
         public static bool InRoom => true;
         public static bool IsMasterClient => true;
-        public static Player[] PlayerList => CurrentRoom.Players.Values.ToArray();
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
 
         public static readonly List<SentEvent> SentEvents = new();
-        public static readonly List<SentRpc> SentRpcs = new();
 
         /// <summary>Keeps the event, and hands it to the local handlers when the receivers include the local player.</summary>
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
@@ -63,13 +58,12 @@ namespace Photon.Pun
         private static int nextViewId = 1;
         public int ViewID { get; set; } = nextViewId++;
 
-        /// <summary>Keeps the call and runs the [PunRPC] method of this GameObject's components when the target includes the local player.</summary>
+        /// <summary>Runs the [PunRPC] method of this GameObject's components when the target includes the local player.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             parameters ??= Array.Empty<object>();
-            PhotonNetwork.SentRpcs.Add(new SentRpc(ViewID, methodName, target, parameters));
-            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered) return;
-            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, this);
+            if (target == RpcTarget.Others) return;
+            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer);
             foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
             {
                 foreach (MethodInfo method in behaviour.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
@@ -86,20 +80,10 @@ namespace Photon.Pun
         }
     }
 
-    public partial class MonoBehaviourPun
-    {
-        public PhotonView photonView => GetComponent<PhotonView>();
-    }
-
     public partial struct PhotonMessageInfo
     {
-        public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
-        {
-            Sender = player;
-            photonView = view;
-        }
+        public PhotonMessageInfo(Player player) => Sender = player;
         public Player Sender { get; }
-        public PhotonView photonView { get; }
     }
 }
 
@@ -107,26 +91,18 @@ namespace Photon.Realtime
 {
     public partial class Player
     {
-        public Player(int actorNumber, string nickName, bool isLocal)
+        public Player(int actorNumber, string nickName)
         {
             ActorNumber = actorNumber;
             NickName = nickName;
-            IsLocal = isLocal;
         }
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsLocal { get; }
-        public bool IsMasterClient => ActorNumber == Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber;
     }
 
     public partial class Room
     {
-        public Room(string name, Player localPlayer)
-        {
-            Name = name;
-            Players[localPlayer.ActorNumber] = localPlayer;
-        }
-        public string Name { get; }
+        public Room(Player localPlayer) => Players[localPlayer.ActorNumber] = localPlayer;
         public Dictionary<int, Player> Players { get; } = new();
         public int PlayerCount => Players.Count;
     }
@@ -155,8 +131,6 @@ namespace ExitGames.Client.Photon
 
     public partial struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 }
