@@ -193,8 +193,6 @@ namespace BepInEx.Configuration
             : base(configFile, definition, typeof(T), defaultValue, configDescription)
             => typedValue = (T)DefaultValue;
 
-        public event EventHandler SettingChanged;
-
         public T Value
         {
             get => typedValue;
@@ -203,7 +201,6 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(typedValue, value)) return;
                 typedValue = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }

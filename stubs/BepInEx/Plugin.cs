@@ -15,17 +15,14 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     /// <summary>Folders BepInEx works in; the host sets them before it loads the plug-in.</summary>
@@ -33,7 +30,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx");
         public static string ConfigPath { get; set; } = Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath { get; set; } = Path.Combine(BepInExRootPath, "plugins");
     }
 
     public abstract partial class BaseUnityPlugin
@@ -43,7 +39,7 @@ namespace BepInEx
         private PluginInfo info;
 
         // Made on first use, so they are ready when AddComponent runs Awake.
-        public PluginInfo Info => info ??= new PluginInfo { Metadata = GetType().GetCustomAttribute<BepInPlugin>(), Instance = this };
+        public PluginInfo Info => info ??= new PluginInfo { Metadata = GetType().GetCustomAttribute<BepInPlugin>() };
         public ConfigFile Config => config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), false);
         protected ManualLogSource Logger => logger ??= new ManualLogSource(Info.Metadata.Name);
     }
@@ -66,11 +62,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         private void Log(string level, object data) => Console.WriteLine($"[{level}: {SourceName}] {data}");
-        public void LogFatal(object data) => Log("Fatal", data);
         public void LogError(object data) => Log("Error", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogMessage(object data) => Log("Message", data);
         public void LogInfo(object data) => Log("Info", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
