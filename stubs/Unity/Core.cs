@@ -146,8 +146,7 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Gather(typeof(T), includeInactive).Cast<T>().ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
+        public T GetComponentInParent<T>() => (T)(object)GetComponentInParent(typeof(T));
         public Component GetComponentInParent(Type type, bool includeInactive = false)
         {
             for (var t = transform; t is not null; t = t.parent)
@@ -176,14 +175,12 @@ namespace UnityEngine
         public Transform transform => gameObject?.transform;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
     }
 
     public partial class Behaviour
@@ -206,14 +203,13 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!");
                 return null;
             }
-            var co = new Coroutine { owner = this, routine = routine };
+            var co = new Coroutine { owner = this };
             co.stack.Push(routine);
             UnityHost.coroutines.Add(co);
             UnityHost.Step(co);
             return co;
         }
         public void StopCoroutine(Coroutine routine) { if (routine is not null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in UnityHost.coroutines) if (c.owner == (object)this && c.routine == routine) c.done = true; }
     }
 
     public partial class Transform : IEnumerable
@@ -297,7 +293,6 @@ namespace UnityEngine
     public sealed partial class Coroutine
     {
         internal MonoBehaviour owner;
-        internal IEnumerator routine;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         internal float resumeAt;
@@ -403,19 +398,6 @@ namespace UnityEngine
         {
             foreach (var g in all.ToList()) if (!Object.IsNull(g) && g.transform.parent is null && !g.dontDestroyOnLoad) DestroyNow(g);
             Time.timeSinceLevelLoad = 0f;
-        }
-
-        public static void Reset()
-        {
-            foreach (var g in all.ToList()) if (!Object.IsNull(g) && g.transform.parent is null) DestroyNow(g);
-            foreach (var g in all.ToList()) if (!Object.IsNull(g)) DestroyNow(g);
-            all.Clear();
-            coroutines.Clear();
-            pendingDestroy.Clear();
-            pendingClicks.Clear();
-            ScreenText.Clear();
-            Input.pending.Clear();
-            Input.pendingText = "";
         }
 
         static IEnumerable<MonoBehaviour> Behaviours()
