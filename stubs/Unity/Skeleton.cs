@@ -65,22 +65,13 @@ namespace UnityEngine.UI
 {
     public partial class Graphic : Behaviour { }
     public partial class Image : Graphic { }
-    public partial class Text : Graphic { }
     public partial class Selectable : Behaviour { }
     public partial class Button : Selectable { }
-    public partial class Toggle : Selectable { }
     public partial class Slider : Selectable { }
     public partial class ScrollRect : Behaviour { }
-    public partial class Mask : Behaviour { }
     public partial class RectMask2D : Behaviour { }
 }
-namespace UnityEngine.SceneManagement { public static partial class SceneManager { } }
 namespace UnityEngine.AI { public partial class NavMeshAgent : Behaviour { } public static partial class NavMesh { } public partial struct NavMeshHit { } }
-namespace UnityEngine.Playables { public partial class PlayableDirector : Behaviour { } }
-namespace UnityEngine.Localization { public partial class Locale : ScriptableObject { } }
-namespace UnityEngine.Localization.Settings { public static partial class LocalizationSettings { } }
-namespace UnityEngine.Localization.Components { public partial class LocalizeStringEvent : MonoBehaviour { } }
-namespace Unity.Collections.LowLevel.Unsafe { public static partial class UnsafeUtility { } }
 namespace TMPro
 {
     public partial class TMP_Text : UnityEngine.UI.Graphic { }
@@ -90,3 +81,10 @@ namespace TMPro
     [System.Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 }
+// src only names these namespaces in usings; a type must exist for a namespace to exist.
+namespace UnityEngine.SceneManagement { internal static class Placeholder { } }
+namespace UnityEngine.Playables { internal static class Placeholder { } }
+namespace UnityEngine.Localization { internal static class Placeholder { } }
+namespace UnityEngine.Localization.Settings { internal static class Placeholder { } }
+namespace UnityEngine.Localization.Components { internal static class Placeholder { } }
+namespace Unity.Collections.LowLevel.Unsafe { internal static class Placeholder { } }
