@@ -86,7 +86,7 @@ namespace UnityEngine
         public static float volume { get; set; } = 1f;
     }
 
-    public enum AudioReverbPreset { Off, Generic, PaddedCell, Room, Bathroom, Livingroom, Stoneroom, Auditorium, Concerthall, Cave, Arena, Hangar, CarpetedHallway, Hallway, StoneCorridor, Alley, Forest, City, Mountains, Quarry, Plain, ParkingLot, SewerPipe, Underwater, Drugged, Dizzy, Psychotic, User }
+    public enum AudioReverbPreset { Generic, Hallway }
     public class AudioReverbZone : Behaviour
     {
         public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.Generic;
@@ -122,20 +122,12 @@ namespace UnityEngine
         public static Shader Find(string name) => null;
     }
 
-    public partial class Texture
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
-
     public partial class Texture2D
     {
-        Color[] pixels;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; pixels = new Color[width * height]; }
-        public static Texture2D whiteTexture { get; } = White();
-        static Texture2D White() { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); return t; }
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
+        public Texture2D(int width, int height) { }
+        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4);
+        public void SetPixel(int x, int y, Color color) { }
+        public void SetPixels(Color[] colors) { }
         public void Apply() { }
     }
 
