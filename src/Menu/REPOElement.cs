@@ -1,3 +1,5 @@
+using System.Linq;
+using TMPro;
 using UnityEngine;
 
 namespace REPOConomyMod.Menu;
@@ -19,4 +21,8 @@ public class REPOElement : MonoBehaviour
             return _scrollViewElement = GetComponent<REPOScrollViewElement>();
         }
     }
+
+    /// <summary>The first text under this element that is neither of the two given ones.</summary>
+    protected TextMeshProUGUI FirstTextExcept(TextMeshProUGUI first, TextMeshProUGUI second) =>
+        GetComponentsInChildren<TextMeshProUGUI>(true).FirstOrDefault(text => text != first && text != second);
 }

@@ -21,14 +21,7 @@ public class REPOInputField : REPOElement
         TextMeshProUGUI boxTMP = buttons[0].GetComponentInChildren<TextMeshProUGUI>(true);
         TextMeshProUGUI unusedTMP = buttons[1].GetComponentInChildren<TextMeshProUGUI>(true);
         // The label is the first text that is not on one of the two buttons.
-        foreach (TextMeshProUGUI text in GetComponentsInChildren<TextMeshProUGUI>(true))
-        {
-            if (text != boxTMP && text != unusedTMP)
-            {
-                labelTMP = text;
-                break;
-            }
-        }
+        labelTMP = FirstTextExcept(boxTMP, unusedTMP);
         buttons[1].gameObject.SetActive(false);
 
         inputStringSystem = gameObject.AddComponent<REPOInputStringSystem>();

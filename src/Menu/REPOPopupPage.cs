@@ -16,13 +16,8 @@ public class REPOPopupPage : REPOElement
     private static readonly MethodInfo pageInactiveAddMethod = AccessTools.Method(typeof(MenuManager), "PageInactiveAdd");
     private static readonly FieldInfo pageUnderThisPageField = AccessTools.Field(typeof(MenuPage), "pageUnderThisPage");
     private static readonly FieldInfo pageIsOnTopField = AccessTools.Field(typeof(MenuPage), "pageIsOnTopOfOtherPage");
-    private static readonly FieldInfo selectableElementsField = AccessTools.Field(typeof(MenuPage), "selectableElements");
-    private static readonly MemberInfo selectableMenuIdField = ReflBridge.Member(typeof(MenuSelectableElement), "menuID");
-    private static readonly FieldInfo selectableParentPageField = AccessTools.Field(typeof(MenuSelectableElement), "parentPage");
-    private static readonly FieldInfo selectableRectTransformField = AccessTools.Field(typeof(MenuSelectableElement), "rectTransform");
     private static readonly FieldInfo selectableIsInScrollBoxField = AccessTools.Field(typeof(MenuSelectableElement), "isInScrollBox");
     private static readonly FieldInfo selectableMenuScrollBoxField = AccessTools.Field(typeof(MenuSelectableElement), "menuScrollBox");
-    private static readonly FieldInfo buttonParentPageField = AccessTools.Field(typeof(MenuButton), "parentPage");
 
     private static int selectableIdCounter;
 
@@ -101,20 +96,20 @@ public class REPOPopupPage : REPOElement
     /// </summary>
     public void ReinitializeSelectableElements()
     {
-        IList selectableElements = selectableElementsField?.GetValue(menuPage) as IList;
+        IList selectableElements = REPOUIFactory.selectableElementsField?.GetValue(menuPage) as IList;
         selectableElements?.Clear();
         foreach (MenuSelectableElement element in GetComponentsInChildren<MenuSelectableElement>(true))
         {
-            ReflBridge.SetValue(selectableMenuIdField, element, "repo_popup_element_" + selectableIdCounter++);
-            selectableParentPageField?.SetValue(element, menuPage);
-            ReflBridge.SetValue(selectableRectTransformField, element, element.transform as RectTransform);
+            ReflBridge.SetValue(REPOUIFactory.menuIdField, element, "repo_popup_element_" + selectableIdCounter++);
+            REPOUIFactory.selectableParentPageField?.SetValue(element, menuPage);
+            ReflBridge.SetValue(REPOUIFactory.selectableRectTransformField, element, element.transform as RectTransform);
             MenuScrollBox scrollBox = element.GetComponentInParent<MenuScrollBox>();
             selectableIsInScrollBoxField?.SetValue(element, scrollBox != null);
             selectableMenuScrollBoxField?.SetValue(element, scrollBox);
             selectableElements?.Add(element);
         }
         foreach (MenuButton button in GetComponentsInChildren<MenuButton>(true))
-            buttonParentPageField?.SetValue(button, menuPage);
+            REPOUIFactory.buttonParentPageField?.SetValue(button, menuPage);
     }
 
     /// <summary>

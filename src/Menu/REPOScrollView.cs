@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
-using HarmonyLib;
 using UnityEngine;
 
 namespace REPOConomyMod.Menu;
@@ -11,16 +9,15 @@ namespace REPOConomyMod.Menu;
 /// </summary>
 public sealed class REPOScrollView
 {
-    private static readonly FieldInfo scrollHeightField = AccessTools.Field(typeof(MenuScrollBox), "scrollHeight");
-    private static readonly FieldInfo scrollerStartField = AccessTools.Field(typeof(MenuScrollBox), "scrollerStartPosition");
-    private static readonly FieldInfo scrollerEndField = AccessTools.Field(typeof(MenuScrollBox), "scrollerEndPosition");
-    private static readonly FieldInfo scrollHandleTargetField = AccessTools.Field(typeof(MenuScrollBox), "scrollHandleTargetPosition");
 
     private readonly REPOPopupPage page;
     private readonly List<REPOScrollViewElement> elements = new List<REPOScrollViewElement>();
     // The scroller's height when the list shows its top; scrolling raises the scroller from there.
     private readonly float topPosition;
     private float contentHeight;
+
+    // How much taller the list is than the mask that shows it.
+    private float Overflow => Mathf.Max(0f, contentHeight - (page.maskRectTransform != null ? page.maskRectTransform.sizeDelta.y : 0f));
 
     /// <summary>Gap under every visible element.</summary>
     public float spacing;
@@ -66,11 +63,10 @@ public sealed class REPOScrollView
         contentHeight = -y;
 
         MenuScrollBox scrollBox = page.menuScrollBox;
-        float maskHeight = page.maskRectTransform != null ? page.maskRectTransform.sizeDelta.y : 0f;
-        float overflow = Mathf.Max(0f, contentHeight - maskHeight);
-        scrollHeightField?.SetValue(scrollBox, contentHeight);
-        scrollerEndField?.SetValue(scrollBox, topPosition);
-        scrollerStartField?.SetValue(scrollBox, topPosition + overflow);
+        float overflow = Overflow;
+        REPOUIFactory.menuScrollBoxScrollHeightField?.SetValue(scrollBox, contentHeight);
+        REPOUIFactory.menuScrollBoxScrollerEndField?.SetValue(scrollBox, topPosition);
+        REPOUIFactory.menuScrollBoxScrollerStartField?.SetValue(scrollBox, topPosition + overflow);
         if (scrollBox.scrollBar != null)
             scrollBox.scrollBar.SetActive(overflow > 0f);
         // Content that fits needs no scrolling, so a list that shrank goes back to its top.
@@ -86,7 +82,7 @@ public sealed class REPOScrollView
     {
         MenuScrollBox scrollBox = page.menuScrollBox;
         float amount = Mathf.Clamp01(position);
-        float overflow = Mathf.Max(0f, contentHeight - (page.maskRectTransform != null ? page.maskRectTransform.sizeDelta.y : 0f));
+        float overflow = Overflow;
         Transform scroller = scrollBox.scroller;
         scroller.localPosition = new Vector3(scroller.localPosition.x, topPosition + overflow * amount, scroller.localPosition.z);
 
@@ -96,7 +92,7 @@ public sealed class REPOScrollView
             // inside each end.
             float handleMin = scrollBox.scrollHandle.sizeDelta.y / 2f;
             float handleMax = scrollBox.scrollBarBackground.rect.height - handleMin;
-            scrollHandleTargetField?.SetValue(scrollBox, Mathf.Lerp(handleMax, handleMin, amount));
+            REPOUIFactory.menuScrollBoxScrollHandleTargetField?.SetValue(scrollBox, Mathf.Lerp(handleMax, handleMin, amount));
         }
     }
 }

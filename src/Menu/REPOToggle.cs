@@ -29,14 +29,7 @@ public class REPOToggle : REPOElement
         leftButtonTMP = buttons[0].GetComponentInChildren<TextMeshProUGUI>(true);
         rightButtonTMP = buttons[1].GetComponentInChildren<TextMeshProUGUI>(true);
         // The label is the first text that is not on one of the two buttons.
-        foreach (TextMeshProUGUI text in GetComponentsInChildren<TextMeshProUGUI>(true))
-        {
-            if (text != leftButtonTMP && text != rightButtonTMP)
-            {
-                labelTMP = text;
-                break;
-            }
-        }
+        labelTMP = FirstTextExcept(leftButtonTMP, rightButtonTMP);
 
         // Fresh events drop the template's own listeners.
         buttons[0].onClick = new Button.ButtonClickedEvent();

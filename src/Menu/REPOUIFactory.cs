@@ -26,15 +26,15 @@ public static class REPOUIFactory
     private static RectTransform _gamePopupLiveRect;
     private static bool _gamePopupPositionTried;
 
-    private static readonly MemberInfo menuIdField = ReflBridge.Member(typeof(MenuSelectableElement), "menuID");
+    internal static readonly MemberInfo menuIdField = ReflBridge.Member(typeof(MenuSelectableElement), "menuID");
 
-    private static readonly FieldInfo selectableParentPageField = AccessTools.Field(typeof(MenuSelectableElement), "parentPage");
+    internal static readonly FieldInfo selectableParentPageField = AccessTools.Field(typeof(MenuSelectableElement), "parentPage");
 
-    private static readonly FieldInfo selectableRectTransformField = AccessTools.Field(typeof(MenuSelectableElement), "rectTransform");
+    internal static readonly FieldInfo selectableRectTransformField = AccessTools.Field(typeof(MenuSelectableElement), "rectTransform");
 
-    private static readonly FieldInfo selectableElementsField = AccessTools.Field(typeof(MenuPage), "selectableElements");
+    internal static readonly FieldInfo selectableElementsField = AccessTools.Field(typeof(MenuPage), "selectableElements");
 
-    private static readonly FieldInfo buttonParentPageField = AccessTools.Field(typeof(MenuButton), "parentPage");
+    internal static readonly FieldInfo buttonParentPageField = AccessTools.Field(typeof(MenuButton), "parentPage");
 
     private static readonly FieldInfo buttonPopUpField = AccessTools.Field(typeof(MenuButton), "menuButtonPopUp");
 
@@ -50,13 +50,13 @@ public static class REPOUIFactory
 
     private static readonly FieldInfo buttonDisabledField = AccessTools.Field(typeof(MenuButton), "disabled");
 
-    private static readonly FieldInfo menuScrollBoxScrollerEndField = AccessTools.Field(typeof(MenuScrollBox), "scrollerEndPosition");
+    internal static readonly FieldInfo menuScrollBoxScrollerEndField = AccessTools.Field(typeof(MenuScrollBox), "scrollerEndPosition");
 
-    private static readonly FieldInfo menuScrollBoxScrollerStartField = AccessTools.Field(typeof(MenuScrollBox), "scrollerStartPosition");
+    internal static readonly FieldInfo menuScrollBoxScrollerStartField = AccessTools.Field(typeof(MenuScrollBox), "scrollerStartPosition");
 
-    private static readonly FieldInfo menuScrollBoxScrollHandleTargetField = AccessTools.Field(typeof(MenuScrollBox), "scrollHandleTargetPosition");
+    internal static readonly FieldInfo menuScrollBoxScrollHandleTargetField = AccessTools.Field(typeof(MenuScrollBox), "scrollHandleTargetPosition");
 
-    private static readonly FieldInfo menuScrollBoxScrollHeightField = AccessTools.Field(typeof(MenuScrollBox), "scrollHeight");
+    internal static readonly FieldInfo menuScrollBoxScrollHeightField = AccessTools.Field(typeof(MenuScrollBox), "scrollHeight");
 
     private static readonly FieldInfo menuScrollBoxActiveField = AccessTools.Field(typeof(MenuScrollBox), "scrollBoxActive");
 
