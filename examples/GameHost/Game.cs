@@ -128,10 +128,7 @@ namespace GameHost
             foreach (var (name, size, min, max) in ValuableData)
             {
                 GameObject go = Prefab("Valuable " + name);
-                go.AddComponent<PhysGrabObject>();
-                ValuableObject valuable = go.AddComponent<ValuableObject>();
-                valuable.volumeType = size;
-                valuable.valuePreset = NewValue(min, max);
+                AddValuable(go, min, max).volumeType = size;
                 bySize[(int)size].Add(new PrefabRef { Prefab = go, PrefabName = go.name });
             }
             foreach (string name in new[] { "Level - Manor", "Level - Station", "Level - Museum" })
@@ -319,12 +316,18 @@ namespace GameHost
             // Built inactive and then switched on, as a prefab's fields are set before its Awake.
             GameObject go = new GameObject("Valuable " + name + " " + ++spawned);
             go.SetActive(false);
-            go.AddComponent<PhysGrabObject>();
-            ValuableObject valuable = go.AddComponent<ValuableObject>();
-            valuable.valuePreset = NewValue(min, max);
+            ValuableObject valuable = AddValuable(go, min, max);
             go.SetActive(true);
             ValuableSpawned(valuable);
             UnityHost.Tick();
+            return valuable;
+        }
+
+        static ValuableObject AddValuable(GameObject go, float min, float max)
+        {
+            go.AddComponent<PhysGrabObject>();
+            ValuableObject valuable = go.AddComponent<ValuableObject>();
+            valuable.valuePreset = NewValue(min, max);
             return valuable;
         }
 
