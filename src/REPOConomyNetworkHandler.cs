@@ -628,6 +628,9 @@ namespace REPOConomyMod
                     if (evtObj != null)
                     {
                         REPOEventManager.ActiveEvents.Add(evtObj);
+                        // A reward modifier's value bonus reads the flag that only its onActivate sets.
+                        if (ChallengeManager.IsChallengeRewardModifier(id) || LevelMilestoneRewardManager.IsRewardModifier(id))
+                            evtObj.onActivate?.Invoke();
                         REPOConomyPlugin.Logger.LogInfo($"[Modifiers] ✅ Added event to ActiveEvents: {evtObj.id}");
                     }
                     else

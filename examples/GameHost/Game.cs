@@ -20,6 +20,8 @@ namespace GameHost
         public static REPOConomyPlugin Plugin { get; private set; }
         public static string ConfigDir { get; private set; }
         public static string DataDir { get; private set; }
+        /// <summary>The data folder of the room's master client, where the events it sent are kept.</summary>
+        public static string HostDataDir { get; private set; }
         static GameObject world;
         static Transform prefabs;
         static readonly List<(EnemySetup setup, int difficulty)> enemySetups = new List<(EnemySetup, int)>();
@@ -63,9 +65,13 @@ namespace GameHost
             Directory.CreateDirectory(DataDir);
             Paths.ConfigPath = ConfigDir;
             Application.persistentDataPath = DataDir;
+            HostDataDir = DataDir;
+            PhotonNetwork.SentEventsFile = Path.Combine(DataDir, "sent-events.jsonl");
+            File.Delete(PhotonNetwork.SentEventsFile);
 
             world = new GameObject("Game");
             UnityEngine.Object.DontDestroyOnLoad(world);
+            world.AddComponent<PhotonView>();
             RunManager run = RunManager.instance = world.AddComponent<RunManager>();
             run.levelMainMenu = NewLevel("Level - Main Menu");
             run.levelLobbyMenu = NewLevel("Level - Lobby Menu");
@@ -95,6 +101,26 @@ namespace GameHost
             Plugin = loader.AddComponent<REPOConomyPlugin>();
             Chainloader.PluginInfos[Plugin.Info.Metadata.GUID] = Plugin.Info;
             UnityHost.Tick();
+        }
+
+        /// <summary>This process joins the room of the host process whose folder is given, as a
+        /// client: the master client there is actor 1, and the events it sent are read from its data folder.</summary>
+        public static void JoinRoom(string hostRoot)
+        {
+            HostDataDir = Path.Combine(hostRoot, "data");
+            PhotonNetwork.CurrentRoom = new Photon.Realtime.Room(new Photon.Realtime.Player(1, "Host"));
+            PhotonNetwork.LocalPlayer = new Photon.Realtime.Player(2, "Player");
+            PhotonNetwork.CurrentRoom.Players[2] = PhotonNetwork.LocalPlayer;
+            GameManager.instance.gameMode = 1;
+        }
+
+        /// <summary>Another player joins this room: the game turns multiplayer, and the player's avatar spawns.</summary>
+        public static PlayerAvatar Join(string name)
+        {
+            int actor = PhotonNetwork.CurrentRoom.Players.Keys.Max() + 1;
+            PhotonNetwork.CurrentRoom.Players[actor] = new Photon.Realtime.Player(actor, name);
+            GameManager.instance.gameMode = 1;
+            return SpawnPlayer(name, joined: true);
         }
 
         static Level NewLevel(string name)
@@ -162,12 +188,23 @@ namespace GameHost
         /// the level (the mod's SetRunLevel resolves its seed) and its moon, the scene's first frame (the
         /// mod starts the level: economy, modifiers), the scene's valuable volumes, then the
         /// generator's steps, the valuables, then the enemies (their orb seeds come after the
-        /// valuable stream's reset), as the game generates over frames.</summary>
+        /// valuable stream's reset), as the game generates over frames. A client generates nothing:
+        /// the master client's valuables and enemies reach it over the network.</summary>
         public static void LoadLevel(int n)
         {
             RunManager run = RunManager.instance;
             ChangeScene(null);
             run.levelsCompleted = n - 1;
+            new GameObject("Explosion").AddComponent<ParticleScriptExplosion>();
+            if (!PhotonNetwork.IsMasterClient)
+            {
+                // The master client picks and generates the level; here it is the run's first.
+                run.levelCurrent = Get<List<Level>>(run, "levels")[0];
+                UnityHost.Tick();
+                LevelGenerator.Instance.Generated = true;
+                UnityHost.Tick(2);
+                return;
+            }
             Call(run, "SetRunLevel");
             int moon = (int)Call(run, "CalculateMoonLevel", run.levelsCompleted);
             Set(run, "moonLevelChanged", moon != Get<int>(run, "moonLevel"));
@@ -190,6 +227,12 @@ namespace GameHost
             RunToEnd(generator, "TileGeneration");
             ValuableDirector director = ValuableDirector.instance;
             Set(director, "totalMaxAmount", LevelValuableAmount);
+            // The other players' clients report ready as the director sets up (the game's ready
+            // RPCs); the switch setup's count takes the master's own too (the game's VolumesAndSwitchSetup).
+            int others = PhotonNetwork.CurrentRoom.PlayerCount - 1;
+            Set(director, "valuableSpawnPlayerReady", others);
+            Set(director, "cosmeticWorldObjectSpawnPlayerReady", others);
+            Set(director, "switchSetupPlayerReady", others + 1);
             RunToEnd(director, "SetupHost");
             foreach (ValuableObject valuable in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
                 if (!director.valuableList.Contains(valuable)) ValuableSpawned(valuable);
@@ -303,6 +346,7 @@ namespace GameHost
             UnityHost.LoadScene();
             MenuTemplates.NewScene();
             run.levelCurrent = next;
+            spawned = 0;
             ValuableDirector.instance.valuableList.Clear();
             EnemyDirector.instance.enemiesSpawned.Clear();
             GameDirector.instance.PlayerList.Clear();
@@ -327,6 +371,7 @@ namespace GameHost
         {
             go.AddComponent<PhysGrabObject>();
             ValuableObject valuable = go.AddComponent<ValuableObject>();
+            Set(valuable, "photonView", go.AddComponent<PhotonView>());
             valuable.valuePreset = NewValue(min, max);
             return valuable;
         }
@@ -378,15 +423,17 @@ namespace GameHost
             return enemyHealth;
         }
 
-        public static PlayerAvatar SpawnPlayer(string name)
+        /// <summary>A player's avatar: the local player's, unless it joined or the local one is here already.</summary>
+        public static PlayerAvatar SpawnPlayer(string name, bool joined = false)
         {
+            bool local = !joined && !GameDirector.instance.PlayerList.Contains(PlayerAvatar.instance);
             GameObject go = new GameObject("Player " + name);
             go.SetActive(false);
             PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
             avatar.photonView = go.AddComponent<PhotonView>();
             Set(avatar, "playerName", name);
             Set(avatar, "steamID", "steam-" + name);
-            Set(avatar, "isLocal", GameDirector.instance.PlayerList.Count == 0);
+            Set(avatar, "isLocal", local);
             avatar.playerHealth = go.AddComponent<PlayerHealth>();
             avatar.playerHealth.playerAvatar = avatar;
             avatar.physGrabber = go.AddComponent<PhysGrabber>();
@@ -394,7 +441,7 @@ namespace GameHost
             PlayerTumble tumble = go.AddComponent<PlayerTumble>();
             tumble.playerAvatar = avatar;
             Set(avatar, "tumble", tumble);
-            if (GameDirector.instance.PlayerList.Count == 0)
+            if (local)
             {
                 PlayerAvatar.instance = avatar;
                 PlayerController.instance = go.AddComponent<PlayerController>();
@@ -403,7 +450,7 @@ namespace GameHost
             go.SetActive(true);
             GameDirector.instance.PlayerList.Add(avatar);
             // The game's start of a player: its late starts, the health fetch, the tumble setup.
-            if (PlayerController.instance.playerAvatarScript == avatar)
+            if (local)
                 PlayerController.instance.StartCoroutine((IEnumerator)Call(PlayerController.instance, "LateStart"));
             avatar.StartCoroutine((IEnumerator)Call(avatar, "LateStart"));
             avatar.StartCoroutine((IEnumerator)Call(avatar.playerHealth, "Fetch"));
@@ -445,6 +492,13 @@ namespace GameHost
 
         /// <summary>An event as another player would send it.</summary>
         public static void Receive(byte code, object content) => PhotonNetwork.Deliver(new EventData { Code = code, CustomData = content, Sender = 2 });
+
+        /// <summary>The event that the room's master client sent as number n arrives, as sent.</summary>
+        public static void Deliver(int n)
+        {
+            var sent = PhotonNetwork.ReadSentEvent(Path.Combine(HostDataDir, "sent-events.jsonl"), n);
+            Receive(sent.Code, sent.Content);
+        }
 
         static void RunToEnd(object target, string method)
         {

@@ -13,11 +13,18 @@ string root = Environment.GetEnvironmentVariable("GAMEHOST_DIR") ?? Path.Combine
 TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
 Game.Start(root);
 Console.WriteLine($"[host] config: {Game.ConfigDir}  data: {Game.DataDir}");
+// GAMEHOST_JOIN names the folder of a host process whose room this one joins as a client.
+string joinRoot = Environment.GetEnvironmentVariable("GAMEHOST_JOIN");
+if (joinRoot != null)
+{
+    Game.JoinRoom(joinRoot);
+    Console.WriteLine($"[host] joined the room of {joinRoot} as a client");
+}
 
 var enemies = new List<EnemyHealth>();
 var players = new List<PlayerAvatar>();
 var valuables = new List<ValuableObject>();
-int sentShown = PhotonNetwork.SentEvents.Count;
+int sentShown = PhotonNetwork.SentEvents.Count, rpcsShown = 0;
 string line;
 while ((line = input.ReadLine()) != null)
 {
@@ -51,6 +58,11 @@ while ((line = input.ReadLine()) != null)
                 players.Add(p);
                 Console.WriteLine($"[host] player {w[1]} #{players.Count}: health {Game.PlayerHealthNow(p)}");
                 Upgrades(p);
+                break;
+            case "join":
+                var jp = Game.Join(w[1]);
+                players.Add(jp);
+                Console.WriteLine($"[host] player {w[1]} #{players.Count} joined: {PhotonNetwork.CurrentRoom.PlayerCount} players in the room");
                 break;
             case "hurt" when w[1] == "enemy":
                 var he = enemies[int.Parse(w[2]) - 1];
@@ -90,8 +102,7 @@ while ((line = input.ReadLine()) != null)
             case "extract": Game.Extract(int.Parse(w[1])); Stats(); break;
             case "stats": Stats(); break;
             case "deliver":
-                foreach (var ev in w.Skip(1).Select(i => PhotonNetwork.SentEvents[int.Parse(i)]))
-                    Game.Receive(ev.Code, ev.Content);
+                foreach (string n in w.Skip(1)) Game.Deliver(int.Parse(n));
                 Status();
                 break;
             default: Console.WriteLine("[host] unknown command: " + w[0]); break;
@@ -104,6 +115,8 @@ while ((line = input.ReadLine()) != null)
     }
     for (; sentShown < PhotonNetwork.SentEvents.Count; sentShown++)
         Console.WriteLine($"[sent] event {PhotonNetwork.SentEvents[sentShown].Code} to {PhotonNetwork.SentEvents[sentShown].Receivers} #{sentShown}");
+    for (; rpcsShown < PhotonNetwork.SentRpcs.Count; rpcsShown++)
+        Console.WriteLine($"[sent] rpc {PhotonNetwork.SentRpcs[rpcsShown].Method} to {PhotonNetwork.SentRpcs[rpcsShown].Target}");
 }
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
@@ -143,4 +156,6 @@ void Status()
 {
     Console.WriteLine($"[host] level {REPOConomyPlugin.GetCurrentLevel()} ({RunManager.instance.levelCurrent.name}), economy {(REPOConomyPlugin.HasEconomy ? REPOConomyPlugin.GetEconomyName() : "none")} {REPOConomyPlugin.MinPercent:F0}%..{REPOConomyPlugin.MaxPercent:F0}%, difficulty {REPODifficultyManager.CurrentDifficulty:F1}");
     Console.WriteLine("[host] modifiers: " + string.Join(", ", REPOEventManager.ActiveEvents.Select(ev => ev.id)));
+    Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, shop {REPOConomyPlugin.CurrentShopEconomy} x{REPOConomyPlugin.ShopPriceMultiplier:0.##}, upgrades x{REPOConfig.GlobalUpgradesMultiplier.Value:0.##}, map value x{REPOConfig.MapValueMultiplier.Value:0.##}, reserves: "
+        + string.Join(", ", REPOBlackMarketManager.GetBlockedModifierIdsForDisplay().Concat(REPOBlackMarketManager.GetBlockedEconomyIdsForDisplay()).Concat(REPOBlackMarketManager.GetBlockedShopIdsForDisplay())));
 }

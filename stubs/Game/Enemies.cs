@@ -103,10 +103,11 @@ public class EnemyHealth : MonoBehaviour
 
     private void Awake() { }
     private void OnSpawn() { }
-    public void Hurt(int _damage, Vector3 _hurtDirection) { healthCurrent -= _damage; }
+    // A kill is only seen through these: damage to zero health is a death, and a death sends the death RPCs.
+    public void Hurt(int _damage, Vector3 _hurtDirection) { healthCurrent -= _damage; if (healthCurrent <= 0 && !dead) Death(_hurtDirection); }
     public void Heal(int _healAmount) { }
     public void DeathPitCooldown() { }
-    private void Death(Vector3 _deathDirection) { }
+    private void Death(Vector3 _deathDirection) { dead = true; DeathRPC(); DeathImpulseRPC(); }
     private void DeathRPC() { }
     private void DeathImpulseRPC() { }
 }

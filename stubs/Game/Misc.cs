@@ -31,7 +31,9 @@ public class HurtCollider : MonoBehaviour
 
 public class ParticleScriptExplosion : MonoBehaviour
 {
-    public void Spawn(Vector3 position, float size, int damage, int enemyDamage, float forceMulti = 1f, bool onlyParticleEffect = false, bool disableSound = false, float shakeMultiplier = 1f, float delay = 0f) { }
+    // An explosion is only seen through its spawn: it is logged.
+    public void Spawn(Vector3 position, float size, int damage, int enemyDamage, float forceMulti = 1f, bool onlyParticleEffect = false, bool disableSound = false, float shakeMultiplier = 1f, float delay = 0f) =>
+        Debug.Log($"Explosion at {position}: size {size}, damage {damage}, enemy damage {enemyDamage}");
 }
 
 public static class ListExtension

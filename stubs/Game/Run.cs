@@ -1,5 +1,6 @@
 // Stand-in for the game's run, its rounds, extraction points, saves and shared helpers.
 using System.Collections.Generic;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -47,7 +48,7 @@ public class GameManager : MonoBehaviour
     public static GameManager instance;
     public int gameMode;
 
-    public static bool Multiplayer() => false;
+    public static bool Multiplayer() => instance != null && instance.gameMode == 1;
 }
 
 public class GameDirector : MonoBehaviour
@@ -190,10 +191,10 @@ public class SemiFunc
 
     static bool LevelIs(Level level) => level != null && RunManager.instance.levelCurrent == level;
 
-    public static bool IsMasterClientOrSingleplayer() => true;
-    public static bool IsMultiplayer() => false;
-    public static bool IsMasterClient() => false;
-    public static bool IsNotMasterClient() => false;
+    public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
+    public static bool IsMultiplayer() => GameManager.Multiplayer();
+    public static bool IsMasterClient() => IsMultiplayer() && PhotonNetwork.IsMasterClient;
+    public static bool IsNotMasterClient() => IsMultiplayer() && !PhotonNetwork.IsMasterClient;
     public static bool MainMenuIsMultiplayer() => false;
     public static bool RunIsShop() => RunManager.instance != null && LevelIs(RunManager.instance.levelShop);
     public static bool RunIsLobby() => RunManager.instance != null && LevelIs(RunManager.instance.levelLobby);

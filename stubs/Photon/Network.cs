@@ -1,10 +1,15 @@
-// Stand-in for Photon PUN / Realtime / ExitGames: the local player alone in an offline room, master client.
-// Raised events are kept in SentEvents for the host to print; RPCs run on the local player only.
+// Stand-in for Photon PUN / Realtime / ExitGames (the game's network; no network here): a room that
+// holds the local player, master client unless the host joins another process's room as a client,
+// and the players the host lets join. Raised events are kept in SentEvents and, one typed line
+// each, in SentEventsFile, where another process reads them back; RPCs run on the local player
+// only, and those that go to other players are kept in SentRpcs.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using ExitGames.Client.Photon;
+using Newtonsoft.Json.Linq;
 using Photon.Realtime;
 using UnityEngine;
 
@@ -14,21 +19,27 @@ namespace Photon.Pun
 
     public sealed record SentEvent(byte Code, object Content, ReceiverGroup Receivers, int[] TargetActors);
 
+    public sealed record SentRpc(string Method, RpcTarget Target);
+
     public static partial class PhotonNetwork
     {
-        public static Player LocalPlayer { get; } = new Player(1, "Player");
-        public static Room CurrentRoom { get; } = new Room(LocalPlayer);
+        public static Player LocalPlayer { get; set; } = new Player(1, "Player");
+        public static Room CurrentRoom { get; set; } = new Room(LocalPlayer);
         public static bool InRoom => true;
-        public static bool IsMasterClient => true;
+        public static bool IsMasterClient => CurrentRoom.MasterClientId == LocalPlayer.ActorNumber;
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
 
         public static readonly List<SentEvent> SentEvents = new();
+        public static readonly List<SentRpc> SentRpcs = new();
+        public static string SentEventsFile;
 
         /// <summary>Keeps the event, and hands it to the local handlers when the receivers include the local player.</summary>
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             var options = raiseEventOptions ?? new RaiseEventOptions();
             SentEvents.Add(new SentEvent(eventCode, eventContent, options.Receivers, options.TargetActors));
+            if (SentEventsFile != null)
+                File.AppendAllText(SentEventsFile, new JArray(eventCode, options.Receivers.ToString(), Encode(eventContent)).ToString(Newtonsoft.Json.Formatting.None) + "\n");
             bool toLocal = options.TargetActors != null
                 ? options.TargetActors.Contains(LocalPlayer.ActorNumber)
                 : options.Receivers != ReceiverGroup.Others;
@@ -38,6 +49,34 @@ namespace Photon.Pun
 
         /// <summary>Delivers an event to the EventReceived handlers, as if it came from the network.</summary>
         public static void Deliver(EventData eventData) => NetworkingClient.OnEvent(eventData);
+
+        /// <summary>The event numbered n (from 0) in a SentEventsFile, its content with the types it was sent with.</summary>
+        public static SentEvent ReadSentEvent(string file, int n)
+        {
+            JArray line = JArray.Parse(File.ReadLines(file).ElementAt(n));
+            return new SentEvent((byte)line[0], Decode(line[2]), Enum.Parse<ReceiverGroup>((string)line[1]), null);
+        }
+
+        // Photon carries each value with its type: numbers, bool, string, Vector3 and arrays of them.
+        static JToken Encode(object value) => value switch
+        {
+            null => JValue.CreateNull(),
+            Vector3 v => new JArray("Vector3", v.x, v.y, v.z),
+            Array a => new JArray(a.GetType().FullName, new JArray(a.Cast<object>().Select(Encode))),
+            _ => new JArray(value.GetType().FullName, value),
+        };
+
+        static object Decode(JToken token)
+        {
+            if (token.Type == JTokenType.Null) return null;
+            string type = (string)token[0];
+            if (type == "Vector3") return new Vector3((float)token[1], (float)token[2], (float)token[3]);
+            if (!type.EndsWith("[]")) return token[1].ToObject(Type.GetType(type));
+            object[] items = token[1].Select(Decode).ToArray();
+            Array array = Array.CreateInstance(Type.GetType(type[..^2]), items.Length);
+            Array.Copy(items, array, items.Length);
+            return array;
+        }
 
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
@@ -58,11 +97,15 @@ namespace Photon.Pun
         private static int nextViewId = 1;
         public int ViewID { get; set; } = nextViewId++;
 
-        /// <summary>Runs the [PunRPC] method of this GameObject's components when the target includes the local player.</summary>
+        /// <summary>Runs the [PunRPC] method of this GameObject's components when the target includes
+        /// the local player; keeps it in SentRpcs when it goes to other players of the room.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             parameters ??= Array.Empty<object>();
-            if (target == RpcTarget.Others) return;
+            bool toLocal = target == RpcTarget.All || target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient;
+            if (PhotonNetwork.CurrentRoom.PlayerCount > 1 && (target != RpcTarget.MasterClient || !PhotonNetwork.IsMasterClient))
+                PhotonNetwork.SentRpcs.Add(new SentRpc(methodName, target));
+            if (!toLocal) return;
             var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer);
             foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
             {
@@ -102,9 +145,14 @@ namespace Photon.Realtime
 
     public partial class Room
     {
-        public Room(Player localPlayer) => Players[localPlayer.ActorNumber] = localPlayer;
+        public Room(Player masterClient)
+        {
+            Players[masterClient.ActorNumber] = masterClient;
+            MasterClientId = masterClient.ActorNumber;
+        }
         public Dictionary<int, Player> Players { get; } = new();
         public int PlayerCount => Players.Count;
+        public int MasterClientId { get; }
     }
 
     public partial class RaiseEventOptions
