@@ -16,7 +16,7 @@ namespace REPOConomyMod.Tests
     public abstract class GameTest : IDisposable
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "repoconomy-tests-" + Environment.ProcessId);
-        private readonly List<Action> restore = new List<Action>();
+        protected readonly List<Action> restore = new List<Action>();
 
         static GameTest()
         {

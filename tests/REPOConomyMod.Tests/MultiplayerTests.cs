@@ -1,0 +1,53 @@
+using System.Linq;
+using GameHost;
+using Photon.Pun;
+using Photon.Realtime;
+using REPOConomyMod.Stats;
+using UnityEngine;
+using Xunit;
+using static REPOConomyMod.REPOConomyPlugin;
+
+namespace REPOConomyMod.Tests
+{
+    public class MultiplayerTests : GameTest
+    {
+        [Fact]
+        public void AClientTakesTheHostsLevelFromWhatItSentAndRollsNothing()
+        {
+            // Glass Bank mastered, so that its reward modifier can be forced.
+            var tiers = REPOStatsManager.EnsureInstance().stats.challengeCompletedTiers;
+            tiers["glass_bank"] = 3;
+            Player local = PhotonNetwork.LocalPlayer;
+            restore.Add(() =>
+            {
+                tiers.Remove("glass_bank");
+                (PhotonNetwork.CurrentRoom, PhotonNetwork.LocalPlayer, GameManager.instance.gameMode) = (new Room(local), local, 0);
+            });
+            EnableOnlyModifiers(0);
+            foreach (string id in new[] { "glass_dividend", "kamikaze_enemies", "shared_pain" })
+                Set(REPOConfig.ForceModifier["Enable " + id], true);
+
+            // The host, with another player in the room: the multiplayer-only modifier is picked,
+            // and a kamikaze's explosion is sent.
+            Game.Join("Bob");
+            int first = PhotonNetwork.SentEvents.Count;
+            Game.LoadLevel(2);
+            float hostValue = Game.SpawnValuable("Vase", 1000, 1000).dollarValueCurrent;
+            Game.SpawnEnemy("Duck", 10).Hurt(10, Vector3.zero);
+            Assert.Equal(189, PhotonNetwork.SentEvents.Last().Code);
+            var host = (CurrentEconomy, MinPercent, MaxPercent, REPODifficultyManager.CurrentDifficulty, REPOSeedManager.CurrentSeed,
+                string.Join(",", REPOEventManager.ActiveEvents.Select(e => e.id)));
+            Assert.Contains("shared_pain", host.Item6);
+
+            // A client of that room starts the same level and waits for the host's events, as sent.
+            Game.JoinRoom(Root);
+            Game.LoadLevel(2);
+            Assert.False(HasEconomy);
+            Assert.Empty(REPOEventManager.ActiveEvents);
+            for (int n = first; n < PhotonNetwork.SentEvents.Count; n++) Game.Deliver(n);
+            Assert.Equal(host, (CurrentEconomy, MinPercent, MaxPercent, REPODifficultyManager.CurrentDifficulty, REPOSeedManager.CurrentSeed,
+                string.Join(",", REPOEventManager.ActiveEvents.Select(e => e.id))));
+            Assert.Equal(hostValue, Game.SpawnValuable("Vase", 1000, 1000).dollarValueCurrent);
+        }
+    }
+}
