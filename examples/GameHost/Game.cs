@@ -275,9 +275,44 @@ namespace GameHost
         public static List<(string name, int price)> ShopStock() =>
             UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Select(a => (a.item.itemName, Get<int>(a, "value"))).ToList();
 
-        /// <summary>Lists a plug-in as loaded, as BepInEx's chainloader would for another mod.</summary>
-        public static void RegisterPlugin(string guid) =>
+        // The other plug-ins' stand-ins (stubs/Plugins) by GUID: the assembly BepInEx would load for each.
+        static readonly Dictionary<string, string> PluginAssemblies = new Dictionary<string, string>
+        {
+            ["SampleDev.ItemBundles"] = "ItemBundles", ["samplemodder.moreupgrades"] = "MoreUpgrades",
+            ["com.github.exampledev.PocketCartPlus"] = "com.github.exampledev.PocketCartPlus", ["MenuLib"] = "MenuLib",
+        };
+
+        /// <summary>Lists a plug-in as loaded, as BepInEx's chainloader would for another mod, and loads
+        /// its assembly where it has a stand-in.</summary>
+        public static void RegisterPlugin(string guid)
+        {
+            if (PluginAssemblies.TryGetValue(guid, out string assembly)) Assembly.Load(assembly);
             Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
+        }
+
+        /// <summary>ItemBundles' shop dictionary, or its blacklist, holds these of the game's items.</summary>
+        public static void SetItemBundles(bool blacklist, IEnumerable<string> items)
+        {
+            var bundles = global::ItemBundles.ItemBundles.Instance;
+            var dictionary = blacklist ? bundles.itemDictionaryShopBlacklist : bundles.itemDictionaryShop;
+            dictionary.Clear();
+            foreach (string name in items) dictionary[name] = StatsManager.instance.itemDictionary[name];
+        }
+
+        /// <summary>MoreUpgrades has an upgrade for this game item, enabled or not.</summary>
+        public static void SetMoreUpgrade(string item, bool enabled)
+        {
+            var upgrades = MoreUpgrades.Plugin.instance.upgradeItems;
+            var upgrade = upgrades.Find(u => u.playerUpgrade.Item.name == item);
+            if (upgrade == null)
+                upgrades.Add(upgrade = new MoreUpgrades.Classes.UpgradeItem { playerUpgrade = new MoreUpgrades.Classes.PlayerUpgrade { Item = StatsManager.instance.itemDictionary[item] } });
+            upgrade.config["Enabled"] = enabled;
+        }
+
+        public static void SetMoreUpgradesMultiplier(float multiplier) => MoreUpgrades.Classes.MoreUpgradesAPI.multiplier = multiplier;
+
+        /// <summary>The next draws of PocketCartPlus' Rand.</summary>
+        public static int[] PocketCartDraws(int count) => Enumerable.Range(0, count).Select(_ => PocketCartPlus.Plugin.Rand.Next(1000)).ToArray();
 
         public static void LoadLobby() { ChangeScene(RunManager.instance.levelLobby); UnityHost.Tick(2); }
 

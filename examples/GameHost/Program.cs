@@ -11,6 +11,12 @@ using UnityEngine;
 
 string root = Environment.GetEnvironmentVariable("GAMEHOST_DIR") ?? Path.Combine(Directory.GetCurrentDirectory(), "gamehost-data");
 TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+// The other plug-ins BepInEx loads from its plugins folder before this one starts (GUIDs, comma-separated).
+foreach (string guid in (Environment.GetEnvironmentVariable("GAMEHOST_PLUGINS") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+{
+    Game.RegisterPlugin(guid);
+    Console.WriteLine($"[host] plug-in {guid} loaded");
+}
 Game.Start(root);
 Console.WriteLine($"[host] config: {Game.ConfigDir}  data: {Game.DataDir}");
 
@@ -85,6 +91,16 @@ while ((line = input.ReadLine()) != null)
             case "screen": foreach (var s in Game.Screen()) Console.WriteLine("[screen] " + s.Replace("\n", " | ")); break;
             case "status": Status(); break;
             case "plugin": Game.RegisterPlugin(w[1]); Console.WriteLine($"[host] plug-in {w[1]} listed as loaded"); break;
+            case "itembundles":
+                Game.SetItemBundles(w[1] == "blacklist", Names(w.Skip(2)));
+                Console.WriteLine($"[host] ItemBundles {w[1]}: {string.Join(", ", Names(w.Skip(2)))}");
+                break;
+            case "moreupgrades" when w[1] == "multiplier": Game.SetMoreUpgradesMultiplier(float.Parse(w[2])); Console.WriteLine($"[host] MoreUpgrades multiplier {w[2]}"); break;
+            case "moreupgrades":
+                Game.SetMoreUpgrade(string.Join(' ', w.Skip(2)), w[1] == "on");
+                Console.WriteLine($"[host] MoreUpgrades upgrade {string.Join(' ', w.Skip(2))} {w[1]}");
+                break;
+            case "pocketcart": Console.WriteLine("[host] PocketCartPlus Rand draws " + string.Join(' ', Game.PocketCartDraws(3))); break;
             case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
             case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
             case "extract": Game.Extract(int.Parse(w[1])); Stats(); break;
@@ -105,6 +121,9 @@ while ((line = input.ReadLine()) != null)
     for (; sentShown < PhotonNetwork.SentEvents.Count; sentShown++)
         Console.WriteLine($"[sent] event {PhotonNetwork.SentEvents[sentShown].Code} to {PhotonNetwork.SentEvents[sentShown].Receivers} #{sentShown}");
 }
+
+// Item names, comma-separated.
+string[] Names(IEnumerable<string> words) => string.Join(' ', words).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
 void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using GameHost;
@@ -90,10 +91,40 @@ namespace REPOConomyMod.Tests
         }
 
         [Fact]
-        public void OtherModListedAsLoadedIsSeenAndItsShopFallsBackToTheGamesItems()
+        public void OtherModsShapeTheShopAndTheirRandomIsReseededFromTheRun()
         {
-            Assert.True(ItemBundlesCompat.IsInstalled);
-            Assert.Same(StatsManager.instance.itemDictionary, ItemBundlesCompat.GetShopItems());
+            restore.Add(() =>
+            {
+                Game.SetItemBundles(false, new string[0]);
+                Game.SetItemBundles(true, new string[0]);
+                MoreUpgrades.Plugin.instance.upgradeItems.Clear();
+                Game.SetMoreUpgradesMultiplier(1f);
+            });
+            Game.SetItemBundles(true, new[] { "Item Health Pack" });
+            Game.SetMoreUpgrade("Item Upgrade Player Energy", false);
+            Game.SetMoreUpgradesMultiplier(2.5f);
+            SemiFunc.StatSetRunCurrency(100);
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Game.LoadLevel(3);
+                Game.LoadShop();
+            }
+            finally { Console.SetOut(console); }
+            // ItemBundles' dictionary is empty: the game's items less its blacklist, less MoreUpgrades' disabled one.
+            Assert.Equal(new[] { "Item Player Upgrade", "Item Power Crystal", "Item Upgrade Player Health" }, Game.ShopStock().Select(s => s.name).Distinct().OrderBy(n => n));
+            Assert.Contains("'Item Upgrade Player Health' valueMax=6000 specMult=2.5000", log.ToString());
+            int draw = PocketCartPlus.Plugin.Rand.Next();
+
+            // With items in ItemBundles' dictionary, the shop's items are those; the level's remembered
+            // seed reseeds PocketCartPlus' Rand the same.
+            Game.SetItemBundles(false, new[] { "Item Health Pack", "Item Upgrade Player Energy" });
+            Game.LoadLevel(3);
+            Game.LoadShop();
+            Assert.Equal(new[] { "Item Health Pack" }, Game.ShopStock().Select(s => s.name).Distinct());
+            Assert.Equal(draw, PocketCartPlus.Plugin.Rand.Next());
         }
     }
 }

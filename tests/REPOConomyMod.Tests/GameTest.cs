@@ -16,7 +16,7 @@ namespace REPOConomyMod.Tests
     public abstract class GameTest : IDisposable
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "repoconomy-tests-" + Environment.ProcessId);
-        private readonly List<Action> restore = new List<Action>();
+        protected readonly List<Action> restore = new List<Action>();
 
         static GameTest()
         {
@@ -24,8 +24,10 @@ namespace REPOConomyMod.Tests
             Directory.CreateDirectory(Path.Combine(Root, "config", "CustomEvents"));
             File.WriteAllText(Path.Combine(Root, "config", "CustomEvents", "test.json"),
                 "[{\"id\":\"test_boom\",\"name_en\":\"Test Boom\",\"desc_en\":\"Everything sells.\",\"color\":[1,0.5,0],\"min\":40,\"max\":60,\"useDelta\":false}]");
-            // Another mod listed as loaded, as BepInEx lists it before any plug-in starts.
+            // Other mods listed as loaded, as BepInEx lists them before any plug-in starts.
             Game.RegisterPlugin("SampleDev.ItemBundles");
+            Game.RegisterPlugin("samplemodder.moreupgrades");
+            Game.RegisterPlugin("com.github.exampledev.PocketCartPlus");
             Game.Start(Root);
         }
 
