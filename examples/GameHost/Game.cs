@@ -288,8 +288,9 @@ namespace GameHost
             UnityHost.Tick(2);
         }
 
-        /// <summary>Leaving the current level: the game's ChangeLevel, then the new scene. Between two
-        /// levels the run passes through its lobby, as the game's runs do.</summary>
+        /// <summary>Leaving the current level: the game's ChangeLevel (going to the main menu completes
+        /// no level), then the new scene. Between two levels the run passes through its lobby, as the
+        /// game's runs do.</summary>
         static void ChangeScene(Level next)
         {
             RunManager run = RunManager.instance;
@@ -298,7 +299,9 @@ namespace GameHost
                 ChangeScene(run.levelLobby);
                 UnityHost.Tick();
             }
-            if (run.levelCurrent != run.levelMainMenu) run.ChangeLevel(true, false);
+            bool toMenu = next == run.levelMainMenu;
+            if (run.levelCurrent != run.levelMainMenu)
+                run.ChangeLevel(!toMenu, false, toMenu ? RunManager.ChangeLevelType.MainMenu : RunManager.ChangeLevelType.Normal);
             if (SemiFunc.RunIsLevel()) Set(run, "previousRunLevel", run.levelCurrent);
             UnityHost.LoadScene();
             MenuTemplates.NewScene();
