@@ -215,10 +215,14 @@ namespace REPOConomyMod.Stats
         /// </summary>
         public void TrackHaulCollected(int haul)
         {
+            // The run's total before this haul is observed first and this haul added to it, so a
+            // later sync counts only growth that no extraction counted; Best Haul is the run total.
+            SyncRunTotalHaulFromGame();
             stats.totalHaulCollected += haul;
-            if (haul > stats.maxSingleHaul)
+            int runTotal = lastObservedRunTotalHaul < 0 ? haul : (lastObservedRunTotalHaul += haul);
+            if (runTotal > stats.maxSingleHaul)
             {
-                stats.maxSingleHaul = haul;
+                stats.maxSingleHaul = runTotal;
             }
 
             SaveStats();
@@ -269,8 +273,7 @@ namespace REPOConomyMod.Stats
                 changed = true;
             }
 
-            // maxSingleHaul here holds the largest run total seen, which is the same field
-            // TrackHaulCollected raises with single haul amounts.
+            // maxSingleHaul holds the largest run total seen, here and in TrackHaulCollected.
             if (currentRunTotalHaul > stats.maxSingleHaul)
             {
                 stats.maxSingleHaul = currentRunTotalHaul;

@@ -32,6 +32,36 @@ namespace REPOConomyMod.Tests
                 (after.totalLevelsPlayed, after.maxLevelReached, after.totalHaulCollected));
         }
 
+        private static void OpenGlobalStats()
+        {
+            Game.MainMenu();
+            foreach (string label in new[] { "REPOConomyPlus", "Statistics", "Global Stats", "OK" })
+            {
+                UnityHost.ClickLabel(label);
+                UnityHost.Tick();
+            }
+        }
+
+        [Fact]
+        public void EachHaulCountsOnceWhetherOrNotTheStatsPageLooksAndTheMenuCompletesNoLevel()
+        {
+            PlayerStatistics st = REPOStatsManager.EnsureInstance().stats;
+            Game.LoadLevel(2);
+            (long haul, int played) = (st.totalHaulCollected, st.totalLevelsPlayed);
+            Game.Extract(5000);
+            Game.LoadShop();
+            Game.LoadLevel(3);
+            Game.Extract(3000);
+            // Best Haul is the largest run total, the page opened or not.
+            Assert.Equal(StatsManager.instance.runStats["totalHaul"], st.maxSingleHaul);
+            OpenGlobalStats();
+            Game.LoadLevel(4);
+            Game.Extract(7000);
+            OpenGlobalStats();
+            OpenGlobalStats();
+            Assert.Equal((haul + 15000, played + 1), (st.totalHaulCollected, st.totalLevelsPlayed));
+        }
+
         [Fact]
         public void ChallengeTierIsRecordedOnlyInOrderAndFromAFreshRun()
         {
