@@ -598,8 +598,8 @@ namespace REPOConomyMod
             foreach (ShopEconomyType type in Enum.GetValues(typeof(ShopEconomyType)))
             {
                 // NormalPrices gets neither an enable nor a force switch, so it can never be
-                // turned off and stays available as the plain-price outcome.
-                if (type == ShopEconomyType.NormalPrices) continue;
+                // turned off and stays available as the plain-price outcome; NotAssigned is no economy.
+                if (type == ShopEconomyType.NormalPrices || type == ShopEconomyType.NotAssigned) continue;
                 string enableKey = $"Enable Shop {type}";
                 ShopEconomyEnables[enableKey] = config.Bind("Shop Economies", enableKey, true,
                     $"Enable the {type} shop economy.");

@@ -153,7 +153,7 @@ public static class ShopEconomyManager
             }
 
             // Пропускаем NormalPrices если оно включено (не должно быть, но на всякий случай)
-            if (parsedType == ShopEconomyType.NormalPrices)
+            if (parsedType == ShopEconomyType.NormalPrices || parsedType == ShopEconomyType.NotAssigned)
             {
                 continue;
             }
@@ -211,7 +211,7 @@ public static class ShopEconomyManager
         // Проверяем какие shop economies включены
         foreach (ShopEconomyType shopEconomyType in Enum.GetValues(typeof(ShopEconomyType)))
         {
-            if (shopEconomyType == ShopEconomyType.NormalPrices) continue;
+            if (shopEconomyType == ShopEconomyType.NormalPrices || shopEconomyType == ShopEconomyType.NotAssigned) continue;
             if (ChallengeManager.IsChallengeRewardShopEconomy(shopEconomyType) && !ChallengeManager.IsRewardShopEconomyUnlocked(shopEconomyType))
                 continue;
             if (LevelMilestoneRewardManager.IsRewardShopEconomy(shopEconomyType) && !LevelMilestoneRewardManager.IsLevel100Unlocked())

@@ -16,6 +16,7 @@ namespace REPOConomyMod.Tests
             Assert.Contains("[Economy]", cfg);
             Assert.Contains("EconomyStartLevel = 2", cfg);
             Assert.Contains("Enable " + REPOConomyPlugin.EconomyType.Stable, cfg);
+            Assert.DoesNotContain("Enable Shop " + ShopEconomyType.NotAssigned, cfg);
 
             var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
                 .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
