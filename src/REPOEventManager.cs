@@ -73,6 +73,7 @@ namespace REPOConomyMod
             AddConflictGroup("sticky_feet", "slippery_floor");
             AddConflictAgainst("slippery_hands", "sticky_valuables", "stable_grip");
             AddConflictGroup("heavy_burden", "feather_weight");
+            AddConflictGroup("jackpot", "empty_facility");
             AddConflictGroup("magnetic_valuables", "runaway_valuables");
             AddConflictAgainst("valuables_unbreakable", "chain_reaction", "alarm_system");
             AddConflictGroup("total_darkness", "night_vision");

@@ -53,6 +53,8 @@ namespace REPOConomyMod.Tests
             Set(REPOConfig.ForceModifier["Enable one_hit_kill_players"], true);
             for (int i = 0; i < 5; i++)
                 Assert.Equal(new[] { "jackpot", "one_hit_kill_players" }, Picked().OrderBy(x => x));
+            Set(REPOConfig.ForceModifier["Enable empty_facility"], true);
+            Assert.Equal(new[] { "empty_facility", "one_hit_kill_players" }, Picked().OrderBy(x => x));
         }
 
         [Fact]
