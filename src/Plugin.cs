@@ -603,8 +603,14 @@ namespace REPOConomyMod
             FI_orig.SetValue(__instance, scaled);
             REPOConomyPlugin.EconomyAdjustedValues[id] = scaled;
             REPOConomyPlugin.Logger.LogInfo($"[Economy] {__instance.gameObject.name}: {val:F0} -> {scaled:F0} ({percent:+0.##;-0.##;0}%)");
-            if (REPOConfig.ShowTotalMapValue.Value)
-                REPOConomyPlugin.Logger.LogInfo($"[Economy] Total map value: {REPOConomyPlugin.EconomyAdjustedValues.Values.Sum():F0}");
+        }
+
+        // Last, once the value modifiers have run: the map's valuables as their values now stand.
+        [HarmonyPostfix, HarmonyPriority(Priority.Last)]
+        private static void LogTotalMapValue(ValuableObject __instance)
+        {
+            if (REPOConfig.ShowTotalMapValue.Value && REPOConomyPlugin.ProcessedByEconomy.Contains(__instance.GetInstanceID()))
+                REPOConomyPlugin.Logger.LogInfo($"[Economy] Total map value: {ValuableDirector.instance.valuableList.Where(v => v != null).Sum(v => (float)FI_val.GetValue(v)):F0}");
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using ExitGames.Client.Photon;
 using GameHost;
@@ -35,6 +36,20 @@ namespace REPOConomyMod.Tests
             MinPercent = MaxPercent = 0f;
             Game.Receive(179, sent.Content);
             Assert.Equal((hostEconomy, hostMin, hostMax, true), (CurrentEconomy, MinPercent, MaxPercent, HasEconomy));
+        }
+
+        [Fact]
+        public void TotalMapValueLogIsTheSumOfTheValuesAfterTheValueModifiers()
+        {
+            Set(REPOConfig.ShowTotalMapValue, true);
+            EnableOnlyModifiers(0);
+            Set(REPOConfig.ForceModifier["Enable golden_touch"], true);
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { Game.LoadLevel(3); } finally { Console.SetOut(console); }
+            string last = log.ToString().Split('\n').Last(l => l.Contains("Total map value:")).Trim();
+            Assert.Equal("[Info: REPOConomyPlus] [Economy] Total map value: " + ValuableDirector.instance.valuableList.Sum(v => v.dollarValueCurrent).ToString("F0"), last);
         }
 
         [Fact]
