@@ -314,14 +314,16 @@ namespace REPOConomyMod
             REPOBlackMarketManager.BeginLevelRoll();
             REPOEventManager.PickEvents(level >= REPOConfig.ModifierStartLevel.Value);
             // A challenge's preset economy replaces the roll (ChallengeManager calls ApplyChallengeEconomy).
+            bool forced = false;
             if (!ChallengeManager.TryApplyEconomyPreset())
             {
                 // Seeded as the shop economy is, so the same run seed and level give the same economy.
-                RollEconomy(new System.Random(REPOSeedManager.GetCurrentHash() ^ (level * 19349663) ^ 179179));
+                forced = RollEconomy(new System.Random(REPOSeedManager.GetCurrentHash() ^ (level * 19349663) ^ 179179));
             }
-            // The host's own record of the economy, as clients keep it when the 179 arrives.
+            // The host's own record of the economy, as clients keep it when the 179 arrives; a
+            // forced one is not counted, as forced modifiers and shop economies are not.
             string econId = CurrentCustomEconomy != null ? CurrentCustomEconomy.id : CurrentEconomy.ToString();
-            REPOConomyMod.Stats.REPOStatsManager.EnsureInstance()?.TrackEconomyOccurrence(econId, GetEconomyName(null), GetEconomyFlavor(null), CurrentEconomyColor, level);
+            if (!forced) REPOConomyMod.Stats.REPOStatsManager.EnsureInstance()?.TrackEconomyOccurrence(econId, GetEconomyName(null), GetEconomyFlavor(null), CurrentEconomyColor, level);
             REPOBlackMarketManager.NoteEconomySeen(econId);
             SyncEconomyToClients();
             REPOBlackMarketManager.ConsumePendingBlocksAfterGeneration();
@@ -341,14 +343,15 @@ namespace REPOConomyMod
         /// ("Enable X" / "Enable Custom id" in Force Economies, one of them at random); else the
         /// EconomyChance roll falls to Stable, or picks vanilla or custom (CustomEconomyChance, or
         /// 50/50) and one enabled, unlocked economy of that kind. As for the shop, a black-market
-        /// block stops the economy it names and is spent; nothing left gives Stable.
+        /// block stops the economy it names and is spent; nothing left gives Stable. Returns
+        /// whether a forced entry was picked.
         /// </summary>
-        private static void RollEconomy(System.Random rng)
+        private static bool RollEconomy(System.Random rng)
         {
             if (GetCurrentLevel() < REPOConfig.EventStartLevel.Value || REPOConfig.ForceStableEconomy.Value)
             {
                 SetEconomy(EconomyType.Stable, null);
-                return;
+                return false;
             }
 
             var vanilla = new List<EconomyType>();
@@ -371,7 +374,7 @@ namespace REPOConomyMod
                 if (REPOConfig.UseEventChance.Value && rng.Next(1, 101) > REPOConfig.EventChance.Value)
                 {
                     SetEconomy(EconomyType.Stable, null);
-                    return;
+                    return false;
                 }
                 if (!REPOConfig.DisableVanillaEvents.Value)
                     vanilla.AddRange(((EconomyType[])Enum.GetValues(typeof(EconomyType))).Where(t => t != EconomyType.Stable && IsEconomyUnlocked(t) && REPOConfig.IsEconomyEnabled(t)));
@@ -386,17 +389,18 @@ namespace REPOConomyMod
             while (useCustom && custom.Count > 0)
             {
                 int i = rng.Next(custom.Count);
-                if (forced || !IsEconomyBlocked(custom[i].id, custom[i].name_en)) { SetEconomy(EconomyType.Stable, custom[i]); return; }
+                if (forced || !IsEconomyBlocked(custom[i].id, custom[i].name_en)) { SetEconomy(EconomyType.Stable, custom[i]); return forced; }
                 custom.RemoveAt(i);
             }
             while (!useCustom && vanilla.Count > 0)
             {
                 int i = rng.Next(vanilla.Count);
-                if (forced || !IsEconomyBlocked(vanilla[i])) { SetEconomy(vanilla[i], null); return; }
+                if (forced || !IsEconomyBlocked(vanilla[i])) { SetEconomy(vanilla[i], null); return forced; }
                 vanilla.RemoveAt(i);
             }
             Logger.LogInfo("[Economy] No economy left to pick, using Stable.");
             SetEconomy(EconomyType.Stable, null);
+            return false;
         }
 
         private static bool IsEconomyUnlocked(EconomyType t) => t != EconomyType.NotAssigned

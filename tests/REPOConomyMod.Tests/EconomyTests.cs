@@ -4,6 +4,7 @@ using System.Linq;
 using ExitGames.Client.Photon;
 using GameHost;
 using Photon.Pun;
+using REPOConomyMod.Stats;
 using Xunit;
 using static REPOConomyMod.REPOConomyPlugin;
 
@@ -81,8 +82,10 @@ namespace REPOConomyMod.Tests
         {
             Force("Enable " + EconomyType.TreasureRush);
             Set(REPOConfig.MaxClampLimit, 12f);
+            int counted = REPOStatsManager.EnsureInstance().stats.totalEconomiesTriggered;
             Game.LoadLevel(4);
             Assert.Equal(EconomyType.TreasureRush, CurrentEconomy);
+            Assert.Equal(counted, REPOStatsManager.instance.stats.totalEconomiesTriggered);
             Assert.Equal(12f, MaxPercent);
             Assert.Null(CurrentCustomEconomy);
         }
