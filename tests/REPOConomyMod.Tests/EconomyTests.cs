@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using ExitGames.Client.Photon;
 using GameHost;
 using Photon.Pun;
+using REPOConomyMod.Stats;
 using Xunit;
 using static REPOConomyMod.REPOConomyPlugin;
 
@@ -38,6 +40,20 @@ namespace REPOConomyMod.Tests
         }
 
         [Fact]
+        public void TotalMapValueLogIsTheSumOfTheValuesAfterTheValueModifiers()
+        {
+            Set(REPOConfig.ShowTotalMapValue, true);
+            EnableOnlyModifiers(0);
+            Set(REPOConfig.ForceModifier["Enable golden_touch"], true);
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { Game.LoadLevel(3); } finally { Console.SetOut(console); }
+            string last = log.ToString().Split('\n').Last(l => l.Contains("Total map value:")).Trim();
+            Assert.Equal("[Info: REPOConomyPlus] [Economy] Total map value: " + ValuableDirector.instance.valuableList.Sum(v => v.dollarValueCurrent).ToString("F0"), last);
+        }
+
+        [Fact]
         public void StableBelowStartLevelWithNoRandomEconomyOrALostChance()
         {
             Game.LoadLevel(1);
@@ -66,8 +82,10 @@ namespace REPOConomyMod.Tests
         {
             Force("Enable " + EconomyType.TreasureRush);
             Set(REPOConfig.MaxClampLimit, 12f);
+            int counted = REPOStatsManager.EnsureInstance().stats.totalEconomiesTriggered;
             Game.LoadLevel(4);
             Assert.Equal(EconomyType.TreasureRush, CurrentEconomy);
+            Assert.Equal(counted, REPOStatsManager.instance.stats.totalEconomiesTriggered);
             Assert.Equal(12f, MaxPercent);
             Assert.Null(CurrentCustomEconomy);
         }
