@@ -20,8 +20,9 @@ namespace GameHost
         public static REPOConomyPlugin Plugin { get; private set; }
         public static string ConfigDir { get; private set; }
         public static string DataDir { get; private set; }
-        /// <summary>The data folder of the room's master client, where the events it sent are kept.</summary>
-        public static string HostDataDir { get; private set; }
+        /// <summary>The file in which the room's master client keeps the events it sent (in its data folder).</summary>
+        public static string HostEventsFile { get; private set; }
+        const string SentEventsName = "sent-events.jsonl";
         static GameObject world;
         static Transform prefabs;
         static readonly List<(EnemySetup setup, int difficulty)> enemySetups = new List<(EnemySetup, int)>();
@@ -65,8 +66,7 @@ namespace GameHost
             Directory.CreateDirectory(DataDir);
             Paths.ConfigPath = ConfigDir;
             Application.persistentDataPath = DataDir;
-            HostDataDir = DataDir;
-            PhotonNetwork.SentEventsFile = Path.Combine(DataDir, "sent-events.jsonl");
+            HostEventsFile = PhotonNetwork.SentEventsFile = Path.Combine(DataDir, SentEventsName);
             File.Delete(PhotonNetwork.SentEventsFile);
 
             world = new GameObject("Game");
@@ -107,7 +107,7 @@ namespace GameHost
         /// client: the master client there is actor 1, and the events it sent are read from its data folder.</summary>
         public static void JoinRoom(string hostRoot)
         {
-            HostDataDir = Path.Combine(hostRoot, "data");
+            HostEventsFile = Path.Combine(hostRoot, "data", SentEventsName);
             PhotonNetwork.CurrentRoom = new Photon.Realtime.Room(new Photon.Realtime.Player(1, "Host"));
             PhotonNetwork.LocalPlayer = new Photon.Realtime.Player(2, "Player");
             PhotonNetwork.CurrentRoom.Players[2] = PhotonNetwork.LocalPlayer;
@@ -534,7 +534,7 @@ namespace GameHost
         /// <summary>The event that the room's master client sent as number n arrives, as sent.</summary>
         public static void Deliver(int n)
         {
-            var sent = PhotonNetwork.ReadSentEvent(Path.Combine(HostDataDir, "sent-events.jsonl"), n);
+            var sent = PhotonNetwork.ReadSentEvent(HostEventsFile, n);
             Receive(sent.Code, sent.Content);
         }
 
