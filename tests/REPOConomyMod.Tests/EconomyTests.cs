@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using ExitGames.Client.Photon;
 using GameHost;
@@ -45,11 +44,7 @@ namespace REPOConomyMod.Tests
             Set(REPOConfig.ShowTotalMapValue, true);
             EnableOnlyModifiers(0);
             Set(REPOConfig.ForceModifier["Enable golden_touch"], true);
-            TextWriter console = Console.Out;
-            var log = new StringWriter();
-            Console.SetOut(log);
-            try { Game.LoadLevel(3); } finally { Console.SetOut(console); }
-            string last = log.ToString().Split('\n').Last(l => l.Contains("Total map value:")).Trim();
+            string last = ConsoleOf(() => Game.LoadLevel(3)).Split('\n').Last(l => l.Contains("Total map value:")).Trim();
             Assert.Equal("[Info: REPOConomyPlus] [Economy] Total map value: " + ValuableDirector.instance.valuableList.Sum(v => v.dollarValueCurrent).ToString("F0"), last);
         }
 

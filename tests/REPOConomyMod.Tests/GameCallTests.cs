@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using GameHost;
@@ -104,18 +103,14 @@ namespace REPOConomyMod.Tests
             Game.SetMoreUpgrade("Item Upgrade Player Energy", false);
             Game.SetMoreUpgradesMultiplier(2.5f);
             SemiFunc.StatSetRunCurrency(100);
-            var log = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(log);
-            try
+            string log = ConsoleOf(() =>
             {
                 Game.LoadLevel(3);
                 Game.LoadShop();
-            }
-            finally { Console.SetOut(console); }
+            });
             // ItemBundles' dictionary is empty: the game's items less its blacklist, less MoreUpgrades' disabled one.
             Assert.Equal(new[] { "Item Player Upgrade", "Item Power Crystal", "Item Upgrade Player Health" }, Game.ShopStock().Select(s => s.name).Distinct().OrderBy(n => n));
-            Assert.Contains("'Item Upgrade Player Health' valueMax=6000 specMult=2.5000", log.ToString());
+            Assert.Contains("'Item Upgrade Player Health' valueMax=6000 specMult=2.5000", log);
             int draw = PocketCartPlus.Plugin.Rand.Next();
 
             // With items in ItemBundles' dictionary, the shop's items are those; the level's remembered

@@ -47,6 +47,16 @@ namespace REPOConomyMod.Tests
             Set(REPOConfig.MaxModifierCount, count);
         }
 
+        /// <summary>What the console shows while the action runs (the mod's log goes there).</summary>
+        protected static string ConsoleOf(Action action)
+        {
+            TextWriter console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(log);
+            try { action(); } finally { Console.SetOut(console); }
+            return log.ToString();
+        }
+
         public void Dispose()
         {
             for (int i = restore.Count - 1; i >= 0; i--) restore[i]();
