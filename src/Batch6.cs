@@ -227,7 +227,8 @@ namespace REPOConomyMod
         {
             if (!REPOEventManager.ToughLove) return;
             if (!SemiFunc.RunIsLevel()) return;
-            // This has no host check, so it runs on every client that sees the kill.
+            // Only the host or single player heals, so the heal is applied once.
+            if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             try
             {
                 int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
