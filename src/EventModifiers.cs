@@ -17,6 +17,8 @@ namespace REPOConomyMod
         /// </summary>
         private static Coroutine healthRegenerationCoroutine;
         private static Coroutine toxicAirCoroutine;
+        private static PlayerController healthRegenerationOwner;
+        private static PlayerController toxicAirOwner;
         private static readonly FieldInfo FI_isTumbling = AccessTools.Field(typeof(PlayerTumble), "isTumbling");
 
 
@@ -92,17 +94,23 @@ namespace REPOConomyMod
                 }
             }
 
-            // Starts a loop only if its event is active and no handle is held.
+            // Starts a loop only if its event is active and no handle on a live controller is held.
             if (REPOEventManager.HealthRegeneration)
             {
-                if (healthRegenerationCoroutine == null)
+                if (healthRegenerationCoroutine == null || healthRegenerationOwner == null)
+                {
                     healthRegenerationCoroutine = controller.StartCoroutine(HealthRegenerationCoroutine());
+                    healthRegenerationOwner = controller;
+                }
             }
 
             if (REPOEventManager.ToxicAir)
             {
-                if (toxicAirCoroutine == null)
+                if (toxicAirCoroutine == null || toxicAirOwner == null)
+                {
                     toxicAirCoroutine = controller.StartCoroutine(ToxicAirCoroutine());
+                    toxicAirOwner = controller;
+                }
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Linq;
 using GameHost;
+using UnityEngine;
 using Xunit;
 
 namespace REPOConomyMod.Tests
@@ -29,6 +30,22 @@ namespace REPOConomyMod.Tests
 
             Game.LoadLevel(1);
             Assert.Empty(REPOEventManager.ActiveEvents);
+        }
+
+        [Fact]
+        public void HealthRegenerationHealsTheLocalPlayerOnEveryLevel()
+        {
+            EnableOnlyModifiers(0);
+            Set(REPOConfig.ForceModifier["Enable health_regeneration"], true);
+            // Each level brings a new player controller; the loop starts on each one.
+            foreach (int level in new[] { 2, 3 })
+            {
+                Game.LoadLevel(level);
+                PlayerAvatar player = Game.SpawnPlayer("Alice");
+                player.playerHealth.Hurt(30, false);
+                UnityHost.Tick(400);
+                Assert.Equal(71, Game.PlayerHealthNow(player));
+            }
         }
 
         [Fact]
