@@ -22,13 +22,13 @@ namespace REPOConomyMod
 
             try
             {
-                // 影分身的克隆体死亡 → 从生成列表移除
+                // A dead clone stays in cloneParents, so Patch_ShadowClones_BlockRespawn stops its respawn.
                 int instanceId = __instance.GetInstanceID();
                 // Clones are checked first so a dying clone never produces another clone; without
                 // this every kill would chain into an endless line of half-health copies.
                 if (Patch_ShadowClones.cloneInstanceIDs.Contains(instanceId))
                 {
-                    REPOConomyPlugin.Logger.LogInfo("[ShadowClones] Clone died, removing from spawn list");
+                    REPOConomyPlugin.Logger.LogInfo("[ShadowClones] Clone died");
                     try
                     {
                         Enemy enemy = (Enemy)Patch_ShadowClones.FI_enemy.GetValue(__instance);
@@ -36,7 +36,7 @@ namespace REPOConomyMod
                         {
                             EnemyParent ep = (EnemyParent)Patch_ShadowClones.FI_EnemyParent.GetValue(enemy);
                             if (ep != null && Patch_ShadowClones.cloneParents.Contains(ep))
-                                Patch_ShadowClones.cloneParents.Remove(ep);
+                                REPOConomyPlugin.Logger.LogInfo("[ShadowClones] Clone stays tracked so its respawn is blocked");
                         }
                     }
                     catch (Exception ex)
