@@ -47,23 +47,23 @@ namespace REPOConomyMod
         }
 
         // Each sub-generator reseeds from the level stream → deterministic room/tile/module layout.
-        [HarmonyPatch("StartRoomGeneration", MethodType.Enumerator)]
+        [HarmonyPatch("StartRoomGeneration")]
         [HarmonyPrefix]
         public static void StartRoomGenerationPrefix()
         {
-            // Enumerator prefixes run when the coroutine object is created; the order of these
+            // These prefixes run once when the coroutine object is created; the order of these
             // calls fixes which stream value each step gets.
             Random.InitState(REPOSeedManager.LevelNext());
         }
 
-        [HarmonyPatch("TileGeneration", MethodType.Enumerator)]
+        [HarmonyPatch("TileGeneration")]
         [HarmonyPrefix]
         public static void TileGenerationPrefix()
         {
             Random.InitState(REPOSeedManager.LevelNext());
         }
 
-        [HarmonyPatch("ModuleGeneration", MethodType.Enumerator)]
+        [HarmonyPatch("ModuleGeneration")]
         [HarmonyPrefix]
         public static void ModuleGenerationPrefix()
         {
@@ -78,7 +78,7 @@ namespace REPOConomyMod
         }
 
         // EnemySetup reseeds from the enemy stream.
-        [HarmonyPatch("EnemySetup", MethodType.Enumerator)]
+        [HarmonyPatch("EnemySetup")]
         [HarmonyPrefix]
         public static void EnemySetupPrefix()
         {
