@@ -1,6 +1,7 @@
 using HarmonyLib;
 using Photon.Pun;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -52,8 +53,9 @@ namespace REPOConomyMod
             if (chainDamage < 1) chainDamage = 1;
 
             // Searches a fixed 5-unit radius. A valuable with several colliders can show up more
-            // than once and then take damage once per collider.
+            // than once but takes damage only once.
             Collider[] colliders = Physics.OverlapSphere(__instance.transform.position, 5f);
+            HashSet<ValuableObject> seenValuables = new HashSet<ValuableObject>();
             int hits = 0;
             int skipped = 0;
 
@@ -73,6 +75,7 @@ namespace REPOConomyMod
 
                 ValuableObject nearbyVo = (ValuableObject)FI_ValuableObject.GetValue(nearby);
                 if (nearbyVo == null) continue;
+                if (!seenValuables.Add(nearbyVo)) continue;
 
                 // Не уменьшаем стоимость ценностей, уже находящихся на грузовике (собирается/собрана).
                 if (RoundDirector.instance != null && RoundDirector.instance.dollarHaulList.Contains(nearbyVo.gameObject))
