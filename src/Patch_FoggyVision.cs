@@ -169,6 +169,8 @@ namespace REPOConomyMod
             // With fog off, these distances matter only if something turns fog back on. Then they
             // give a very distant fog.
             RenderSettings.fogEndDistance = 100000f;
+            lastAppliedStartDistance = 0f;
+            lastAppliedEndDistance = 100000f;
 
             if (mainCamera != null)
             {
