@@ -177,9 +177,9 @@ namespace REPOConomyMod
     [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break")]
     public static class Patch_GlassHoard_InstantBreak
     {
-         private static void Postfix(PhysGrabObjectImpactDetector __instance)
+         private static void Postfix(PhysGrabObjectImpactDetector __instance, bool __runOriginal)
          {
-             if (!SemiFunc.RunIsLevel() || !REPOEventManager.GlassHoard || !__instance.isValuable) return;
+             if (!__runOriginal || !SemiFunc.RunIsLevel() || !REPOEventManager.GlassHoard || !__instance.isValuable) return;
              if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
              // Any break on a valuable destroys it at once, on the host only so it happens once.
              __instance.DestroyObject(true, false);
