@@ -24,9 +24,9 @@ namespace REPOConomyMod
                 if (truckText != null)
                 {
                     Vector3 truckPos = truckText.transform.position;
-                    // The grenade appears 1000 units above the truck screen and falls onto the
+                    // The grenade appears a short distance above the truck screen and falls onto the
                     // truck.
-                    Vector3 spawnPos = truckPos + Vector3.up * 1000f;
+                    Vector3 spawnPos = truckPos + Vector3.up * 2f;
 
                     if (GameManager.instance.gameMode == 0) // Singleplayer
                     {
