@@ -627,11 +627,11 @@ namespace REPOConomyMod
         /// </summary>
         private static FieldInfo FI_MasterClient = AccessTools.Field(typeof(Enemy), "MasterClient");
         /// <summary>
-        /// The timer and the flag are static and shared by every enemy. Each enemy's Update adds
-        /// its own deltaTime, so with more enemies the 15-second mark is reached sooner in real
-        /// time.
+        /// The timer and the flag are static and shared by every enemy. The timer advances only
+        /// once per frame, however many enemies update.
         /// </summary>
         private static float freezeTimer = 0f;
+        private static int lastTimerFrame = -1;
         private static bool isFreezePeriod = false;
 
         static void Postfix(Enemy __instance)
@@ -645,6 +645,10 @@ namespace REPOConomyMod
                 if (!isMaster)
                     return;
 
+                if (lastTimerFrame == Time.frameCount)
+                    return;
+                lastTimerFrame = Time.frameCount;
+
                 freezeTimer += Time.deltaTime;
 
                 // Each 15 seconds, freeze for 3 seconds
@@ -657,10 +661,13 @@ namespace REPOConomyMod
 
                     if (isFreezePeriod)
                     {
-                        // Only the enemy whose update crossed the threshold is frozen, not all of
-                        // them.
-                        __instance.Freeze(3f);
-                        REPOConomyPlugin.Logger.LogInfo($"[FrozenEnemies] Froze {__instance.name} for 3 seconds");
+                        // Every enemy in the scene is frozen, not only the one whose update
+                        // crossed the threshold.
+                        foreach (Enemy enemy in UnityEngine.Object.FindObjectsOfType<Enemy>())
+                        {
+                            enemy.Freeze(3f);
+                        }
+                        REPOConomyPlugin.Logger.LogInfo($"[FrozenEnemies] Froze all enemies for 3 seconds");
                     }
                 }
             }

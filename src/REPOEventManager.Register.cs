@@ -23,7 +23,7 @@ namespace REPOConomyMod
             Add("speed_demons", "Speed Demons", "Enemies move 50% faster.", E, B, () => EnemySpeedMultiplier = 1.5f);
             Add("pacifist_mode", "Pacifist Mode", "Enemies lose their target and never chase anyone.", E, VG, () => EnemiesPacifist = true);
             Add("invisible_enemies", "Invisible Enemies", "Enemies are invisible but still hunt you.", E, VB, () => EnemiesInvisible = true);
-            Add("frozen_enemies", "Frozen Enemies", "Every so often an enemy freezes in place for 3 seconds.", E, G, () => FrozenEnemies = true);
+            Add("frozen_enemies", "Frozen Enemies", "Every so often the enemies freeze in place for 3 seconds.", E, G, () => FrozenEnemies = true);
             Add("tiny_enemies", "Tiny Enemies", "Enemies are half their normal size.", E, N, null);
             Add("giant_enemies", "Giant Enemies", "Enemies are 30% bigger.", E, N, null);
             Add("instant_respawn", "Quick Respawn", "Despawned enemies come back in half the time.", E, B, () => InstantRespawn = true);
