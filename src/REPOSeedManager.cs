@@ -186,10 +186,9 @@ namespace REPOConomyMod
         public static void SetRemoteSeed(string seed)
         {
             CurrentSeed = seed;
-            // Unlike InitChannels(GetCurrentHash()), this hashes the plain seed without the level
-            // suffix, so with level-based seeding on, a received seed produces different streams
-            // than the same seed applied locally.
-            int hash = GetDeterministicHashCode(seed);
+            // Like InitChannels(GetCurrentHash()), this includes the level suffix when level-based
+            // seeding is on, so a received seed produces the same streams as when applied locally.
+            int hash = GetCurrentHash();
             
             // Re-init all channels with new seed
             _random = new System.Random(hash);
