@@ -601,8 +601,9 @@ namespace REPOConomyMod {
             Vector3 pos = t.position;
             // "(Clone)" is stripped and positions are rounded to two decimals, so the key matches
             // across peers despite tiny float differences. Two identical valuables at the same
-            // rounded position produce the same key.
-            return $"{valuable.name.Replace("(Clone)", "")}_{pos.x:F2}_{pos.y:F2}_{pos.z:F2}";
+            // rounded position produce the same key. The invariant culture keeps it equal across
+            // regional settings.
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}_{1:F2}_{2:F2}_{3:F2}", valuable.name.Replace("(Clone)", ""), pos.x, pos.y, pos.z);
         }
         
         public static void Reset() {

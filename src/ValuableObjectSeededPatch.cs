@@ -2,6 +2,7 @@ namespace REPOConomyMod;
 
 using HarmonyLib;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 /// <summary>
@@ -23,9 +24,9 @@ public static class ValuableObjectSeededPatch
         // Stripping "(Clone)" keeps the key equal whether the name came from a prefab or an
         // instantiated copy.
         string name = obj.name.Replace("(Clone)", "");
-        // F2 formatting follows the current culture, so peers using a comma decimal separator
-        // would build a different key.
-        return $"{name}_{pos.x:F2}_{pos.y:F2}_{pos.z:F2}";
+        // F2 formatting uses the invariant culture, so peers with any regional settings
+        // build the same key.
+        return string.Format(CultureInfo.InvariantCulture, "{0}_{1:F2}_{2:F2}_{3:F2}", name, pos.x, pos.y, pos.z);
     }
 
     /// <summary>
