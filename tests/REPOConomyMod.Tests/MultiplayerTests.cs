@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using GameHost;
 using Photon.Pun;
@@ -24,6 +25,7 @@ namespace REPOConomyMod.Tests
                 (PhotonNetwork.CurrentRoom, PhotonNetwork.LocalPlayer, GameManager.instance.gameMode) = (new Room(local), local, 0);
             });
             EnableOnlyModifiers(0);
+            Set(REPOConfig.UseLevelBasedSeed, true);
             foreach (string id in new[] { "glass_dividend", "kamikaze_enemies", "shared_pain" })
                 Set(REPOConfig.ForceModifier["Enable " + id], true);
 
@@ -39,12 +41,20 @@ namespace REPOConomyMod.Tests
                 string.Join(",", REPOEventManager.ActiveEvents.Select(e => e.id)));
             Assert.Contains("shared_pain", host.Item6);
 
-            // A client of that room starts the same level and waits for the host's events, as sent.
+            // A client of that room, whose regional settings write a decimal comma, starts the same
+            // level and waits for the host's events, as sent.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            restore.Add(() => CultureInfo.CurrentCulture = culture);
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             Game.JoinRoom(Root);
             Game.LoadLevel(2);
             Assert.False(HasEconomy);
             Assert.Empty(REPOEventManager.ActiveEvents);
             for (int n = first; n < PhotonNetwork.SentEvents.Count; n++) Game.Deliver(n);
+            // The received seed gives the streams that the same seed applied here gives.
+            int received = REPOSeedManager.ShopNext();
+            REPOSeedManager.ApplySeed(REPOSeedManager.CurrentSeed);
+            Assert.Equal(REPOSeedManager.ShopNext(), received);
             Assert.Equal(host, (CurrentEconomy, MinPercent, MaxPercent, REPODifficultyManager.CurrentDifficulty, REPOSeedManager.CurrentSeed,
                 string.Join(",", REPOEventManager.ActiveEvents.Select(e => e.id))));
             Assert.Equal(hostValue, Game.SpawnValuable("Vase", 1000, 1000).dollarValueCurrent);
