@@ -9,10 +9,10 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     /// <summary>
-    /// Shared lookups for the Batch 1 patches. Both helpers return neutral values instead of
-    /// throwing when game state is missing.
+    /// Shared player-health lookups for the event patches. Both helpers return neutral values
+    /// instead of throwing when game state is missing.
     /// </summary>
-    internal static class Batch1MP
+    internal static class PlayerHealthLookup
     {
         /// <summary>
         /// Returns the health of the player closest to pos by squared distance, or null when there
@@ -89,13 +89,13 @@ namespace REPOConomyMod
 
             try
             {
-                var ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                var ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 if (ph == null)
                 {
                     return;
                 }
 
-                var r = Batch1MP.HealthRatio(ph);
+                var r = PlayerHealthLookup.HealthRatio(ph);
                 // Full health gives x1.0 and zero health gives x2.5. Example: ratio 0.4 gives 1 +
                 // 0.6 * 1.5 = 1.9, so 10 damage becomes 19.
                 var mult = 1f + (1f - r) * 1.5f;
@@ -161,7 +161,7 @@ namespace REPOConomyMod
 
             try
             {
-                var ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                var ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 if (ph == null)
                 {
                     return;

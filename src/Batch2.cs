@@ -67,7 +67,7 @@ namespace REPOConomyMod
             // Bleed ticks call Hurt themselves; without this guard every tick would push the
             // window out another 3 seconds and the bleed would never end.
             if (applyingBleed) return;
-            int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+            int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
             if (cur <= 0) return;
             // Each qualifying hit opens or extends a 3 second bleed window from now.
             bleedUntil[__instance.GetInstanceID()] = Time.time + 3f;
@@ -99,15 +99,15 @@ namespace REPOConomyMod
             foreach (var e in snapshot)
             {
                 if (e == null) continue;
-                var en = Batch7Util.FI_Enemy.GetValue(e) as Enemy;
+                var en = EnemyUtil.FI_Enemy.GetValue(e) as Enemy;
                 if (en == null) continue;
-                if (!(bool)Batch7Util.FI_Enemy_HasHealth.GetValue(en)) continue;
-                var eh = Batch7Util.FI_Enemy_Health.GetValue(en) as EnemyHealth;
+                if (!(bool)EnemyUtil.FI_Enemy_HasHealth.GetValue(en)) continue;
+                var eh = EnemyUtil.FI_Enemy_Health.GetValue(en) as EnemyHealth;
                 if (eh == null) continue;
                 int iid = eh.GetInstanceID();
                 float until;
                 if (!Patch_BleedingEnemies_Apply.bleedUntil.TryGetValue(iid, out until) || Time.time > until) continue;
-                int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(eh);
+                int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(eh);
                 if (cur <= 0) continue;
                 // Each tick deals 2.5% of max health, at least 1. A 200 HP enemy bleeds 5 per
                 // second, so one 3 second window gives up to about 15.
@@ -188,8 +188,8 @@ namespace REPOConomyMod
             if (!REPOEventManager.Lootsplosion) return;
             if (!SemiFunc.RunIsLevel()) return;
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            if (!Batch7Util.EnemyDead(__instance)) return;
-            Batch7Util.SpawnEnemyOrbs(__instance, 4, false);
+            if (!EnemyUtil.EnemyDead(__instance)) return;
+            EnemyUtil.SpawnEnemyOrbs(__instance, 4, false);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace REPOConomyMod
                 // Current health is a non-public field reached through reflection. If it fails,
                 // max health stays changed but current health does not, and the error is only
                 // logged.
-                Batch7Util.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
             }
             catch (Exception e) { REPOConomyPlugin.Logger.LogError("[BulkyEnemies] " + e.Message); }
         }
@@ -139,12 +139,12 @@ namespace REPOConomyMod
             foreach (var e in snapshot)
             {
                 if (e == null) continue;
-                var en = Batch7Util.FI_Enemy.GetValue(e) as Enemy;
+                var en = EnemyUtil.FI_Enemy.GetValue(e) as Enemy;
                 if (en == null) continue;
-                if (!(bool)Batch7Util.FI_Enemy_HasHealth.GetValue(en)) continue;
-                var eh = Batch7Util.FI_Enemy_Health.GetValue(en) as EnemyHealth;
+                if (!(bool)EnemyUtil.FI_Enemy_HasHealth.GetValue(en)) continue;
+                var eh = EnemyUtil.FI_Enemy_Health.GetValue(en) as EnemyHealth;
                 if (eh == null) continue;
-                int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(eh);
+                int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(eh);
                 // Dead enemies and those at full health are skipped.
                 if (cur <= 0 || cur >= eh.health) continue;
                 int iid = eh.GetInstanceID();
@@ -156,7 +156,7 @@ namespace REPOConomyMod
                 // capped at 150.
                 int regen = Mathf.Max(1, eh.health / 10);
                 int newCur = Mathf.Min(eh.health, cur + regen);
-                Batch7Util.FI_enemyHealthCurrent.SetValue(eh, newCur);
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(eh, newCur);
             }
         }
     }
@@ -223,13 +223,13 @@ namespace REPOConomyMod
             if (!SemiFunc.RunIsLevel()) return;
             try
             {
-                int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+                int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
                 if (cur <= 0) return;
                 // Random.value is in [0, 1], so this passes about 25% of the time.
                 if (UnityEngine.Random.value >= 0.25f) return;
-                var ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                var ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 // Hits the player nearest to the enemy, whoever the attacker was.
-                Batch2Util.HurtOtherCapped(ph, 5);
+                LegendaryHealthUtil.HurtOtherCapped(ph, 5);
             }
             catch (Exception e) { REPOConomyPlugin.Logger.LogError("[VengefulSparks] " + e.Message); }
         }
@@ -260,7 +260,7 @@ namespace REPOConomyMod
             foreach (var eo in ed.enemiesSpawned)
             {
                 if (eo == null) continue;
-                var e = Batch7Util.FI_Enemy.GetValue(eo) as Enemy;
+                var e = EnemyUtil.FI_Enemy.GetValue(eo) as Enemy;
                 if (e == null || e.CenterTransform == null) continue;
                 if ((e.CenterTransform.position - playerPos).sqrMagnitude > RANGE_SQR) continue;
                 // The attacker itself counts if it is in range.

@@ -84,7 +84,7 @@ namespace REPOConomyMod
                 if (processed.Contains(iid)) return;
                 processed.Add(iid);
                 __instance.health = Mathf.Max(1, __instance.health / 4);
-                Batch7Util.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
             }
             catch (Exception e) { REPOConomyPlugin.Logger.LogError("[GlassCannonEnemies] " + e.Message); }
         }
@@ -179,16 +179,16 @@ namespace REPOConomyMod
             foreach (var e in snapshot)
             {
                 if (e == null) continue;
-                var en = Batch7Util.FI_Enemy.GetValue(e) as Enemy;
+                var en = EnemyUtil.FI_Enemy.GetValue(e) as Enemy;
                 if (en == null) continue;
-                if (!(bool)Batch7Util.FI_Enemy_HasHealth.GetValue(en)) continue;
-                var eh = Batch7Util.FI_Enemy_Health.GetValue(en) as EnemyHealth;
+                if (!(bool)EnemyUtil.FI_Enemy_HasHealth.GetValue(en)) continue;
+                var eh = EnemyUtil.FI_Enemy_Health.GetValue(en) as EnemyHealth;
                 if (eh == null) continue;
-                int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(eh);
+                int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(eh);
                 if (cur <= 0 || cur >= eh.health) continue;
                 // Example: 80 max and 30 current gives 38.
                 int regen = Mathf.Max(1, eh.health / 10);
-                Batch7Util.FI_enemyHealthCurrent.SetValue(eh, Mathf.Min(eh.health, cur + regen));
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(eh, Mathf.Min(eh.health, cur + regen));
             }
         }
     }

@@ -31,7 +31,7 @@ namespace REPOConomyMod
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             try
             {
-                int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+                int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
                 // Only a kill sets off the heal.
                 if (cur > 0) return;
                 int iid = __instance.GetInstanceID();
@@ -45,19 +45,19 @@ namespace REPOConomyMod
                 foreach (var e in snapshot)
                 {
                     if (e == null) continue;
-                    var en = Batch7Util.FI_Enemy.GetValue(e) as Enemy;
+                    var en = EnemyUtil.FI_Enemy.GetValue(e) as Enemy;
                     if (en == null) continue;
-                    if (!(bool)Batch7Util.FI_Enemy_HasHealth.GetValue(en)) continue;
-                    var eh = Batch7Util.FI_Enemy_Health.GetValue(en) as EnemyHealth;
+                    if (!(bool)EnemyUtil.FI_Enemy_HasHealth.GetValue(en)) continue;
+                    var eh = EnemyUtil.FI_Enemy_Health.GetValue(en) as EnemyHealth;
                     if (eh == null) continue;
-                    int ecur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(eh);
+                    int ecur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(eh);
                     // The dead enemy has health 0 or less, so it is skipped here.
                     if (ecur <= 0) continue;
                     // Integer math: 15% of max, at least 1. Example: 120 max gives 18, and 5 max
                     // gives 1.
                     int gain = Mathf.Max(1, eh.health * 15 / 100);
                     // Capped at max health, so the heal never raises the cap.
-                    Batch7Util.FI_enemyHealthCurrent.SetValue(eh, Mathf.Min(eh.health, ecur + gain));
+                    EnemyUtil.FI_enemyHealthCurrent.SetValue(eh, Mathf.Min(eh.health, ecur + gain));
                 }
             }
             catch (Exception e) { REPOConomyPlugin.Logger.LogError("[AdaptiveEnemies] " + e.Message); }
@@ -74,8 +74,8 @@ namespace REPOConomyMod
             if (!REPOEventManager.AdaptiveEnemies) return;
             if (!SemiFunc.RunIsLevel()) return;
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            if (!Batch7Util.EnemyDead(__instance)) return;
-            Batch7Util.SpawnEnemyOrbs(__instance, 1, false);
+            if (!EnemyUtil.EnemyDead(__instance)) return;
+            EnemyUtil.SpawnEnemyOrbs(__instance, 1, false);
         }
     }
 
@@ -106,12 +106,12 @@ namespace REPOConomyMod
             if (!REPOEventManager.VolatileCores) return;
             if (!SemiFunc.RunIsLevel()) return;
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            if (!Batch7Util.EnemyDead(__instance)) return;
+            if (!EnemyUtil.EnemyDead(__instance)) return;
             try
             {
                 // The Enemy is taken from the EnemyParent by reflection. With no center transform
                 // there is no explosion.
-                var en = Batch7Util.FI_Enemy.GetValue(__instance) as Enemy;
+                var en = EnemyUtil.FI_Enemy.GetValue(__instance) as Enemy;
                 if (en == null || en.CenterTransform == null) return;
                 Vector3 center = en.CenterTransform.position;
                 var gd = GameDirector.instance;
@@ -121,7 +121,7 @@ namespace REPOConomyMod
                     if (p == null || p.playerHealth == null) continue;
                     // Squared distances are compared, so 25 stands for 5 m.
                     if ((p.transform.position - center).sqrMagnitude > RANGE_SQR) continue;
-                    Batch2Util.HurtOtherCapped(p.playerHealth, 10);
+                    LegendaryHealthUtil.HurtOtherCapped(p.playerHealth, 10);
                 }
             }
             catch (Exception e) { REPOConomyPlugin.Logger.LogError("[VolatileCores] " + e.Message); }
@@ -176,7 +176,7 @@ namespace REPOConomyMod
                 if (processed.Contains(iid)) return;
                 processed.Add(iid);
                 __instance.health = Mathf.Max(1, Mathf.RoundToInt(__instance.health * 1.5f));
-                Batch7Util.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
             }
             catch (Exception e) { REPOConomyPlugin.Logger.LogError("[ScavengerEnemies] " + e.Message); }
         }
@@ -192,8 +192,8 @@ namespace REPOConomyMod
             if (!REPOEventManager.ScavengerEnemies) return;
             if (!SemiFunc.RunIsLevel()) return;
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            if (!Batch7Util.EnemyDead(__instance)) return;
-            Batch7Util.SpawnEnemyOrbs(__instance, 1, false);
+            if (!EnemyUtil.EnemyDead(__instance)) return;
+            EnemyUtil.SpawnEnemyOrbs(__instance, 1, false);
         }
     }
 
@@ -231,12 +231,12 @@ namespace REPOConomyMod
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             try
             {
-                int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+                int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
                 if (cur > 0) return;
                 int iid = __instance.GetInstanceID();
                 if (counted.Contains(iid)) return;
                 counted.Add(iid);
-                var ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                var ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 // A null result is skipped, for example when no player is found.
                 if (ph != null) ph.HealOther(15, true);
             }

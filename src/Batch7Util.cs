@@ -9,7 +9,7 @@ namespace REPOConomyMod
     /// Reflection helpers for the private enemy and player health fields that the patches read and
     /// write.
     /// </summary>
-    internal static class Batch7Util
+    internal static class EnemyUtil
     {
         public static readonly FieldInfo FI_Enemy = AccessTools.Field(typeof(EnemyParent), "Enemy");
         public static readonly FieldInfo FI_Enemy_Health = AccessTools.Field(typeof(Enemy), "Health");

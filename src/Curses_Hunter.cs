@@ -195,7 +195,7 @@ namespace REPOConomyMod
                     return;
                 }
                 counted.Add(id);
-                PlayerHealth ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                PlayerHealth ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 if (ph != null)
                 {
                     // Goes through HurtOther rather than Hurt, which leaves the damage-taken
@@ -251,7 +251,7 @@ namespace REPOConomyMod
                     return;
                 }
                 // The nearest player takes the recoil, which need not be the attacker.
-                PlayerHealth ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                PlayerHealth ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 if (ph != null)
                 {
                     ph.HurtOther(5, Vector3.zero, false);
@@ -406,7 +406,7 @@ namespace REPOConomyMod
                 return;
             }
             // EnemyRatio divides current health by eh.health; 0.9 or above counts as near full.
-            if (Batch2Util.EnemyRatio(__instance) >= 0.9f)
+            if (LegendaryHealthUtil.EnemyRatio(__instance) >= 0.9f)
             {
                 _damage = Mathf.Max(1, Mathf.RoundToInt(_damage * 0.75f));
             }
@@ -423,8 +423,8 @@ namespace REPOConomyMod
             {
                 return;
             }
-            PlayerHealth ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
-            if (ph != null && Batch1MP.HealthRatio(ph) >= 0.9f)
+            PlayerHealth ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
+            if (ph != null && PlayerHealthLookup.HealthRatio(ph) >= 0.9f)
             {
                 _damage = Mathf.Max(1, Mathf.RoundToInt(_damage * 0.8f));
             }

@@ -13,7 +13,7 @@ namespace REPOConomyMod
     /// <summary>
     /// Shared reflection helpers for private health fields.
     /// </summary>
-    internal static class Batch2Util
+    internal static class LegendaryHealthUtil
     {
         static readonly FieldInfo FI_health = HarmonyLib.AccessTools.Field(typeof(PlayerHealth), "health");
         static readonly FieldInfo FI_maxHealth = HarmonyLib.AccessTools.Field(typeof(PlayerHealth), "maxHealth");
@@ -221,8 +221,8 @@ namespace REPOConomyMod
             }
             try
             {
-                int hp = Batch2Util.GetHealth(__instance);
-                int maxHp = Batch2Util.GetMaxHealth(__instance);
+                int hp = LegendaryHealthUtil.GetHealth(__instance);
+                int maxHp = LegendaryHealthUtil.GetMaxHealth(__instance);
                 if (hp <= 0 || maxHp <= 0)
                 {
                     return;
@@ -340,7 +340,7 @@ namespace REPOConomyMod
                     return;
                 }
                 counted.Add(id);
-                PlayerHealth ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                PlayerHealth ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 if (ph != null)
                 {
                     // HealOther is not the patched Heal method.
@@ -364,7 +364,7 @@ namespace REPOConomyMod
             {
                 return;
             }
-            if (Batch2Util.PlayerRatio(__instance) <= 0.3f)
+            if (LegendaryHealthUtil.PlayerRatio(__instance) <= 0.3f)
             {
                 // Half damage at or below 30% of max health, using PlayerRatio.
                 damage = Mathf.Max(1, Mathf.RoundToInt(damage * 0.5f));
@@ -381,10 +381,10 @@ namespace REPOConomyMod
             {
                 return;
             }
-            PlayerHealth ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
-            // Offense reads Batch1MP.HealthRatio for the player nearest the enemy, which need not
+            PlayerHealth ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
+            // Offense reads PlayerHealthLookup.HealthRatio for the player nearest the enemy, which need not
             // be the attacker.
-            if (ph != null && Batch1MP.HealthRatio(ph) <= 0.3f)
+            if (ph != null && PlayerHealthLookup.HealthRatio(ph) <= 0.3f)
             {
                 _damage = Mathf.Max(1, Mathf.RoundToInt(_damage * 1.5f));
             }
@@ -403,7 +403,7 @@ namespace REPOConomyMod
             }
             // A 0 ratio also counts, so an enemy with non-positive eh.health is always treated as
             // low.
-            if (Batch2Util.EnemyRatio(__instance) <= 0.4f)
+            if (LegendaryHealthUtil.EnemyRatio(__instance) <= 0.4f)
             {
                 _damage = Mathf.Max(1, _damage * 3);
             }
@@ -420,7 +420,7 @@ namespace REPOConomyMod
             {
                 return;
             }
-            if (Batch2Util.LastStandActive())
+            if (LegendaryHealthUtil.LastStandActive())
             {
                 damage = Mathf.Max(1, Mathf.RoundToInt(damage * 0.5f));
             }
@@ -436,7 +436,7 @@ namespace REPOConomyMod
             {
                 return;
             }
-            if (Batch2Util.LastStandActive())
+            if (LegendaryHealthUtil.LastStandActive())
             {
                 _damage = Mathf.Max(1, _damage * 2);
             }
@@ -499,7 +499,7 @@ namespace REPOConomyMod
             {
                 return;
             }
-            if (Batch2Util.EnemyRatio(__instance) >= 0.9f)
+            if (LegendaryHealthUtil.EnemyRatio(__instance) >= 0.9f)
             {
                 _damage = Mathf.Max(1, Mathf.RoundToInt(_damage * 1.5f));
             }
@@ -567,7 +567,7 @@ namespace REPOConomyMod
             {
                 return;
             }
-            PlayerHealth ph = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+            PlayerHealth ph = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
             if (ph == null)
             {
                 return;

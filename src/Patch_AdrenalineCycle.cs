@@ -16,9 +16,9 @@ namespace REPOConomyMod
         private static void Prefix(EnemyHealth __instance, ref int _damage)
         {
             if (!REPOEventManager.AdrenalineCycle || !SemiFunc.RunIsLevel()) return;
-            var local = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+            var local = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
             if (local == null) return;
-            float ratio = Batch1MP.HealthRatio(local);
+            float ratio = PlayerHealthLookup.HealthRatio(local);
             // Full health gives 0.5x, empty gives 1.5x; 40% health gives 1.1x, so 10 becomes 11.
             float mult = Mathf.Clamp(1.5f - ratio, 0.5f, 1.5f);
             _damage = Mathf.Max(1, Mathf.RoundToInt(_damage * mult));

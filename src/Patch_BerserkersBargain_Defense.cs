@@ -14,7 +14,7 @@ namespace REPOConomyMod
         {
             if (!REPOEventManager.BerserkersBargain || !SemiFunc.RunIsLevel() || hurtByHeal) return;
             // Uses the hurt player's own ratio; exactly half health gets no penalty.
-            if (Batch2Util.PlayerRatio(__instance) < 0.5f)
+            if (LegendaryHealthUtil.PlayerRatio(__instance) < 0.5f)
                 damage = Mathf.Max(1, Mathf.RoundToInt(damage * 1.3f));
         }
     }

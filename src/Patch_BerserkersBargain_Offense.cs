@@ -15,8 +15,8 @@ namespace REPOConomyMod
             if (!REPOEventManager.BerserkersBargain || !SemiFunc.RunIsLevel()) return;
             // The nearest player must be below half health; with no player found the hit stays
             // unchanged.
-            var local = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
-            if (local != null && Batch1MP.HealthRatio(local) < 0.5f)
+            var local = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
+            if (local != null && PlayerHealthLookup.HealthRatio(local) < 0.5f)
                 _damage = Mathf.Max(1, Mathf.RoundToInt(_damage * 1.6f));
         }
     }

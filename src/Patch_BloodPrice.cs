@@ -34,8 +34,8 @@ namespace REPOConomyMod
             {
                 int left = (int)FI_healthCurrent.GetValue(__instance);
                 if (left <= 0) return;
-                var target = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
-                Batch2Util.HurtOtherCapped(target, 1);
+                var target = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
+                LegendaryHealthUtil.HurtOtherCapped(target, 1);
             }
             catch (System.Exception e)
             {

@@ -26,7 +26,7 @@ namespace REPOConomyMod
                 // Integer quarter of base health, floor 1: 10 becomes 2 and 3 becomes 1. Current
                 // health is set to match.
                 __instance.health = Mathf.Max(1, __instance.health / 4);
-                Batch7Util.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
             }
             catch (System.Exception e)
             {

@@ -24,11 +24,11 @@ namespace REPOConomyMod
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             try
             {
-                Enemy enemy = Batch7Util.FI_Enemy.GetValue(__instance) as Enemy;
-                if (enemy == null || !(bool)Batch7Util.FI_Enemy_HasHealth.GetValue(enemy)) return;
-                EnemyHealth health = Batch7Util.FI_Enemy_Health.GetValue(enemy) as EnemyHealth;
+                Enemy enemy = EnemyUtil.FI_Enemy.GetValue(__instance) as Enemy;
+                if (enemy == null || !(bool)EnemyUtil.FI_Enemy_HasHealth.GetValue(enemy)) return;
+                EnemyHealth health = EnemyUtil.FI_Enemy_Health.GetValue(enemy) as EnemyHealth;
                 if (health == null) return;
-                int left = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(health);
+                int left = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(health);
                 // A despawn with health left is not a death and deals nothing.
                 if (left > 0) return; // only run when truly dead
 
@@ -46,7 +46,7 @@ namespace REPOConomyMod
                     if (player.playerHealth == null) continue;
                     var offset = player.transform.position - pos;
                     if (offset.sqrMagnitude > RANGE_SQR) continue;
-                    Batch2Util.HurtOtherCapped(player.playerHealth, 10);
+                    LegendaryHealthUtil.HurtOtherCapped(player.playerHealth, 10);
                 }
             }
             catch (System.Exception e)

@@ -40,7 +40,7 @@ namespace REPOConomyMod
                 // Example: 100 becomes 70, and 1 becomes 0.7, which rounds to 1. The floor keeps
                 // max health at least 1.
                 __instance.health = Mathf.Max(1, Mathf.RoundToInt(__instance.health * 0.7f));
-                Batch7Util.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
             }
             catch (Exception e) { REPOConomyPlugin.Logger.LogError("[FrailEnemies] " + e.Message); }
         }

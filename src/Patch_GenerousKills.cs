@@ -14,13 +14,13 @@ namespace REPOConomyMod
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             // Despawn also runs for enemies that leave without dying, so only dead ones can drop
             // an orb.
-            if (!Batch7Util.EnemyDead(__instance)) return;
+            if (!EnemyUtil.EnemyDead(__instance)) return;
 
             // Half of kills drop one extra orb, spawned only by the master client or in single
             // player.
             if (UnityEngine.Random.value < 0.5f)
             {
-                Batch7Util.SpawnEnemyOrbs(__instance, 1, false);
+                EnemyUtil.SpawnEnemyOrbs(__instance, 1, false);
             }
         }
     }

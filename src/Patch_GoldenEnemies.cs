@@ -17,8 +17,8 @@ namespace REPOConomyMod
         {
             if (!REPOEventManager.GoldenEnemies || !SemiFunc.RunIsLevel()) return;
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
-            if (!Batch7Util.EnemyDead(__instance)) return;
-            Batch7Util.SpawnEnemyOrbs(__instance, 1, true);
+            if (!EnemyUtil.EnemyDead(__instance)) return;
+            EnemyUtil.SpawnEnemyOrbs(__instance, 1, true);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace REPOConomyMod
                 processed.Add(id);
                 // Floor 1 keeps a zero base from producing an unkillable 0-HP enemy.
                 __instance.health = Mathf.Max(1, __instance.health * 3);
-                Batch7Util.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
+                EnemyUtil.FI_enemyHealthCurrent.SetValue(__instance, __instance.health);
             }
             catch (System.Exception e)
             {

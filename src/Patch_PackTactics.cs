@@ -31,7 +31,7 @@ namespace REPOConomyMod
             foreach (var ep in spawns.enemiesSpawned)
             {
                 if (ep == null) continue;
-                Enemy enemy = Batch7Util.FI_Enemy.GetValue(ep) as Enemy;
+                Enemy enemy = EnemyUtil.FI_Enemy.GetValue(ep) as Enemy;
                 if (enemy == null || enemy.CenterTransform == null) continue;
                 if ((enemy.CenterTransform.position - plz).sqrMagnitude <= RANGE_SQR)
                     close++;

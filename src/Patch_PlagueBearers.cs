@@ -46,11 +46,11 @@ namespace REPOConomyMod
             {
                 var h = __instance.playerAvatarScript != null ? __instance.playerAvatarScript.GetComponent<PlayerHealth>() : null;
                 if (h == null) return;
-                int left = (int)Batch7Util.FI_playerHealth.GetValue(h);
+                int left = (int)EnemyUtil.FI_playerHealth.GetValue(h);
                 // Writes the health field directly, with no hurt call. It never drops health below
                 // 1, so poison cannot kill.
                 if (left > 1)
-                    Batch7Util.FI_playerHealth.SetValue(h, left - 1);
+                    EnemyUtil.FI_playerHealth.SetValue(h, left - 1);
             }
             catch (System.Exception e)
             {

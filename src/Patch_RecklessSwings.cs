@@ -28,8 +28,8 @@ namespace REPOConomyMod
                 // Killing blows cause no recoil.
                 if (left <= 0) return;
                 int recoil = Mathf.Max(1, Mathf.RoundToInt(_damage * 0.2f));
-                var target = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
-                Batch2Util.HurtOtherCapped(target, recoil);
+                var target = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
+                LegendaryHealthUtil.HurtOtherCapped(target, recoil);
             }
             catch (System.Exception e)
             {

@@ -33,11 +33,11 @@ namespace REPOConomyMod
             foreach (var ep in snapshot)
             {
                 if (ep == null) continue;
-                Enemy enemy = Batch7Util.FI_Enemy.GetValue(ep) as Enemy;
-                if (enemy == null || !(bool)Batch7Util.FI_Enemy_HasHealth.GetValue(enemy)) continue;
-                EnemyHealth health = Batch7Util.FI_Enemy_Health.GetValue(enemy) as EnemyHealth;
+                Enemy enemy = EnemyUtil.FI_Enemy.GetValue(ep) as Enemy;
+                if (enemy == null || !(bool)EnemyUtil.FI_Enemy_HasHealth.GetValue(enemy)) continue;
+                EnemyHealth health = EnemyUtil.FI_Enemy_Health.GetValue(enemy) as EnemyHealth;
                 if (health == null) continue;
-                int left = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(health);
+                int left = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(health);
                 if (left <= 0) continue;
                 try
                 {

@@ -15,7 +15,7 @@ namespace REPOConomyMod
             if (!REPOEventManager.SoftBlows || !SemiFunc.RunIsLevel()) return;
             // Only above half health; at exactly 0.5 the hit is full. With the floor, 3 damage
             // becomes 2.
-            if (Batch2Util.EnemyRatio(__instance) > 0.5f)
+            if (LegendaryHealthUtil.EnemyRatio(__instance) > 0.5f)
                 _damage = Mathf.Max(1, Mathf.RoundToInt(_damage * 0.75f));
         }
     }

@@ -13,8 +13,8 @@ namespace REPOConomyMod
             if (!SemiFunc.RunIsLevel()) return;
             
             // Hits only count as soft-spot hits once the enemy is below half health; the ratio
-            // comes from Batch2Util.
-            if (Batch2Util.EnemyRatio(__instance) < 0.5f)
+            // comes from LegendaryHealthUtil.
+            if (LegendaryHealthUtil.EnemyRatio(__instance) < 0.5f)
             {
                 // Multiplies by 1.3 and rounds, floored at 1, so a 1-damage hit stays 1 and a
                 // 10-damage hit becomes 13.

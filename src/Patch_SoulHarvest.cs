@@ -19,7 +19,7 @@ namespace REPOConomyMod
 
             try
             {
-                int hp = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+                int hp = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
                 // Postfix sees health after the hit; only hits that leave it at zero or below
                 // count as a kill.
                 if (hp > 0) return;
@@ -31,7 +31,7 @@ namespace REPOConomyMod
                 counted.Add(id);
 
                 // Heals whichever player is nearest the enemy, not the one who landed the blow.
-                PlayerHealth player = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                PlayerHealth player = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 if (player != null)
                 {
                     player.HealOther(5, true);

@@ -17,7 +17,7 @@ namespace REPOConomyMod
             {
                 // Runs after Hurt, so this reads health with the hit already applied; a killing
                 // hit never triggers a stumble.
-                int hp = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+                int hp = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
                 if (hp <= 0) return;
 
                 // Only a 15% chance per surviving hit freezes the enemy.

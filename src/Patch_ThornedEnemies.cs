@@ -19,10 +19,10 @@ namespace REPOConomyMod
             if (!REPOEventManager.ThornedEnemies || !SemiFunc.RunIsLevel()) return;
             try
             {
-                int left = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+                int left = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
                 if (left <= 0) return;
-                var target = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
-                Batch2Util.HurtOtherCapped(target, 5);
+                var target = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
+                LegendaryHealthUtil.HurtOtherCapped(target, 5);
             }
             catch (System.Exception e)
             {

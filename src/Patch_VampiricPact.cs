@@ -38,7 +38,7 @@ namespace REPOConomyMod
                 int id = __instance.GetInstanceID();
                 if (counted.Contains(id)) return;
                 counted.Add(id);
-                var target = Batch1MP.GetNearestPlayerHealth(__instance.transform.position);
+                var target = PlayerHealthLookup.GetNearestPlayerHealth(__instance.transform.position);
                 // Fixed 10 HP, given only when a nearest player is found.
                 if (target != null) target.HealOther(10, true);
             }

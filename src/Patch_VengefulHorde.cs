@@ -25,7 +25,7 @@ namespace REPOConomyMod
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             try
             {
-                int cur = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(__instance);
+                int cur = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(__instance);
                 if (cur > 0) return;
                 int id = __instance.GetInstanceID();
                 // Each dead enemy triggers the heal once, since Hurt may run again on a dead
@@ -38,11 +38,11 @@ namespace REPOConomyMod
                 foreach (var ep in director.enemiesSpawned)
                 {
                     if (ep == null) continue;
-                    Enemy enemy = Batch7Util.FI_Enemy.GetValue(ep) as Enemy;
-                    if (enemy == null || !(bool)Batch7Util.FI_Enemy_HasHealth.GetValue(enemy)) continue;
-                    EnemyHealth health = Batch7Util.FI_Enemy_Health.GetValue(enemy) as EnemyHealth;
+                    Enemy enemy = EnemyUtil.FI_Enemy.GetValue(ep) as Enemy;
+                    if (enemy == null || !(bool)EnemyUtil.FI_Enemy_HasHealth.GetValue(enemy)) continue;
+                    EnemyHealth health = EnemyUtil.FI_Enemy_Health.GetValue(enemy) as EnemyHealth;
                     if (health == null) continue;
-                    int l = (int)Batch7Util.FI_enemyHealthCurrent.GetValue(health);
+                    int l = (int)EnemyUtil.FI_enemyHealthCurrent.GetValue(health);
                     // Only living enemies heal; the one just killed is skipped because its health
                     // is 0.
                     if (l <= 0) continue;
@@ -50,7 +50,7 @@ namespace REPOConomyMod
                     // 90, the result is 100.
                     int healAmt = Mathf.Max(1, health.health / 4);
                     int newLeft = Mathf.Min(health.health, l + healAmt);
-                    Batch7Util.FI_enemyHealthCurrent.SetValue(health, newLeft);
+                    EnemyUtil.FI_enemyHealthCurrent.SetValue(health, newLeft);
                 }
             }
             catch (System.Exception e)
