@@ -468,7 +468,7 @@ namespace REPOConomyMod
     }
 
     [HarmonyPatch(typeof(ValuableObject), "DollarValueSetLogic")]
-    public static class Patch_ValueModifiers_Batch1
+    public static class Patch_ValueModifiers
     {
         private static readonly FieldInfo FI_dollarValueSet = AccessTools.Field(typeof(ValuableObject), "dollarValueSet");
         private static readonly FieldInfo FI_DollarValueCurrent = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");

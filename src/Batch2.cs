@@ -7,7 +7,7 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     // ------------------------------------------------------------
-    //  Batch 2 — enemy-modifier events
+    //  Enemy-modifier events
     // ------------------------------------------------------------
 
     [HarmonyPatch(typeof(EnemyHealth), "Hurt")]

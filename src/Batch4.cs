@@ -7,7 +7,7 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     // ------------------------------------------------------------
-    //  Batch 4 — enemy-modifier events
+    //  Enemy-modifier events
     // ------------------------------------------------------------
 
     // Tough Skin: enemies take 0.75x damage.

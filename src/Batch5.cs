@@ -8,7 +8,7 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     // ------------------------------------------------------------
-    //  Batch 5 — offensive chaos events
+    //  Offensive chaos events
     //
     //  Every event here triggers immediate gameplay effects when
     //  active.

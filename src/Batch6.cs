@@ -7,7 +7,7 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     // ------------------------------------------------------------
-    //  Batch 6 — enemy-interaction events
+    //  Enemy-interaction events
     //
     //  Adaptive Foes heals surviving enemies by 15% of their max HP
     //  on each kill, without raising the cap.

@@ -5,7 +5,7 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     // ------------------------------------------------------------
-    //  Batch 15 — Clumsy Enemies
+    //  Clumsy Enemies
     //
     //  Enemies deal 60% of normal damage (0.6x).
     // ------------------------------------------------------------

@@ -8,7 +8,7 @@ namespace REPOConomyMod {
     // Quota-multiplier conditions scale the round's haul goal. The combined
     // multiplier is applied once (guard prevents stacking across extraction points).
     [HarmonyPatch(typeof(ExtractionPoint), "Update")]
-    public static class Patch_EnvExtraction_Batch17 {
+    public static class Patch_EnvExtraction {
         private static readonly System.Reflection.FieldInfo FI_stateTimer   = AccessTools.Field(typeof(ExtractionPoint), "stateTimer");
         private static readonly System.Reflection.FieldInfo FI_rdHaulGoal   = AccessTools.Field(typeof(RoundDirector),    "haulGoal");
         /// <summary>

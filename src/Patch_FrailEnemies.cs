@@ -7,7 +7,7 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     // ------------------------------------------------------------
-    //  Batch 14 — Frail Enemies
+    //  Frail Enemies
     //
     //  Every enemy spawned this level has its max HP reduced by
     //  30% (0.7x), applied once per enemy in EnemyHealth.Awake.

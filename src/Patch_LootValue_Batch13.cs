@@ -10,7 +10,7 @@ namespace REPOConomyMod
     // APPRAISER PENALTIES (Recession, Decay, Worthless Heavies, etc.)
     // -------------------------------------------------------------
     [HarmonyPatch(typeof(ValuableObject), "DollarValueSetLogic")]
-    public static class Patch_LootValue_Batch13
+    public static class Patch_LootValuePenalties
     {
         private static readonly FieldInfo FI_val  = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         private static readonly FieldInfo FI_orig = AccessTools.Field(typeof(ValuableObject), "dollarValueOriginal");
@@ -60,7 +60,7 @@ namespace REPOConomyMod
     // ENGINE IMPLEMENTATIONS (Crumbling, Leaky, Spoilage, Volatile)
     // -------------------------------------------------------------
     [HarmonyPatch(typeof(EnemyDirector), "Update")]
-    public static class Patch_LootDecay_Batch13
+    public static class Patch_LootDecay
     {
         private static readonly FieldInfo FI_val  = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         private static float crumbleTimer = 0f, leakyTimer = 0f, spoilTimer = 0f, volatileTimer = 0f;

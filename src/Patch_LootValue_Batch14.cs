@@ -10,7 +10,7 @@ namespace REPOConomyMod
     // LOOT VALUE ADJUSTERS (Windfall, Lightweight Premium, Hidden Gems)
     // -------------------------------------------------------------
     [HarmonyPatch(typeof(ValuableObject), "DollarValueSetLogic")]
-    public static class Patch_LootValue_Batch14
+    public static class Patch_LootValueWindfalls
     {
         private static readonly FieldInfo FI_val  = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         private static readonly FieldInfo FI_orig = AccessTools.Field(typeof(ValuableObject), "dollarValueOriginal");
@@ -60,7 +60,7 @@ namespace REPOConomyMod
     // CONTINUOUS GAINS (Golden Cart, Surge Demand)
     // -------------------------------------------------------------
     [HarmonyPatch(typeof(EnemyDirector), "Update")]
-    public static class Patch_LootGain_Batch14
+    public static class Patch_LootGain
     {
         private static readonly FieldInfo FI_val  = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         private static float cartTimer = 0f, heldTimer = 0f;

@@ -44,7 +44,7 @@ namespace REPOConomyMod {
 
     // Worn Edges (×0.9), Lightweight Tax (×0.75 if <2kg), Misfortune (×0.6 at 15%).
     [HarmonyPatch(typeof(ValuableObject), "DollarValueSetLogic")]
-    public static class Patch_LootValue_Batch15 {
+    public static class Patch_LootValueTaxes {
         /// <summary>
         /// These three fields are private on ValuableObject, so both the current and the original
         /// value are written by reflection.
@@ -99,7 +99,7 @@ namespace REPOConomyMod {
 
     // Fading Fortune (−0.5% every 15s) + Handling Fee (−10% on first grab). Server-side scaling.
     [HarmonyPatch(typeof(EnemyDirector), "Update")]
-    public static class Patch_LootDecay_Batch15 {
+    public static class Patch_LootFadeAndFee {
         private static readonly System.Reflection.FieldInfo FI_val = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         private static float fadeTimer = 0f;
         private static HashSet<int> feeApplied = new HashSet<int>();

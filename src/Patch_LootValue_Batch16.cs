@@ -9,13 +9,13 @@ namespace REPOConomyMod {
     // Risk Premium (×1.5), Slow Inflation baseline (×0.65), Liquidation Sale baseline (×1.3),
     // Lucky Dip (15% ×4/15% ×0.1).
     [HarmonyPatch(typeof(ValuableObject), "DollarValueSetLogic")]
-    public static class Patch_LootValue_Batch16 {
+    public static class Patch_LootValueGambles {
         private static readonly System.Reflection.FieldInfo FI_val = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         private static readonly System.Reflection.FieldInfo FI_orig = AccessTools.Field(typeof(ValuableObject), "dollarValueOriginal");
         private static readonly System.Reflection.FieldInfo FI_set = AccessTools.Field(typeof(ValuableObject), "dollarValueSet");
         /// <summary>
-        /// Kept separate from the Batch15 set so both batches can scale the same valuable once
-        /// each.
+        /// Kept separate from Patch_LootValueTaxes' set so both passes can scale the same valuable
+        /// once each.
         /// </summary>
         private static HashSet<int> processed = new HashSet<int>();
 
@@ -36,7 +36,7 @@ namespace REPOConomyMod {
                 if (REPOEventManager.RiskPremium) val *= 1.5f;
                 if (REPOEventManager.LiquidationSale) val *= 1.3f;
                 // Slow Inflation starts at ×0.65 and Liquidation Sale at ×1.3 because the
-                // ten-second ticks in Patch_LootTrade_Batch16 later push the values the other way.
+                // ten-second ticks in Patch_LootTrade later push the values the other way.
                 if (REPOEventManager.SlowInflation) val *= 0.65f;
                 if (REPOEventManager.Counterweight) {
                     var pg = __instance.GetComponent<PhysGrabObject>();
@@ -59,7 +59,7 @@ namespace REPOConomyMod {
 
     // Slow Inflation (+1%) / Liquidation Sale (−0.5%) — server-side scaling every 10s.
     [HarmonyPatch(typeof(EnemyDirector), "Update")]
-    public static class Patch_LootTrade_Batch16 {
+    public static class Patch_LootTrade {
         private static readonly System.Reflection.FieldInfo FI_val = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         /// <summary>
         /// Each timer keeps its own remainder, so the two conditions tick on their own schedules.

@@ -5,7 +5,7 @@ using REPOConomyMod;
 namespace REPOConomyMod
 {
     // ------------------------------------------------------------
-    //  Batch 12 — Soft Targets: enemies take 1.5x damage from any source
+    //  Soft Targets: enemies take 1.5x damage from any source
     // ------------------------------------------------------------
 
     [HarmonyPatch(typeof(EnemyHealth), "Hurt")]

@@ -10,7 +10,7 @@ namespace REPOConomyMod
     // LOOT VALUE ADJUSTERS (Bonanza, Pristine, Lucky Strike, etc.)
     // -------------------------------------------------------------
     [HarmonyPatch(typeof(ValuableObject), "DollarValueSetLogic")]
-    public static class Patch_LootValue_Batch12
+    public static class Patch_LootValueBonuses
     {
         private static readonly FieldInfo FI_val  = AccessTools.Field(typeof(ValuableObject), "dollarValueCurrent");
         private static readonly FieldInfo FI_orig = AccessTools.Field(typeof(ValuableObject), "dollarValueOriginal");
