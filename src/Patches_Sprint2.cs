@@ -5,7 +5,7 @@ using Photon.Pun;
 
 namespace REPOConomyMod
 {
-    // ---------- #2 VITAL HAUL — grab valuables to heal ------------------------
+    // ---------- VITAL HAUL — grab valuables to heal ---------------------------
     [HarmonyPatch(typeof(PlayerController), "Update")]
     public static class Patch_VitalHaul
     {
@@ -58,7 +58,7 @@ namespace REPOConomyMod
         }
     }
 
-    // ---------- #7 OFF GRID — hidden map value markers -----------------------
+    // ---------- OFF GRID — hidden map value markers --------------------------
     [HarmonyPatch(typeof(PlayerController), "Update")]
     public static class Patch_OffGridMap
     {
@@ -84,7 +84,7 @@ namespace REPOConomyMod
         }
     }
 
-    // ---------- #10 BATTLE-HARDENED — value break resistance -----------------
+    // ---------- BATTLE-HARDENED — value break resistance --------------------
     [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break")]
     public static class Patch_BattleHardened
     {
