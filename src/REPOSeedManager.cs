@@ -186,19 +186,9 @@ namespace REPOConomyMod
         public static void SetRemoteSeed(string seed)
         {
             CurrentSeed = seed;
-            // Like InitChannels(GetCurrentHash()), this includes the level suffix when level-based
-            // seeding is on, so a received seed produces the same streams as when applied locally.
-            int hash = GetCurrentHash();
-            
-            // Re-init all channels with new seed
-            _random = new System.Random(hash);
-            _shopRandom = new System.Random(hash + 999);
-            _levelRandom = new System.Random(hash + 1337);
-            _mapRandom = new System.Random(hash + 777);
-            _enemyRandom = new System.Random(hash + 666);
-            _valuableRandom = new System.Random(hash + 555);
-            _truckRandom = new System.Random(hash + 444);
-            _objectRandom = new System.Random(hash + 333);
+            // As ApplySeed does: the hash includes the level suffix when level-based seeding is on,
+            // so a received seed produces the same streams as when applied locally.
+            InitChannels(GetCurrentHash());
             
             REPOConomyPlugin.Logger.LogInfo($"[SeedManager] 📡 Received remote seed: {CurrentSeed}");
         }
