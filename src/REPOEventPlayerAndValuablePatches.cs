@@ -596,15 +596,9 @@ namespace REPOConomyMod {
             return UnityEngine.Object.FindObjectsOfType<ValuableObject>().Where(v => v != null).ToList();
         }
 
-        static string GetStableLotteryKey(ValuableObject valuable) {
-            Transform t = valuable.transform;
-            Vector3 pos = t.position;
-            // "(Clone)" is stripped and positions are rounded to two decimals, so the key matches
-            // across peers despite tiny float differences. Two identical valuables at the same
-            // rounded position produce the same key. The invariant culture keeps it equal across
-            // regional settings.
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}_{1:F2}_{2:F2}_{3:F2}", valuable.name.Replace("(Clone)", ""), pos.x, pos.y, pos.z);
-        }
+        // The same name-and-position key that seeds a valuable's price, so it matches across
+        // peers. Two identical valuables at the same rounded position produce the same key.
+        static string GetStableLotteryKey(ValuableObject valuable) => ValuableObjectSeededPatch.GetDeterministicKey(valuable);
         
         public static void Reset() {
             processedByLottery.Clear();

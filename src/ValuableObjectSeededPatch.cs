@@ -18,7 +18,7 @@ public static class ValuableObjectSeededPatch
     /// Deterministic key: object name + world position rounded to 2 decimal places
     /// (e.g. "Thing_3.14_-2.50_7.00").
     /// </summary>
-    private static string GetDeterministicKey(ValuableObject obj)
+    internal static string GetDeterministicKey(ValuableObject obj)
     {
         Vector3 pos = obj.transform.position;
         // Stripping "(Clone)" keeps the key equal whether the name came from a prefab or an
