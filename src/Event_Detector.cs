@@ -22,27 +22,14 @@ namespace REPOConomyMod
 
             try
             {
-                // A dead clone stays in cloneParents, so Patch_ShadowClones_BlockRespawn stops its respawn.
                 int instanceId = __instance.GetInstanceID();
                 // Clones are checked first so a dying clone never produces another clone; without
                 // this every kill would chain into an endless line of half-health copies.
                 if (Patch_ShadowClones.cloneInstanceIDs.Contains(instanceId))
                 {
-                    REPOConomyPlugin.Logger.LogInfo("[ShadowClones] Clone died");
-                    try
-                    {
-                        Enemy enemy = (Enemy)Patch_ShadowClones.FI_enemy.GetValue(__instance);
-                        if (enemy != null)
-                        {
-                            EnemyParent ep = (EnemyParent)Patch_ShadowClones.FI_EnemyParent.GetValue(enemy);
-                            if (ep != null && Patch_ShadowClones.cloneParents.Contains(ep))
-                                REPOConomyPlugin.Logger.LogInfo("[ShadowClones] Clone stays tracked so its respawn is blocked");
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        REPOConomyPlugin.Logger.LogError("[ShadowClones] Error removing clone: " + ex.Message);
-                    }
+                    // A dead clone stays in cloneParents, so Patch_ShadowClones_BlockRespawn stops
+                    // its respawn.
+                    REPOConomyPlugin.Logger.LogInfo("[ShadowClones] Clone died; it stays tracked so its respawn is blocked");
                     return;
                 }
 
