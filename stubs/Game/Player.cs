@@ -19,11 +19,11 @@ public class PlayerAvatar : MonoBehaviour
     private string playerName;
     internal string steamID;
     private Rigidbody rb;
-    private PlayerTumble tumble;
-    private float upgradeTumbleClimb;
-    private float upgradeTumbleWings;
-    private float upgradeDeathHeadBattery;
-    private float upgradeCrouchRest;
+    internal PlayerTumble tumble;
+    internal float upgradeTumbleClimb;
+    internal float upgradeTumbleWings;
+    internal float upgradeDeathHeadBattery;
+    internal float upgradeCrouchRest;
     private Vector3 clientPosition;
     private Vector3 clientPositionCurrent;
     private Quaternion clientRotation;
@@ -56,29 +56,42 @@ public class PlayerController : MonoBehaviour
     public PlayerAvatar playerAvatarScript;
     public Rigidbody rb;
     public bool DebugDisableOvercharge;
-    public float MoveSpeed;
-    public float SprintSpeed;
-    public float CrouchSpeed;
+    // The prefab's plain base values, before any upgrade.
+    public float MoveSpeed = 1f;
+    public float SprintSpeed = 2f;
+    public float CrouchSpeed = 0.5f;
     public float SprintSpeedUpgrades;
     public float MoveFriction;
     public float JumpForce;
     public float CustomGravity;
-    public float EnergyStart;
-    public float EnergyCurrent;
+    public float EnergyStart = 100f;
+    public float EnergyCurrent = 100f;
     public float EnergySprintDrain;
-    private int JumpExtra;
+    internal int JumpExtra;
     private bool JumpImpulse;
     private Vector3 VelocityRelative;
     private Vector3 VelocityRelativeNew;
     private float playerOriginalMoveSpeed;
-    private float playerOriginalSprintSpeed;
+    internal float playerOriginalSprintSpeed;
     private float playerOriginalCrouchSpeed;
     private float playerOriginalCustomGravity;
     private float sprintRechargeTime;
     private float sprintRechargeAmount;
 
     private void Start() { }
-    private IEnumerator LateStart() { yield break; }
+    // The game's part that the mod's postfixes build on: each upgrade level's unscaled bonus.
+    private IEnumerator LateStart()
+    {
+        string id = playerAvatarScript.steamID;
+        EnergyStart += 10f * StatsManager.instance.playerUpgradeStamina.GetValueOrDefault(id);
+        EnergyCurrent = EnergyStart;
+        int speed = StatsManager.instance.playerUpgradeSpeed.GetValueOrDefault(id);
+        SprintSpeed += speed;
+        SprintSpeedUpgrades += speed;
+        playerOriginalSprintSpeed += speed;
+        JumpExtra += StatsManager.instance.playerUpgradeExtraJump.GetValueOrDefault(id);
+        yield break;
+    }
     private void Update() { }
     private void FixedUpdate() { }
     public void AntiGravity(float _timer) { }
@@ -93,7 +106,12 @@ public class PlayerHealth : MonoBehaviour
     internal int maxHealth = 100;
 
     private void Awake() { }
-    private IEnumerator Fetch() { yield break; }
+    // The game's part that the mod's postfix builds on: 100 HP and 20 per health upgrade.
+    private IEnumerator Fetch()
+    {
+        health = maxHealth = 100 + 20 * StatsManager.instance.playerUpgradeHealth.GetValueOrDefault(playerAvatar.steamID);
+        yield break;
+    }
     private void Update() { }
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { health -= damage; }
     public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) { }
@@ -109,7 +127,7 @@ public class PlayerTumble : MonoBehaviour
     private PhysGrabObject physGrabObject;
     private bool isTumbling;
     private float impactHurtTimer;
-    private int tumbleLaunch;
+    internal int tumbleLaunch;
 
     private void SetupDone() { }
     private void BreakImpact() { }

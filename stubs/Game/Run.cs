@@ -154,19 +154,36 @@ public class StatsManager : MonoBehaviour
 
 public class PunManager : MonoBehaviour
 {
-    // The health upgrade's result is only seen here: each level adds 20 max HP.
-    public void UpdateHealthRightAway(string _steamID, int value) { var health = SemiFunc.PlayerAvatarGetFromSteamID(_steamID)?.playerHealth; if (health != null) health.maxHealth += 20 * value; }
-    public void UpdateEnergyRightAway(string _steamID, int value) { }
-    public void UpdateExtraJumpRightAway(string _steamID, int value) { }
-    public void UpdateTumbleLaunchRightAway(string _steamID, int value) { }
-    public void UpdateSprintSpeedRightAway(string _steamID, int value) { }
-    public void UpdateGrabStrengthRightAway(string _steamID, int value) { }
-    public void UpdateGrabRangeRightAway(string _steamID, int value) { }
-    public void UpdateThrowStrengthRightAway(string _steamID, int value) { }
-    public void UpdateCrouchRestRightAway(string _steamID, int value) { }
-    public void UpdateTumbleWingsRightAway(string _steamID, int value) { }
-    public void UpdateTumbleClimbRightAway(string _steamID, int value) { }
-    public void UpdateDeathHeadBatteryRightAway(string _steamID, int value) { }
+    // The game's part that the mod's prefixes take back: each level's unscaled bonus, on that
+    // player (the controller's values on the local player alone).
+    static PlayerAvatar Avatar(string _steamID) => SemiFunc.PlayerAvatarGetFromSteamID(_steamID);
+    static PlayerController Controller(string _steamID) => Avatar(_steamID) == PlayerAvatar.instance ? PlayerController.instance : null;
+
+    public void UpdateHealthRightAway(string _steamID, int value)
+    {
+        var health = Avatar(_steamID)?.playerHealth;
+        if (health == null) return;
+        health.maxHealth += 20 * value;
+        if (health.playerAvatar == PlayerAvatar.instance) health.Heal(20 * value, false);
+    }
+    public void UpdateEnergyRightAway(string _steamID, int value) { var c = Controller(_steamID); if (c) c.EnergyCurrent = c.EnergyStart += 10 * value; }
+    public void UpdateExtraJumpRightAway(string _steamID, int value) { var c = Controller(_steamID); if (c) c.JumpExtra += value; }
+    public void UpdateTumbleLaunchRightAway(string _steamID, int value) { var t = Avatar(_steamID)?.tumble; if (t) t.tumbleLaunch += value; }
+    public void UpdateSprintSpeedRightAway(string _steamID, int value)
+    {
+        var c = Controller(_steamID);
+        if (!c) return;
+        c.SprintSpeed += value;
+        c.SprintSpeedUpgrades += value;
+        c.playerOriginalSprintSpeed += value;
+    }
+    public void UpdateGrabStrengthRightAway(string _steamID, int value) { var g = Avatar(_steamID)?.physGrabber; if (g) g.grabStrength += 0.2f * value; }
+    public void UpdateGrabRangeRightAway(string _steamID, int value) { var g = Avatar(_steamID)?.physGrabber; if (g) g.grabRange += value; }
+    public void UpdateThrowStrengthRightAway(string _steamID, int value) { var g = Avatar(_steamID)?.physGrabber; if (g) g.throwStrength += 0.3f * value; }
+    public void UpdateCrouchRestRightAway(string _steamID, int value) { var a = Avatar(_steamID); if (a) a.upgradeCrouchRest += value; }
+    public void UpdateTumbleWingsRightAway(string _steamID, int value) { var a = Avatar(_steamID); if (a) a.upgradeTumbleWings += value; }
+    public void UpdateTumbleClimbRightAway(string _steamID, int value) { var a = Avatar(_steamID); if (a) a.upgradeTumbleClimb += value; }
+    public void UpdateDeathHeadBatteryRightAway(string _steamID, int value) { var a = Avatar(_steamID); if (a) a.upgradeDeathHeadBattery += value; }
 }
 
 public class MoonUI : MonoBehaviour

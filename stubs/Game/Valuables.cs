@@ -154,8 +154,10 @@ public class PhysGrabber : MonoBehaviour
     public PlayerAvatar playerAvatar;
     public bool isLocal;
     public bool grabbed;
-    public float grabRange;
-    public float grabStrength;
+    // The prefab's plain base values (the mod's long_reach comment: a range of 4, a strength of 2);
+    // the throw strength holds the upgrades' bonus alone, as the mod's arm-strength modifiers read 0 as no upgrades.
+    public float grabRange = 4f;
+    public float grabStrength = 2f;
     public float throwStrength;
     private PhysGrabObject grabbedPhysGrabObject;
     private float grabDisableTimer;
@@ -167,7 +169,15 @@ public class PhysGrabber : MonoBehaviour
     private float physGrabBeamOverchargeDecreaseCooldown;
     private float physGrabBeamOverchargeInitialBoostCooldown;
 
-    private IEnumerator LateStart() { yield break; }
+    // The game's part that the mod's postfix builds on: each upgrade level's unscaled bonus.
+    private IEnumerator LateStart()
+    {
+        string id = playerAvatar.steamID;
+        grabStrength += 0.2f * StatsManager.instance.playerUpgradeStrength.GetValueOrDefault(id);
+        grabRange += StatsManager.instance.playerUpgradeRange.GetValueOrDefault(id);
+        throwStrength += 0.3f * StatsManager.instance.playerUpgradeThrow.GetValueOrDefault(id);
+        yield break;
+    }
     private void Update() { }
     private void FixedUpdate() { }
     private void PhysGrabStarted() { }

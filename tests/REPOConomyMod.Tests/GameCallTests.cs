@@ -80,14 +80,26 @@ namespace REPOConomyMod.Tests
         }
 
         [Fact]
-        public void UpgradeMultiplierScalesWhatAnUpgradeAdds()
+        public void UpgradeMultiplierScalesWhatAnUpgradeAddsAndWhatAPlayerStartsWith()
         {
-            Set(REPOConfig.GlobalUpgradesMultiplier, 2f);
-            Game.LoadLevel(1);
+            // At 0.5 each level is worth half the game's bonus, on top of the prefab's base values.
+            EnableOnlyModifiers(0);
+            Set(REPOConfig.GlobalUpgradesMultiplier, 0.5f);
+            Game.LoadLevel(2);
             PlayerAvatar player = Game.SpawnPlayer("Ann");
-            Game.BuyUpgrade("Health", player);
-            Assert.Equal(140, Game.Get<int>(player.playerHealth, "maxHealth"));
+            foreach (string kind in new[] { "Health", "Health", "Health", "Stamina", "Speed", "Strength", "Range", "Throw", "ExtraJump", "ExtraJump", "Launch", "TumbleClimb" })
+                Game.BuyUpgrade(kind, player);
+            const string upgraded = "130 105 2.5 2.1 4.5 0.15 1 0 0.5";
+            Assert.Equal(upgraded, Values(player));
+            Game.LoadLevel(3);
+            Assert.Equal(upgraded, Values(Game.SpawnPlayer("Ann")));
         }
+
+        // Max health, energy, sprint, grab strength, range, throw, extra jumps, tumble launch, climb.
+        static string Values(PlayerAvatar p) => string.Join(" ", new object[] { Game.Get<int>(p.playerHealth, "maxHealth"),
+            PlayerController.instance.EnergyStart, PlayerController.instance.SprintSpeed, p.physGrabber.grabStrength, p.physGrabber.grabRange,
+            p.physGrabber.throwStrength, Game.Get<int>(PlayerController.instance, "JumpExtra"), Game.Get<int>(p.GetComponent<PlayerTumble>(), "tumbleLaunch"),
+            Game.Get<float>(p, "upgradeTumbleClimb") }.Select(v => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.##}", v)));
 
         [Fact]
         public void OtherModsShapeTheShopAndTheirRandomIsReseededFromTheRun()
