@@ -210,6 +210,9 @@ namespace GameHost
             Set(run, "moonLevelChanged", moon != Get<int>(run, "moonLevel"));
             Set(run, "moonLevel", moon);
             UnityHost.Tick();
+            // The level's fog (the mod's FoggyVision example), then the environment's setup.
+            (RenderSettings.fog, RenderSettings.fogStartDistance, RenderSettings.fogEndDistance) = (true, 20f, 80f);
+            Call(new GameObject("Environment").AddComponent<EnvironmentDirector>(), "Setup");
 
             Transform scene = new GameObject("Level").transform;
             for (int size = 0; size < 7; size++)
@@ -241,6 +244,8 @@ namespace GameHost
             Call(generator, "GenerateDone");
             generator.Generated = true;
             UnityHost.Tick(2);
+            // The round starts with a haul goal of the vanilla 0.7 (the mod's LevelScalingMod) of the valuables' total.
+            Call(RoundDirector.instance, "StartRoundLogic", Mathf.RoundToInt(director.valuableList.Sum(v => v.dollarValueCurrent) * 0.7f));
         }
 
         /// <summary>The level's director starts from the scene's setups (the mod shuffles them in
@@ -297,17 +302,32 @@ namespace GameHost
                 Set(attributes, "itemName", stock[i].itemName);
                 attributes.GetValue();
             }
+            Transform stand = new GameObject("Upgrade Stand").AddComponent<UpgradeStand>().transform;
+            stand.position = new Vector3(0f, 0f, 4f);
+            foreach (Item upgrade in StatsManager.instance.itemDictionary.Values.Where(i => i.itemType == SemiFunc.itemType.item_upgrade))
+                UnityEngine.Object.Instantiate(upgrade.prefab.Prefab, stand.position + new Vector3(stand.childCount, 0f, 0f), Quaternion.identity).transform.SetParent(stand);
             UnityHost.Tick(2);
         }
 
-        /// <summary>An extraction completes with this haul: it goes to the run's haul and, in
-        /// thousands, to its currency.</summary>
-        public static void Extract(int haul)
+        /// <summary>An extraction with this haul: the point is clicked and walks through its states
+        /// (the tax return where it applies) to completion, a frame each; its haul then goes to the
+        /// run's haul and, in thousands, to its currency.</summary>
+        public static void Extract(int haul, bool taxReturn = false)
         {
             ExtractionPoint point = new GameObject("Extraction Point").AddComponent<ExtractionPoint>();
-            Set(point, "stateStart", true);
+            Set(RoundDirector.instance, "extractionPointCurrent", point);
             Set(point, "extractionHaul", haul);
-            Call(point, "StateComplete");
+            Set(point, "taxReturn", taxReturn);
+            point.OnClick();
+            foreach (var state in new[] { ExtractionPoint.State.Warning, ExtractionPoint.State.Extracting, ExtractionPoint.State.TaxReturn, ExtractionPoint.State.Complete })
+            {
+                if (state == ExtractionPoint.State.TaxReturn && !taxReturn) continue;
+                Set(point, "currentState", state);
+                Set(point, "stateStart", true);
+                Call(point, "State" + state);
+                UnityHost.Tick();
+            }
+            haul = Get<int>(point, "extractionHaul");
             var runStats = StatsManager.instance.runStats;
             runStats["totalHaul"] = runStats.GetValueOrDefault("totalHaul") + haul;
             SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + haul / 1000);
@@ -316,7 +336,7 @@ namespace GameHost
 
         /// <summary>The items on the shop's shelves and their prices.</summary>
         public static List<(string name, int price)> ShopStock() =>
-            UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Select(a => (a.item.itemName, Get<int>(a, "value"))).ToList();
+            UnityEngine.Object.FindObjectsOfType<ItemAttributes>().Where(a => !a.GetComponentInParent<UpgradeStand>()).Select(a => (a.item.itemName, Get<int>(a, "value"))).ToList();
 
         // The other plug-ins' stand-ins (stubs/Plugins) by GUID: the assembly BepInEx would load for each.
         static readonly Dictionary<string, string> PluginAssemblies = new Dictionary<string, string>
@@ -407,10 +427,16 @@ namespace GameHost
 
         static ValuableObject AddValuable(GameObject go, float min, float max)
         {
-            go.AddComponent<PhysGrabObject>();
+            Set(go.AddComponent<PhysGrabObject>(), "isValuable", true);
             ValuableObject valuable = go.AddComponent<ValuableObject>();
             Set(valuable, "photonView", go.AddComponent<PhotonView>());
             valuable.valuePreset = NewValue(min, max);
+            PhysGrabObjectImpactDetector detector = go.AddComponent<PhysGrabObjectImpactDetector>();
+            detector.isValuable = true;
+            Set(detector, "valuableObject", valuable);
+            // Its colliders: the body's and a part's.
+            go.AddComponent<Collider>();
+            new GameObject("Part", typeof(Collider)).transform.SetParent(go.transform, false);
             return valuable;
         }
 
@@ -479,6 +505,8 @@ namespace GameHost
             PlayerTumble tumble = go.AddComponent<PlayerTumble>();
             tumble.playerAvatar = avatar;
             Set(avatar, "tumble", tumble);
+            go.AddComponent<PlayerDeathHead>().playerAvatar = avatar;
+            avatar.physGrabber.isLocal = local;
             if (local)
             {
                 PlayerAvatar.instance = avatar;
@@ -497,6 +525,54 @@ namespace GameHost
             UnityHost.Tick();
             return avatar;
         }
+
+        /// <summary>An impact on a valuable (light, medium or heavy) at its position.</summary>
+        public static void Hit(ValuableObject valuable, string impact)
+        {
+            Call(valuable.GetComponent<PhysGrabObjectImpactDetector>(), "Impact" + char.ToUpper(impact[0]) + impact.Substring(1), 1f, valuable.transform.position);
+            UnityHost.Tick();
+        }
+
+        /// <summary>A player grabs a valuable: the grabber holds it, then the object's and the grabber's grab starts.</summary>
+        public static void Grab(PlayerAvatar player, ValuableObject valuable)
+        {
+            PhysGrabObject grabbed = valuable.GetComponent<PhysGrabObject>();
+            player.physGrabber.grabbed = true;
+            Set(player.physGrabber, "grabbedPhysGrabObject", grabbed);
+            Call(grabbed, "GrabStarted", player.physGrabber);
+            Call(player.physGrabber, "PhysGrabStarted");
+            UnityHost.Tick();
+        }
+
+        /// <summary>A player lets go; true if the grabber still holds it.</summary>
+        public static bool Release(PlayerAvatar player)
+        {
+            player.physGrabber.ReleaseObject();
+            UnityHost.Tick();
+            return player.physGrabber.grabbed;
+        }
+
+        /// <summary>A tumbling player's hurting impact: its hurt is set (time, damage), then the impact.</summary>
+        public static void Tumble(PlayerAvatar player, int damage)
+        {
+            PlayerTumble tumble = player.GetComponent<PlayerTumble>();
+            Call(tumble, "ImpactHurtSetRPC", 1f, damage);
+            Call(tumble, "BreakImpact");
+            UnityHost.Tick();
+        }
+
+        /// <summary>The shop's upgrade stand is pressed: its upgrades are rerolled; their names.</summary>
+        public static List<string> Reroll()
+        {
+            UpgradeStand stand = UnityEngine.Object.FindObjectOfType<UpgradeStand>();
+            Set(stand, "stateStart", true);
+            Call(stand, "StatePressSucceed");
+            UnityHost.Tick();
+            return StandUpgrades();
+        }
+
+        public static List<string> StandUpgrades() =>
+            UnityEngine.Object.FindObjectOfType<UpgradeStand>().GetComponentsInChildren<ItemAttributes>().Select(a => a.item.itemName).ToList();
 
         public static int EnemyHealthNow(EnemyHealth enemy) => Get<int>(enemy, "healthCurrent");
         public static int PlayerHealthNow(PlayerAvatar player) => Get<int>(player.playerHealth, "health");

@@ -46,7 +46,7 @@ while ((line = input.ReadLine()) != null)
                 enemies.AddRange(EnemyDirector.instance.enemiesSpawned.Select(e => e.GetComponentInChildren<EnemyHealth>()));
                 valuables.AddRange(ValuableDirector.instance.valuableList);
                 break;
-            case "shop": Game.LoadShop(); Clear(); Status(); Stock(); break;
+            case "shop": Game.LoadShop(); Clear(); Status(); Stock(); Console.WriteLine("[host] upgrade stand: " + string.Join(", ", Game.StandUpgrades())); break;
             case "lobby": Game.LoadLobby(); Clear(); Status(); break;
             case "menu": Game.MainMenu(); Clear(); break;
             case "valuable":
@@ -80,6 +80,29 @@ while ((line = input.ReadLine()) != null)
                 hp.playerHealth.Hurt(int.Parse(w[3]), false);
                 Console.WriteLine($"[host] player #{w[2]} health {Game.PlayerHealthNow(hp)}");
                 break;
+            case "hit":
+                var before = valuables.Select(x => x ? x.dollarValueCurrent : (float?)null).ToList();
+                Game.Hit(valuables[int.Parse(w[1]) - 1], w[2]);
+                for (int i = 0; i < valuables.Count; i++)
+                    if (before[i] != null && (!valuables[i] || valuables[i].dollarValueCurrent != before[i]))
+                        Console.WriteLine($"[host] valuable #{i + 1} " + (valuables[i] ? $"value {before[i]:F0} -> {valuables[i].dollarValueCurrent:F0}" : "destroyed"));
+                break;
+            case "grab":
+                Game.Grab(players[int.Parse(w[1]) - 1], valuables[int.Parse(w[2]) - 1]);
+                Console.WriteLine($"[host] player #{w[1]} holds valuable #{w[2]}");
+                break;
+            case "release": Console.WriteLine($"[host] player #{w[1]} " + (Game.Release(players[int.Parse(w[1]) - 1]) ? "still holds it" : "let go")); break;
+            case "tumble":
+                var tp = players[int.Parse(w[1]) - 1];
+                Game.Tumble(tp, int.Parse(w[2]));
+                Console.WriteLine($"[host] player #{w[1]} health {Game.PlayerHealthNow(tp)}");
+                break;
+            case "revive":
+                var rp = players[int.Parse(w[1]) - 1];
+                rp.Revive(false);
+                Console.WriteLine($"[host] player #{w[1]} health {Game.PlayerHealthNow(rp)}");
+                break;
+            case "reroll": Console.WriteLine("[host] upgrade stand: " + string.Join(", ", Game.Reroll())); break;
             case "heal":
                 var pp = players[int.Parse(w[1]) - 1];
                 pp.playerHealth.Heal(int.Parse(w[2]));
@@ -115,7 +138,7 @@ while ((line = input.ReadLine()) != null)
             case "pocketcart": Console.WriteLine("[host] PocketCartPlus Rand draws " + string.Join(' ', Game.PocketCartDraws(3))); break;
             case "challenge" when w[1] == "clear": ChallengeManager.ClearActiveChallenge(); Stats(); break;
             case "challenge": ChallengeManager.StartChallenge(w[1], int.Parse(w[2])); Stats(); break;
-            case "extract": Game.Extract(int.Parse(w[1])); Stats(); break;
+            case "extract": Game.Extract(int.Parse(w[1]), w.Length > 2 && w[2] == "tax"); Stats(); break;
             case "stats": Stats(); break;
             case "deliver":
                 foreach (string n in w.Skip(1)) Game.Deliver(int.Parse(n));
@@ -177,4 +200,5 @@ void Status()
     Console.WriteLine("[host] modifiers: " + string.Join(", ", REPOEventManager.ActiveEvents.Select(ev => ev.id)));
     Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, shop {REPOConomyPlugin.CurrentShopEconomy} x{REPOConomyPlugin.ShopPriceMultiplier:0.##}, upgrades x{REPOConfig.GlobalUpgradesMultiplier.Value:0.##}, map value x{REPOConfig.MapValueMultiplier.Value:0.##}, reserves: "
         + string.Join(", ", REPOBlackMarketManager.GetBlockedModifierIdsForDisplay().Concat(REPOBlackMarketManager.GetBlockedEconomyIdsForDisplay()).Concat(REPOBlackMarketManager.GetBlockedShopIdsForDisplay())));
+    Console.WriteLine($"[host] haul goal {Game.Get<int>(RoundDirector.instance, "haulGoal")}, fog {(RenderSettings.fog ? "on" : "off")} {RenderSettings.fogStartDistance:0.#}-{RenderSettings.fogEndDistance:0.#}, ambient light {RenderSettings.ambientIntensity:0.##}");
 }

@@ -13,8 +13,8 @@ public class PlayerAvatar : MonoBehaviour
     public PhysGrabber physGrabber;
     public RoomVolumeCheck RoomVolumeCheck;
     private bool isLocal;
-    private bool isDisabled;
-    private bool deadSet;
+    internal bool isDisabled;
+    internal bool deadSet;
     private bool spectating;
     private string playerName;
     internal string steamID;
@@ -34,8 +34,9 @@ public class PlayerAvatar : MonoBehaviour
     private void Start() { }
     private IEnumerator LateStart() { yield break; }
     private void Update() { }
-    public void Revive(bool _revivedByTruck) { }
-    private void ReviveRPC(bool _revivedByTruck) { }
+    public void Revive(bool _revivedByTruck) => ReviveRPC(_revivedByTruck);
+    // A revive: alive again, at full health.
+    private void ReviveRPC(bool _revivedByTruck) { deadSet = isDisabled = GetComponent<PlayerDeathHead>().triggered = false; playerHealth.health = playerHealth.maxHealth; }
     public void FallDamageResetSet(float _time) { }
 }
 
@@ -102,7 +103,7 @@ public class PlayerController : MonoBehaviour
 public class PlayerHealth : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
-    private int health = 100;
+    internal int health = 100;
     internal int maxHealth = 100;
 
     private void Awake() { }
@@ -113,12 +114,13 @@ public class PlayerHealth : MonoBehaviour
         yield break;
     }
     private void Update() { }
-    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { health -= damage; }
+    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { if ((health = Mathf.Max(health - damage, 0)) == 0) Death(); }
     public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) { }
     public void Heal(int healAmount, bool effect = true) { health = Mathf.Min(health + healAmount, maxHealth); }
     public void HealOther(int healAmount, bool effect) { }
     public void InvincibleSet(float _time) { }
-    public void Death() { }
+    // A death: the avatar is dead and its death head triggered.
+    public void Death() { playerAvatar.deadSet = playerAvatar.isDisabled = playerAvatar.GetComponent<PlayerDeathHead>().triggered = true; }
 }
 
 public class PlayerTumble : MonoBehaviour
@@ -131,7 +133,7 @@ public class PlayerTumble : MonoBehaviour
 
     private void SetupDone() { }
     private void BreakImpact() { }
-    private void ImpactHurtSetRPC(float _time, int _damage) { }
+    private void ImpactHurtSetRPC(float _time, int _damage) { impactHurtTimer = _time; playerAvatar.playerHealth.Hurt(_damage, false); }
     public void TumbleRequest(bool _isTumbling, bool _playerInput) { }
     public void TumbleForce(Vector3 _force) { }
     public void TumbleTorque(Vector3 _torque) { }
@@ -157,7 +159,7 @@ public class PlayerCollisionStand : MonoBehaviour
 public class PlayerDeathHead : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
-    private bool triggered;
+    internal bool triggered;
 
     private void Update() { }
 }

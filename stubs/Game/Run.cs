@@ -94,7 +94,7 @@ public class RoundDirector : MonoBehaviour
     private List<GameObject> extractionPointList = new List<GameObject>();
     private ExtractionPoint extractionPointCurrent;
 
-    private void StartRoundLogic(int value) { }
+    private void StartRoundLogic(int value) { haulGoal = value; }
     private void RequestExtractionPointActivationRPC(int photonViewID) { }
     private void ExtractionPointActivateRPC(int photonViewID) { }
 }

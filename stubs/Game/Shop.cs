@@ -1,4 +1,4 @@
-// Stand-in for the game's shop and its upgrade stands.
+// Stand-in for the game's shop and its upgrade stands (a press rerolls the upgrades a stand holds).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -36,8 +36,37 @@ public class UpgradeStand : MonoBehaviour
     private bool stateStart;
     private List<CachedUpgrade> cachedUpgrades = new List<CachedUpgrade>();
 
-    private void StatePressSucceed() { }
-    private void CacheAndDestroyUpgrades() { }
-    private void SpawnNewUpgrades() { }
+    // A press rerolls the upgrades the stand holds (its children): each is cached and destroyed,
+    // then a new one drawn in its place, excluding the one it had (kept where none is drawn).
+    private void StatePressSucceed()
+    {
+        if (!stateStart) return;
+        stateStart = false;
+        CacheAndDestroyUpgrades();
+        SpawnNewUpgrades();
+    }
+
+    private void CacheAndDestroyUpgrades()
+    {
+        cachedUpgrades.Clear();
+        foreach (ItemAttributes upgrade in GetComponentsInChildren<ItemAttributes>())
+        {
+            cachedUpgrades.Add(new CachedUpgrade { itemData = upgrade.item, position = upgrade.transform.position });
+            Destroy(upgrade.gameObject);
+        }
+    }
+
+    private void SpawnNewUpgrades()
+    {
+        var displayed = new Dictionary<string, int>();
+        var selected = new Dictionary<string, int>();
+        foreach (CachedUpgrade cached in cachedUpgrades) displayed[cached.itemData.name] = displayed.GetValueOrDefault(cached.itemData.name) + 1;
+        foreach (CachedUpgrade cached in cachedUpgrades)
+        {
+            Item item = GetWeightedUpgradeExcluding(cached.itemData, displayed, selected) ?? cached.itemData;
+            selected[item.name] = selected.GetValueOrDefault(item.name) + 1;
+            Instantiate(item.prefab.Prefab, cached.position, Quaternion.identity).transform.SetParent(transform);
+        }
+    }
     private Item GetWeightedUpgradeExcluding(Item excludeItem, Dictionary<string, int> displayedCounts, Dictionary<string, int> selectedDuringReroll) => null;
 }

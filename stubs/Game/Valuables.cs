@@ -137,15 +137,18 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     private Rigidbody rb;
     private ValuableObject valuableObject;
 
-    private void Break(float valueLost, Vector3 _contactPoint, int breakLevel, bool _forceBreak) { }
-    private void BreakRPC(float valueLost, Vector3 _contactPoint, int breakLevel, bool _loseValue) { }
-    private void BreakHeavy(Vector3 _contactPoint, float minimumValue = 0f) { }
-    private void BreakMedium(Vector3 _contactPoint) { }
-    private void BreakLight(Vector3 _contactPoint) { }
-    private void ImpactHeavy(float _force, Vector3 _contactPoint) { }
-    private void ImpactMedium(float _force, Vector3 _contactPoint) { }
-    private void ImpactLight(float _force, Vector3 _contactPoint) { }
-    public void DestroyObject(bool effects = true, bool _forced = false) { }
+    // An impact breaks the valuable: a break takes a share of its original value off (heavy, medium,
+    // light: levels 0, 1, 2 as the mod numbers them; the shares are the host's, the mod names none),
+    // and a worthless valuable is destroyed.
+    private void Break(float valueLost, Vector3 _contactPoint, int breakLevel, bool _forceBreak) => BreakRPC(valueLost, _contactPoint, breakLevel, true);
+    private void BreakRPC(float valueLost, Vector3 _contactPoint, int breakLevel, bool _loseValue) { if ((valuableObject.dollarValueCurrent -= valueLost) <= 0f) DestroyObject(); }
+    private void BreakHeavy(Vector3 _contactPoint, float minimumValue = 0f) => Break(valuableObject.dollarValueOriginal * 0.5f, _contactPoint, 0, false);
+    private void BreakMedium(Vector3 _contactPoint) => Break(valuableObject.dollarValueOriginal * 0.25f, _contactPoint, 1, false);
+    private void BreakLight(Vector3 _contactPoint) => Break(valuableObject.dollarValueOriginal * 0.1f, _contactPoint, 2, false);
+    private void ImpactHeavy(float _force, Vector3 _contactPoint) => BreakHeavy(_contactPoint);
+    private void ImpactMedium(float _force, Vector3 _contactPoint) => BreakMedium(_contactPoint);
+    private void ImpactLight(float _force, Vector3 _contactPoint) => BreakLight(_contactPoint);
+    public void DestroyObject(bool effects = true, bool _forced = false) => Destroy(gameObject);
 }
 
 public class PhysGrabber : MonoBehaviour
@@ -182,7 +185,7 @@ public class PhysGrabber : MonoBehaviour
     private void FixedUpdate() { }
     private void PhysGrabStarted() { }
     public void PhysGrabOverCharge(float _amount, float _multiplier = 1f) { }
-    public void ReleaseObject(int _releaseObjectViewID = -1, float _disableTimer = 0.1f) { }
+    public void ReleaseObject(int _releaseObjectViewID = -1, float _disableTimer = 0.1f) { grabbed = false; grabbedPhysGrabObject = null; }
     public void OverrideColorToPurple(float _time = 0.1f) { }
 }
 

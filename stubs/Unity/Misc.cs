@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics, rendering, audio, particles, navigation, resources and the other engine pieces: plain state holders.
+// Stand-in for Unity's physics (a sphere overlap finds the live colliders within its radius), rendering, audio, particles, navigation, resources and the other engine pieces: plain state holders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace UnityEngine
     public static partial class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
-        public static Collider[] OverlapSphere(Vector3 position, float radius) => new Collider[0];
+        public static Collider[] OverlapSphere(Vector3 position, float radius) => UnityHost.FindAll(typeof(Collider), false).Cast<Collider>().Where(c => Vector3.Distance(c.transform.position, position) <= radius).ToArray();
     }
 
     public partial class Rigidbody
