@@ -36,10 +36,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void CustomSeedIsUsedAsWrittenWhenNotRemembered()
         {
-            Set(REPOConfig.SeedPersistence, false);
-            Set(REPOConfig.RandomizeSeedEachLevel, false);
-            Set(REPOConfig.UseCustomSeed, true);
-            Set(REPOConfig.CustomSeedValue, "ABC123");
+            UseWrittenSeed("ABC123");
             Game.LoadLevel(2);
             var first = LevelContent();
             Assert.Equal("ABC123", REPOSeedManager.CurrentSeed);
@@ -52,10 +49,7 @@ namespace REPOConomyMod.Tests
         {
             Set(REPOConfig.ForceEconomy["Enable Shop " + ShopEconomyType.MedicalCrisis], true);
             // A written seed, so that the shop's shelves hold health packs.
-            Set(REPOConfig.SeedPersistence, false);
-            Set(REPOConfig.RandomizeSeedEachLevel, false);
-            Set(REPOConfig.UseCustomSeed, true);
-            Set(REPOConfig.CustomSeedValue, "SHOP");
+            UseWrittenSeed("SHOP");
             Game.LoadLevel(2);
             Game.LoadShop();
             Assert.Equal(ShopEconomyType.MedicalCrisis, REPOConomyPlugin.CurrentShopEconomy);

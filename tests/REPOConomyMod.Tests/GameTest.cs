@@ -47,6 +47,15 @@ namespace REPOConomyMod.Tests
             Set(REPOConfig.MaxModifierCount, count);
         }
 
+        /// <summary>Levels and shops take this seed as written, not remembered.</summary>
+        protected void UseWrittenSeed(string seed)
+        {
+            Set(REPOConfig.SeedPersistence, false);
+            Set(REPOConfig.RandomizeSeedEachLevel, false);
+            Set(REPOConfig.UseCustomSeed, true);
+            Set(REPOConfig.CustomSeedValue, seed);
+        }
+
         /// <summary>What the console shows while the action runs (the mod's log goes there).</summary>
         protected static string ConsoleOf(Action action)
         {

@@ -95,10 +95,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void TheSameShopSeedRerollsTheUpgradeStandTheSame()
         {
-            Set(REPOConfig.SeedPersistence, false);
-            Set(REPOConfig.RandomizeSeedEachLevel, false);
-            Set(REPOConfig.UseCustomSeed, true);
-            Set(REPOConfig.CustomSeedValue, "A");
+            UseWrittenSeed("A");
             SemiFunc.StatSetRunCurrency(0);
             string[] Rerolls()
             {
