@@ -138,7 +138,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     private ValuableObject valuableObject;
 
     // An impact breaks the valuable: a break takes a share of its original value off (heavy, medium,
-    // light: levels 0, 1, 2 as the mod numbers them; the shares are the host's, the mod names none),
+    // light: levels 0, 1, 2 as the mod numbers them; the shares are this stand-in's, the mod names none),
     // and a worthless valuable is destroyed.
     private void Break(float valueLost, Vector3 _contactPoint, int breakLevel, bool _forceBreak) => BreakRPC(valueLost, _contactPoint, breakLevel, true);
     private void BreakRPC(float valueLost, Vector3 _contactPoint, int breakLevel, bool _loseValue) { if ((valuableObject.dollarValueCurrent -= valueLost) <= 0f) DestroyObject(); }
