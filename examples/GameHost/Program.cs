@@ -82,9 +82,10 @@ while ((line = input.ReadLine()) != null)
                 break;
             case "hit":
                 var before = valuables.Select(x => x ? x.dollarValueCurrent : (float?)null).ToList();
-                Game.Hit(valuables[int.Parse(w[1]) - 1], w[2]);
+                int hit = int.Parse(w[1]) - 1;
+                Game.Hit(valuables[hit], w[2]);
                 for (int i = 0; i < valuables.Count; i++)
-                    if (before[i] != null && (!valuables[i] || valuables[i].dollarValueCurrent != before[i]))
+                    if (before[i] != null && (i == hit || !valuables[i] || valuables[i].dollarValueCurrent != before[i]))
                         Console.WriteLine($"[host] valuable #{i + 1} " + (valuables[i] ? $"value {before[i]:F0} -> {valuables[i].dollarValueCurrent:F0}" : "destroyed"));
                 break;
             case "grab":
