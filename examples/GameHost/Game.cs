@@ -44,7 +44,18 @@ namespace GameHost
             ("Item Health Pack", SemiFunc.itemType.healthPack, 1500f, 2500f, 2),
             ("Item Power Crystal", SemiFunc.itemType.power_crystal, 1000f, 2000f, 2),
             ("Item Player Upgrade", SemiFunc.itemType.player_upgrade, 5000f, 8000f, 1),
+            ("Item Grenade Explosive", SemiFunc.itemType.grenade, 1000f, 2000f, 0),
         };
+        // The enemies' orbs (AssetManager's small, medium and big), valuables as the others.
+        static readonly (string name, ValuableVolume.Type size, float min, float max)[] OrbData =
+        {
+            ("Enemy Valuable - Small", ValuableVolume.Type.Tiny, 1000f, 2000f), ("Enemy Valuable - Medium", ValuableVolume.Type.Small, 2000f, 4000f),
+            ("Enemy Valuable - Big", ValuableVolume.Type.Medium, 4000f, 6000f),
+        };
+        // Where the truck's screen stands in a level; the players spawn in a row, 3 m apart, back
+        // from the spot where an enemy spawned by a command stands (the origin).
+        static readonly Vector3 TruckScreen = new Vector3(0f, 2f, -6f);
+        const float PlayerSpacing = 3f;
         // Per level: picks per enemy difficulty, the valuables its director holds, volumes per size.
         static readonly int[] EnemyPicks = { 2, 1, 1 };
         const int LevelValuableAmount = 10, VolumesPerSize = 3, ShopVolumes = 10;
@@ -132,16 +143,28 @@ namespace GameHost
 
         static Value NewValue(float min, float max) => new Value { valueMin = min, valueMax = max };
 
-        static GameObject Prefab(string name)
+        static GameObject Prefab(string name) => Child(prefabs, name);
+
+        static GameObject Child(Transform parent, string name)
         {
             GameObject go = new GameObject(name);
-            go.transform.SetParent(prefabs);
+            go.transform.SetParent(parent, false);
             return go;
         }
 
-        /// <summary>The run's levels sharing one valuable preset; valuable, enemy and item prefabs
-        /// (under an inactive root: assets are not in the scene); the enemy setups per difficulty;
-        /// the shop's items in StatsManager.itemDictionary.</summary>
+        /// <summary>A prefab in the build's Resources, under FOLDER/its name (where Resources.Load
+        /// and PhotonNetwork.InstantiateRoomObject find it).</summary>
+        static PrefabRef Resource(string folder, GameObject go)
+        {
+            string path = folder + "/" + go.name;
+            UnityHost.ResourceAssets[path] = go;
+            return new PrefabRef { Prefab = go, PrefabName = go.name, ResourcePath = path };
+        }
+
+        /// <summary>The run's levels sharing one valuable preset; valuable, orb, enemy and item
+        /// prefabs (under an inactive root: assets are not in the scene; in Resources by path); the
+        /// AssetManager's orbs and teleport effect; the enemy setups per difficulty; the items in
+        /// StatsManager.itemDictionary.</summary>
         static void AddGameData()
         {
             GameObject root = new GameObject("Prefabs");
@@ -155,8 +178,17 @@ namespace GameHost
             {
                 GameObject go = Prefab("Valuable " + name);
                 AddValuable(go, min, max).volumeType = size;
-                bySize[(int)size].Add(new PrefabRef { Prefab = go, PrefabName = go.name });
+                bySize[(int)size].Add(Resource("Valuables", go));
             }
+            GameObject[] orbs = OrbData.Select(o =>
+            {
+                GameObject go = Prefab(o.name);
+                AddValuable(go, o.min, o.max).volumeType = o.size;
+                return Resource("Valuables", go).Prefab;
+            }).ToArray();
+            AssetManager assets = world.AddComponent<AssetManager>();
+            (assets.enemyValuableSmall, assets.enemyValuableMedium, assets.enemyValuableBig) = (orbs[0], orbs[1], orbs[2]);
+            assets.prefabTeleportEffect = Prefab("Teleport Effect");
             foreach (string name in new[] { "Level - Manor", "Level - Station", "Level - Museum" })
             {
                 Level level = NewLevel(name);
@@ -167,10 +199,11 @@ namespace GameHost
             foreach (var (name, health, difficulty) in EnemyData)
             {
                 GameObject go = EnemyObject(name, health);
+                go.GetComponent<EnemyParent>().difficulty = (EnemyParent.Difficulty)(difficulty - 1);
                 go.transform.SetParent(prefabs);
                 go.SetActive(true);
                 EnemySetup setup = new EnemySetup { name = "Enemy - " + name };
-                setup.spawnObjects.Add(new PrefabRef { Prefab = go, PrefabName = go.name });
+                setup.spawnObjects.Add(Resource("Enemies", go));
                 enemySetups.Add((setup, difficulty));
             }
 
@@ -179,7 +212,8 @@ namespace GameHost
                 Item item = new Item { name = name, itemName = name, itemType = type, value = NewValue(min, max), maxAmountInShop = inShop };
                 GameObject go = Prefab(name);
                 go.AddComponent<ItemAttributes>().item = item;
-                item.prefab = new PrefabRef { Prefab = go, PrefabName = name };
+                if (type == SemiFunc.itemType.grenade) go.AddComponent<ItemGrenadeExplosive>();
+                item.prefab = Resource("Items", go);
                 StatsManager.instance.itemDictionary[name] = item;
             }
         }
@@ -196,6 +230,7 @@ namespace GameHost
             ChangeScene(null);
             run.levelsCompleted = n - 1;
             new GameObject("Explosion").AddComponent<ParticleScriptExplosion>();
+            new GameObject("Truck Screen").AddComponent<TruckScreenText>().transform.position = TruckScreen;
             if (!PhotonNetwork.IsMasterClient)
             {
                 // The master client picks and generates the level; here it is the run's first.
@@ -403,6 +438,11 @@ namespace GameHost
             if (SemiFunc.RunIsLevel()) Set(run, "previousRunLevel", run.levelCurrent);
             UnityHost.LoadScene();
             MenuTemplates.NewScene();
+            // The scene's HUD: the big message's text, and the parent of the world-space popups.
+            GameObject hud = new GameObject("HUD");
+            hud.AddComponent<TMPro.TextMeshProUGUI>();
+            hud.AddComponent<BigMessageUI>();
+            new GameObject("World Space UI").AddComponent<WorldSpaceUIParent>();
             run.levelCurrent = next;
             spawned = 0;
             ValuableDirector.instance.valuableList.Clear();
@@ -473,6 +513,7 @@ namespace GameHost
             Set(enemy, "Health", enemyHealth);
             Set(enemy, "HasHealth", true);
             Set(enemy, "EnemyParent", parent);
+            enemy.CenterTransform = body.transform;
             Set(parent, "Enemy", enemy);
             return go;
         }
@@ -493,6 +534,7 @@ namespace GameHost
             bool local = !joined && !GameDirector.instance.PlayerList.Contains(PlayerAvatar.instance);
             GameObject go = new GameObject("Player " + name);
             go.SetActive(false);
+            go.transform.position = new Vector3(0f, 0f, -PlayerSpacing * (GameDirector.instance.PlayerList.Count + 1));
             PlayerAvatar avatar = go.AddComponent<PlayerAvatar>();
             avatar.photonView = go.AddComponent<PhotonView>();
             Set(avatar, "playerName", name);
@@ -512,6 +554,16 @@ namespace GameHost
                 PlayerAvatar.instance = avatar;
                 PlayerController.instance = go.AddComponent<PlayerController>();
                 PlayerController.instance.playerAvatarScript = avatar;
+                PhysGrabber.instance = avatar.physGrabber;
+                avatar.physGrabber.isLocal = true;
+                // The local player's collision (standing, crouching), stand check and camera positions.
+                PlayerCollision collision = Child(go.transform, "Collision").AddComponent<PlayerCollision>();
+                collision.StandCollision = Child(collision.transform, "Stand Collision").transform;
+                collision.CrouchCollision = Child(collision.transform, "Crouch Collision").transform;
+                Child(go.transform, "Stand Check").AddComponent<PlayerCollisionStand>();
+                Child(go.transform, "Camera Position").AddComponent<CameraPosition>().playerOffset = new Vector3(0f, 1.6f, 0f);
+                Child(go.transform, "Camera Crouch Position").AddComponent<CameraCrouchPosition>().Position = 1f;
+                Child(go.transform, "Camera Crawl Position").AddComponent<CameraCrawlPosition>().Position = 0.5f;
             }
             go.SetActive(true);
             GameDirector.instance.PlayerList.Add(avatar);

@@ -31,6 +31,8 @@ var enemies = new List<EnemyHealth>();
 var players = new List<PlayerAvatar>();
 var valuables = new List<ValuableObject>();
 int sentShown = PhotonNetwork.SentEvents.Count, rpcsShown = 0;
+// The valuables and items printed already, by a command or as they appeared.
+var shown = new HashSet<object>(ReferenceEqualityComparer.Instance);
 string line;
 while ((line = input.ReadLine()) != null)
 {
@@ -52,12 +54,16 @@ while ((line = input.ReadLine()) != null)
             case "valuable":
                 var v = Game.SpawnValuable(w[1], float.Parse(w[2]), float.Parse(w[3]));
                 valuables.Add(v);
+                shown.Add(v);
                 Console.WriteLine($"[host] valuable {w[1]} #{valuables.Count}: range {w[2]}-{w[3]}, value {v.dollarValueCurrent:F0}");
                 break;
             case "enemy":
                 var e = Game.SpawnEnemy(w[1], int.Parse(w[2]));
                 enemies.Add(e);
                 Console.WriteLine($"[host] enemy {w[1]} #{enemies.Count}: health {Game.EnemyHealthNow(e)}/{e.health}");
+                break;
+            case "player" when players.Find(x => Game.Get<string>(x, "playerName") == w[1]) is PlayerAvatar known:
+                Upgrades(known);
                 break;
             case "player":
                 var p = Game.SpawnPlayer(w[1]);
@@ -73,6 +79,7 @@ while ((line = input.ReadLine()) != null)
             case "hurt" when w[1] == "enemy":
                 var he = enemies[int.Parse(w[2]) - 1];
                 he.Hurt(int.Parse(w[3]), Vector3.zero);
+                UnityHost.Tick();
                 Console.WriteLine($"[host] enemy #{w[2]} health {Game.EnemyHealthNow(he)}/{he.health}");
                 break;
             case "hurt":
@@ -157,22 +164,31 @@ while ((line = input.ReadLine()) != null)
         Console.WriteLine($"[sent] event {PhotonNetwork.SentEvents[sentShown].Code} to {PhotonNetwork.SentEvents[sentShown].Receivers} #{sentShown}");
     for (; rpcsShown < PhotonNetwork.SentRpcs.Count; rpcsShown++)
         Console.WriteLine($"[sent] rpc {PhotonNetwork.SentRpcs[rpcsShown].Method} to {PhotonNetwork.SentRpcs[rpcsShown].Target}");
+    foreach (var av in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
+        if (shown.Add(av)) Console.WriteLine($"[host] appeared: valuable {Place(av)}, value {av.dollarValueCurrent:F0}");
+    foreach (var ai in UnityEngine.Object.FindObjectsOfType<ItemAttributes>())
+        if (shown.Add(ai)) Console.WriteLine($"[host] appeared: item {Place(ai)}, value {Game.Get<int>(ai, "value")}");
 }
+
+// An object's name and place.
+string Place(Component c) => $"{c.name.Replace("(Clone)", "")} at {c.transform.position.x:0.#},{c.transform.position.y:0.#},{c.transform.position.z:0.#}";
 
 // Item names, comma-separated.
 string[] Names(IEnumerable<string> words) => string.Join(' ', words).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); }
+void Clear() { enemies.Clear(); players.Clear(); valuables.Clear(); shown.Clear(); }
 
 // What the level or shop holds: its valuables and enemies, or the items on the shelves.
 void Stock()
 {
     if (SemiFunc.RunIsShop())
     {
+        shown.UnionWith(UnityEngine.Object.FindObjectsOfType<ItemAttributes>());
         Console.WriteLine("[host] shop: " + string.Join(", ", Game.ShopStock().Select(i => $"{i.name} ${i.price}K")));
         return;
     }
-    Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, modules {Game.Get<int>(LevelGenerator.Instance, "ModuleAmount")}, extractions {Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount")}, moon {Game.Get<int>(RunManager.instance, "moonLevel")}");
+    Console.WriteLine($"[host] seed {REPOSeedManager.CurrentSeed}, modules {Game.Get<int>(LevelGenerator.Instance, "ModuleAmount")}, extractions {Game.Get<int>(LevelGenerator.Instance, "ExtractionAmount")}, moon {Game.Get<int>(RunManager.instance, "moonLevel")}, {Place(TruckScreenText.instance)}");
+    shown.UnionWith(ValuableDirector.instance.valuableList);
     Console.WriteLine("[host] valuables: " + string.Join(", ", ValuableDirector.instance.valuableList.Select(v => $"{v.name.Replace("(Clone)", "")}@{v.transform.position.x:F0},{v.transform.position.z:F0} ${v.dollarValueCurrent:F0}")));
     Console.WriteLine("[host] enemies: " + string.Join(", ", EnemyDirector.instance.enemiesSpawned.Select(p => $"{p.enemyName} {p.GetComponentInChildren<EnemyHealth>().health}hp")));
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's enemies and their director.
 using System.Collections.Generic;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -61,7 +62,20 @@ public class EnemyParent : MonoBehaviour
     private void Awake() { }
     private void Update() { }
     public void Spawn() { }
-    public void Despawn() { }
+    // The despawn of a dead enemy drops its orb (the one the mod's despawn prefix seeds), as the
+    // mod's own extra orbs drop: sized by the enemy's difficulty, at its valuable spawn point; up to
+    // spawnValuableMax per enemy.
+    public void Despawn()
+    {
+        EnemyHealth health = Enemy.GetComponent<EnemyHealth>();
+        if (health.healthCurrent > 0 || health.spawnValuableCurrent >= health.spawnValuableMax) return;
+        health.spawnValuableCurrent++;
+        AssetManager assets = AssetManager.instance;
+        GameObject orb = difficulty == Difficulty.Difficulty3 ? assets.enemyValuableBig : difficulty == Difficulty.Difficulty2 ? assets.enemyValuableMedium : assets.enemyValuableSmall;
+        Vector3 at = (Enemy.CustomValuableSpawnTransform != null ? Enemy.CustomValuableSpawnTransform : Enemy.CenterTransform).position;
+        if (SemiFunc.IsMultiplayer()) PhotonNetwork.InstantiateRoomObject("Valuables/" + orb.name, at, Quaternion.identity);
+        else Instantiate(orb, at, Quaternion.identity);
+    }
     public void DespawnedTimerSet(float _time, bool _min = false) { }
 }
 
@@ -81,6 +95,7 @@ public class Enemy : MonoBehaviour
     private EnemyNavMeshAgent NavMeshAgent;
     private EnemyStateStunned StateStunned;
 
+    private void Awake() { MasterClient = SemiFunc.IsMasterClientOrSingleplayer(); }
     private void Start() { }
     private void Update() { }
     public void SetChaseTarget(PlayerAvatar playerAvatar) { }
@@ -95,7 +110,8 @@ public class EnemyHealth : MonoBehaviour
 {
     public int health = 100;
     public int spawnValuableMax;
-    private int healthCurrent;
+    internal int spawnValuableCurrent;
+    internal int healthCurrent;
     private bool dead;
     private bool deadImpulse;
     private float deathPitCooldown;
@@ -103,11 +119,18 @@ public class EnemyHealth : MonoBehaviour
 
     private void Awake() { }
     private void OnSpawn() { }
-    // A kill is only seen through these: damage to zero health is a death, and a death sends the death RPCs.
+    // A kill is only seen through these: damage to zero health is a death, a death sends the death
+    // RPCs, and the master client (or single player) then despawns the enemy's parent.
     public void Hurt(int _damage, Vector3 _hurtDirection) { healthCurrent -= _damage; if (healthCurrent <= 0 && !dead) Death(_hurtDirection); }
     public void Heal(int _healAmount) { }
     public void DeathPitCooldown() { }
-    private void Death(Vector3 _deathDirection) { dead = true; DeathRPC(); DeathImpulseRPC(); }
+    private void Death(Vector3 _deathDirection)
+    {
+        dead = true;
+        DeathRPC();
+        DeathImpulseRPC();
+        if (SemiFunc.IsMasterClientOrSingleplayer()) GetComponentInParent<EnemyParent>().Despawn();
+    }
     private void DeathRPC() { }
     private void DeathImpulseRPC() { }
 }

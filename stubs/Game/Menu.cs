@@ -192,4 +192,8 @@ public class MenuPageSettingsLanguage : MonoBehaviour
 public class BigMessageUI : MonoBehaviour
 {
     public static BigMessageUI instance;
+
+    private void Awake() { instance = this; }
+    // The message stays in its text (on this object) until the next one; the game animates it away.
+    public void BigMessage(string message, string emoji, float size, Color colorMain, Color colorFlash) => GetComponent<TextMeshProUGUI>().text = message;
 }

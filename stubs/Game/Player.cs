@@ -115,9 +115,10 @@ public class PlayerHealth : MonoBehaviour
     }
     private void Update() { }
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { if ((health = Mathf.Max(health - damage, 0)) == 0) Death(); }
-    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) { }
+    // Another player's hurt and heal reach that player's Hurt and Heal (the game's RPCs).
+    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) => Hurt(damage, savingGrace, enemyIndex);
     public void Heal(int healAmount, bool effect = true) { health = Mathf.Min(health + healAmount, maxHealth); }
-    public void HealOther(int healAmount, bool effect) { }
+    public void HealOther(int healAmount, bool effect) => Heal(healAmount, effect);
     public void InvincibleSet(float _time) { }
     // A death: the avatar is dead and its death head triggered.
     public void Death() { playerAvatar.deadSet = playerAvatar.isDisabled = playerAvatar.GetComponent<PlayerDeathHead>().triggered = true; }
@@ -146,14 +147,14 @@ public class PlayerCollision : MonoBehaviour
     public Transform StandCollision;
     public Transform CrouchCollision;
 
-    private void Awake() { }
+    private void Awake() { instance = this; }
 }
 
 public class PlayerCollisionStand : MonoBehaviour
 {
     public static PlayerCollisionStand instance;
 
-    private void Awake() { }
+    private void Awake() { instance = this; }
 }
 
 public class PlayerDeathHead : MonoBehaviour
@@ -182,12 +183,16 @@ public class CameraPosition : MonoBehaviour
 {
     public static CameraPosition instance;
     public Vector3 playerOffset;
+
+    private void Awake() { instance = this; }
 }
 
 public class CameraCrouchPosition : MonoBehaviour
 {
     public static CameraCrouchPosition instance;
     public float Position;
+
+    private void Awake() { instance = this; }
 }
 
 public class CameraCrawlPosition : MonoBehaviour

@@ -82,6 +82,7 @@ public class AssetManager : MonoBehaviour
     public GameObject enemyValuableBig;
     public GameObject prefabTeleportEffect;
 
+    private void Awake() { instance = this; }
     public void PhysImpactEffect(Vector3 _position) { }
 }
 
@@ -197,6 +198,7 @@ public class TruckScreenText : MonoBehaviour
 {
     public static TruckScreenText instance;
 
+    private void Awake() { instance = this; }
     private void NextLine() { }
 }
 
@@ -204,7 +206,7 @@ public class SemiFunc
 {
     public enum Rarity { Common, Rare, Epic, Legendary }
     public enum itemSecretShopType { None }
-    public enum itemType { item_upgrade, player_upgrade, healthPack, power_crystal }
+    public enum itemType { item_upgrade, player_upgrade, healthPack, power_crystal, grenade }
 
     static bool LevelIs(Level level) => level != null && RunManager.instance.levelCurrent == level;
 
@@ -237,7 +239,7 @@ public class SemiFunc
     public static int StatGetItemsPurchased(string _itemName) => 0;
     public static int StatGetRunCurrency() => StatsManager.instance.runStats.TryGetValue("currency", out int c) ? c : 0;
     public static void StatSetRunCurrency(int _value) => StatsManager.instance.runStats["currency"] = _value;
-    public static void UIBigMessage(string _message, string _emoji, float _size, Color _colorMain, Color _colorFlash) { }
+    public static void UIBigMessage(string _message, string _emoji, float _size, Color _colorMain, Color _colorFlash) => BigMessageUI.instance.BigMessage(_message, _emoji, _size, _colorMain, _colorFlash);
     public static float InputMovementY() => 0f;
     public static float InputScrollY() => 0f;
     public static bool NoTextInputsActive() => false;

@@ -2,6 +2,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using Photon.Pun;
+using TMPro;
 using UnityEngine;
 
 public class Value : ScriptableObject
@@ -84,7 +85,8 @@ public class ValuableObject : MonoBehaviour
     private Rigidbody rb;
     private RoomVolumeCheck roomVolumeCheck;
 
-    private void Start() { }
+    // The master client (or single player) sets a valuable's value as it starts, unless it has one.
+    private void Start() { if (!dollarValueSet && SemiFunc.IsMasterClientOrSingleplayer()) DollarValueSetLogic(); }
     private void Update() { }
     public void DollarValueSetLogic() { dollarValueCurrent = dollarValueOriginal = Mathf.Round(Random.Range(valuePreset.valueMin, valuePreset.valueMax)); dollarValueSet = true; }
     public void Discover(ValuableDiscoverGraphic.State _state) { }
@@ -211,13 +213,22 @@ public class WorldSpaceUIParent : MonoBehaviour
 {
     public static WorldSpaceUIParent instance;
 
-    public void ValueLostCreate(Vector3 _position, int _value) { }
+    private void Awake() { instance = this; }
+    // A popup under this object, whose text is its value; it stays until the scene changes.
+    public void ValueLostCreate(Vector3 _position, int _value)
+    {
+        GameObject popup = new GameObject("Value Lost");
+        popup.transform.SetParent(transform);
+        popup.transform.position = _position;
+        popup.AddComponent<TextMeshProUGUI>();
+        popup.AddComponent<WorldSpaceUIValueLost>().value = _value;
+    }
 }
 
 public class WorldSpaceUIValueLost : MonoBehaviour
 {
-    private int value;
+    internal int value;
     private Color textColor;
 
-    private void Start() { }
+    private void Start() => GetComponent<TextMeshProUGUI>().text = "-$" + SemiFunc.DollarGetString(value);
 }

@@ -130,6 +130,8 @@ namespace UnityEngine
                 old.destroyed = true;
                 return rt;
             }
+            // Unity gives every Graphic and Canvas a RectTransform.
+            if (typeof(UI.Graphic).IsAssignableFrom(componentType) || typeof(Canvas).IsAssignableFrom(componentType)) AddComponent(typeof(RectTransform));
             var comp = (Component)Activator.CreateInstance(componentType, true);
             comp.gameObject = this;
             components.Add(comp);
@@ -326,6 +328,8 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static readonly List<string> ScreenText = new List<string>();
+        /// <summary>The build's Resources folders: the assets that Resources.Load finds by path (the host fills it).</summary>
+        public static readonly Dictionary<string, Object> ResourceAssets = new Dictionary<string, Object>();
         public static IReadOnlyList<GameObject> LiveObjects => all.ToList();
 
         public static void PressKey(KeyCode key) => Input.pending.Add(key);

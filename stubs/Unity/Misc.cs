@@ -194,7 +194,7 @@ namespace UnityEngine
 
     public static partial class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
+        public static T Load<T>(string path) where T : Object => UnityHost.ResourceAssets.TryGetValue(path, out Object asset) ? asset as T : null;
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
             => UnityHost.FindAll(typeof(T), true).Concat(ScriptableObject.instances.Where(o => !o.destroyed)).OfType<T>().Distinct().ToArray();
     }

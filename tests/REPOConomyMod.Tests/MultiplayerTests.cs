@@ -36,6 +36,7 @@ namespace REPOConomyMod.Tests
             Game.LoadLevel(2);
             float hostValue = Game.SpawnValuable("Vase", 1000, 1000).dollarValueCurrent;
             Game.SpawnEnemy("Duck", 10).Hurt(10, Vector3.zero);
+            UnityHost.Tick(); // the orb that the kill drops takes its value, and the seed its despawn scheduled
             Assert.Equal(189, PhotonNetwork.SentEvents.Last().Code);
             var host = (CurrentEconomy, MinPercent, MaxPercent, REPODifficultyManager.CurrentDifficulty, REPOSeedManager.CurrentSeed,
                 string.Join(",", REPOEventManager.ActiveEvents.Select(e => e.id)));
