@@ -79,6 +79,7 @@ namespace REPOConomyMod.Tests
             Game.LoadLevel(1);
             Game.LoadLevel(10);
             Assert.Equal(1, ChallengeManager.GetCompletedTierCount(id));
+            Assert.Contains("PIT CONTRACT COMPLETED TO LEVEL 10", Game.Screen());
             Assert.False(ChallengeManager.HasActiveChallenge);
             Assert.False(ChallengeManager.IsRewardEconomyUnlocked(REPOConomyPlugin.EconomyType.PitContractInsurance));
             // The finished run returns to the menu and deletes its save; then a new save is played.
