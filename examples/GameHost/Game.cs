@@ -555,7 +555,6 @@ namespace GameHost
                 PlayerController.instance = go.AddComponent<PlayerController>();
                 PlayerController.instance.playerAvatarScript = avatar;
                 PhysGrabber.instance = avatar.physGrabber;
-                avatar.physGrabber.isLocal = true;
                 // The local player's collision (standing, crouching), stand check and camera positions.
                 PlayerCollision collision = Child(go.transform, "Collision").AddComponent<PlayerCollision>();
                 collision.StandCollision = Child(collision.transform, "Stand Collision").transform;
