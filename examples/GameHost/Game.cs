@@ -161,6 +161,14 @@ namespace GameHost
             return new PrefabRef { Prefab = go, PrefabName = go.name, ResourcePath = path };
         }
 
+        /// <summary>A valuable's prefab of this size and value range, in Resources under Valuables/.</summary>
+        static PrefabRef ValuablePrefab(string name, ValuableVolume.Type size, float min, float max)
+        {
+            GameObject go = Prefab(name);
+            AddValuable(go, min, max).volumeType = size;
+            return Resource("Valuables", go);
+        }
+
         /// <summary>The run's levels sharing one valuable preset; valuable, orb, enemy and item
         /// prefabs (under an inactive root: assets are not in the scene; in Resources by path); the
         /// AssetManager's orbs and teleport effect; the enemy setups per difficulty; the items in
@@ -175,17 +183,8 @@ namespace GameHost
             LevelValuables preset = new LevelValuables { name = "Valuables - Generic" };
             var bySize = new[] { preset.tiny, preset.small, preset.medium, preset.big, preset.wide, preset.tall, preset.veryTall };
             foreach (var (name, size, min, max) in ValuableData)
-            {
-                GameObject go = Prefab("Valuable " + name);
-                AddValuable(go, min, max).volumeType = size;
-                bySize[(int)size].Add(Resource("Valuables", go));
-            }
-            GameObject[] orbs = OrbData.Select(o =>
-            {
-                GameObject go = Prefab(o.name);
-                AddValuable(go, o.min, o.max).volumeType = o.size;
-                return Resource("Valuables", go).Prefab;
-            }).ToArray();
+                bySize[(int)size].Add(ValuablePrefab("Valuable " + name, size, min, max));
+            GameObject[] orbs = OrbData.Select(o => ValuablePrefab(o.name, o.size, o.min, o.max).Prefab).ToArray();
             AssetManager assets = world.AddComponent<AssetManager>();
             (assets.enemyValuableSmall, assets.enemyValuableMedium, assets.enemyValuableBig) = (orbs[0], orbs[1], orbs[2]);
             assets.prefabTeleportEffect = Prefab("Teleport Effect");
