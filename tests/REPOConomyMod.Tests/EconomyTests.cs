@@ -42,8 +42,7 @@ namespace REPOConomyMod.Tests
         public void TotalMapValueLogIsTheSumOfTheValuesAfterTheValueModifiers()
         {
             Set(REPOConfig.ShowTotalMapValue, true);
-            EnableOnlyModifiers(0);
-            Set(REPOConfig.ForceModifier["Enable golden_touch"], true);
+            ForceOnlyModifiers("golden_touch");
             string last = ConsoleOf(() => Game.LoadLevel(3)).Split('\n').Last(l => l.Contains("Total map value:")).Trim();
             Assert.Equal("[Info: REPOConomyPlus] [Economy] Total map value: " + ValuableDirector.instance.valuableList.Sum(v => v.dollarValueCurrent).ToString("F0"), last);
         }

@@ -11,18 +11,12 @@ namespace REPOConomyMod.Tests
     /// AssetManager's orbs, the truck, the local player's collision and cameras.</summary>
     public class GameObjectsTests : GameTest
     {
-        private void Force(params string[] ids)
-        {
-            EnableOnlyModifiers(0);
-            foreach (string id in ids) Set(REPOConfig.ForceModifier["Enable " + id], true);
-        }
-
         private static ValuableObject[] Orbs() => Object.FindObjectsOfType<ValuableObject>().Where(v => v.name.StartsWith("Enemy Valuable")).ToArray();
 
         [Fact]
         public void AKillDropsOrbsHurtsThePlayersWithinFiveMetresAndHealsTheNearest()
         {
-            Force("death_throes", "adaptive_enemies", "tough_love");
+            ForceOnlyModifiers("death_throes", "adaptive_enemies", "tough_love");
             Game.LoadLevel(3);
             // 3 m and 6 m from where the enemy spawns.
             PlayerAvatar near = Game.SpawnPlayer("Alice"), far = Game.SpawnPlayer("Bob");
@@ -38,7 +32,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void GiantPlayerScalesTheLocalPlayersCollisionAndCamerasAndLongReachDoublesItsRange()
         {
-            Force("giant_player", "long_reach");
+            ForceOnlyModifiers("giant_player", "long_reach");
             Game.LoadLevel(2);
             PlayerAvatar player = Game.SpawnPlayer("Alice");
             UnityHost.Tick(120);
@@ -53,7 +47,7 @@ namespace REPOConomyMod.Tests
         {
             Player local = PhotonNetwork.LocalPlayer;
             restore.Add(() => (PhotonNetwork.CurrentRoom, PhotonNetwork.LocalPlayer, GameManager.instance.gameMode) = (new Room(local), local, 0));
-            Force("kamikaze_enemies");
+            ForceOnlyModifiers("kamikaze_enemies");
             foreach (bool room in new[] { false, true })
             {
                 if (room) Game.Join("Bob");

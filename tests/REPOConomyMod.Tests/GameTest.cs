@@ -47,6 +47,13 @@ namespace REPOConomyMod.Tests
             Set(REPOConfig.MaxModifierCount, count);
         }
 
+        /// <summary>No modifier is picked at random; only these are forced on.</summary>
+        protected void ForceOnlyModifiers(params string[] ids)
+        {
+            EnableOnlyModifiers(0);
+            foreach (string id in ids) Set(REPOConfig.ForceModifier["Enable " + id], true);
+        }
+
         /// <summary>Levels and shops take this seed as written, not remembered.</summary>
         protected void UseWrittenSeed(string seed)
         {

@@ -35,8 +35,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void HealthRegenerationHealsTheLocalPlayerOnEveryLevel()
         {
-            EnableOnlyModifiers(0);
-            Set(REPOConfig.ForceModifier["Enable health_regeneration"], true);
+            ForceOnlyModifiers("health_regeneration");
             // Each level brings a new player controller; the loop starts on each one.
             foreach (int level in new[] { 2, 3 })
             {

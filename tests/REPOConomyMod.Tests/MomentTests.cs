@@ -11,8 +11,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void RoundStartScalesTheHaulGoalByLevelAndFoggyVisionThickensTheLevelsFog()
         {
-            EnableOnlyModifiers(0);
-            Set(REPOConfig.ForceModifier["Enable foggy_vision"], true);
+            ForceOnlyModifiers("foggy_vision");
             Game.LoadLevel(10);
             int vanilla = Mathf.RoundToInt(ValuableDirector.instance.valuableList.Sum(v => v.dollarValueCurrent) * 0.7f);
             Assert.Equal(Mathf.RoundToInt(vanilla * LevelScalingImprovements.GetScaledHaulMultiplier(9) / 0.7f), Game.Get<int>(RoundDirector.instance, "haulGoal"));
@@ -22,8 +21,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void ExtractionChaosActsWhileThePointIsExtracting()
         {
-            EnableOnlyModifiers(0);
-            Set(REPOConfig.ForceModifier["Enable extraction_chaos"], true);
+            ForceOnlyModifiers("extraction_chaos");
             Game.LoadLevel(2);
             Game.SpawnEnemy("Duck", 100);
             Assert.Contains("[ExtractionChaos] Enemies activated during extraction", ConsoleOf(() => Game.Extract(1000)));
@@ -32,8 +30,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void HeavyBreakChainsToValuablesWithin5MetresOnceAndUnbreakableValuablesKeepTheirValue()
         {
-            EnableOnlyModifiers(0);
-            Set(REPOConfig.ForceModifier["Enable chain_reaction"], true);
+            ForceOnlyModifiers("chain_reaction");
             Game.LoadLevel(3);
             var (hit, near, far) = (Game.SpawnValuable("Vase", 1000, 1000), Game.SpawnValuable("Vase", 1000, 1000), Game.SpawnValuable("Vase", 1000, 1000));
             (hit.transform.position, near.transform.position, far.transform.position) = (new Vector3(100f, 0f, 0f), new Vector3(103f, 0f, 0f), new Vector3(106f, 0f, 0f));
@@ -55,8 +52,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void StickyValuableStaysInHandForAWhile()
         {
-            EnableOnlyModifiers(0);
-            Set(REPOConfig.ForceModifier["Enable sticky_valuables"], true);
+            ForceOnlyModifiers("sticky_valuables");
             Game.LoadLevel(3);
             PlayerAvatar player = Game.SpawnPlayer("Ann");
             ValuableObject vase = Game.SpawnValuable("Vase", 1000, 1000);
@@ -75,9 +71,7 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void NoFallDamageCancelsATumblesHurtAndPlayerRevivalRevivesOnceByItsHotkey()
         {
-            EnableOnlyModifiers(0);
-            Set(REPOConfig.ForceModifier["Enable no_fall_damage"], true);
-            Set(REPOConfig.ForceModifier["Enable player_revival"], true);
+            ForceOnlyModifiers("no_fall_damage", "player_revival");
             Game.LoadLevel(2);
             PlayerAvatar player = Game.SpawnPlayer("Ann");
             int full = Game.PlayerHealthNow(player);

@@ -24,10 +24,8 @@ namespace REPOConomyMod.Tests
                 tiers.Remove("glass_bank");
                 (PhotonNetwork.CurrentRoom, PhotonNetwork.LocalPlayer, GameManager.instance.gameMode) = (new Room(local), local, 0);
             });
-            EnableOnlyModifiers(0);
+            ForceOnlyModifiers("glass_dividend", "kamikaze_enemies", "shared_pain");
             Set(REPOConfig.UseLevelBasedSeed, true);
-            foreach (string id in new[] { "glass_dividend", "kamikaze_enemies", "shared_pain" })
-                Set(REPOConfig.ForceModifier["Enable " + id], true);
 
             // The host, with another player in the room: the multiplayer-only modifier is picked,
             // and a kamikaze's explosion is sent.
