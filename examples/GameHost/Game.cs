@@ -466,6 +466,7 @@ namespace GameHost
 
         static ValuableObject AddValuable(GameObject go, float min, float max)
         {
+            go.AddComponent<Rigidbody>();
             Set(go.AddComponent<PhysGrabObject>(), "isValuable", true);
             ValuableObject valuable = go.AddComponent<ValuableObject>();
             Set(valuable, "photonView", go.AddComponent<PhotonView>());

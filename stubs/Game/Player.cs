@@ -113,13 +113,23 @@ public class PlayerHealth : MonoBehaviour
         health = maxHealth = 100 + 20 * StatsManager.instance.playerUpgradeHealth.GetValueOrDefault(playerAvatar.steamID);
         yield break;
     }
-    private void Update() { }
-    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { if ((health = Mathf.Max(health - damage, 0)) == 0) Death(); }
-    // Another player's hurt and heal reach that player's Hurt and Heal (the game's RPCs).
-    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) => Hurt(damage, savingGrace, enemyIndex);
+    private float invincibleTimer;
+
+    private void Update() { invincibleTimer -= Time.deltaTime; }
+    // A hit while invincible is ignored.
+    public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false) { if (invincibleTimer <= 0f && (health = Mathf.Max(health - damage, 0)) == 0) Death(); }
+    // Another player's hurt and heal reach that player's Hurt and Heal (the game's RPCs), on that
+    // player's own client: for a player other than the local one, a client that is not the master.
+    public void HurtOther(int damage, Vector3 hurtPosition, bool savingGrace, int enemyIndex = -1) => OnOwnClient(() => Hurt(damage, savingGrace, enemyIndex));
     public void Heal(int healAmount, bool effect = true) { health = Mathf.Min(health + healAmount, maxHealth); }
-    public void HealOther(int healAmount, bool effect) => Heal(healAmount, effect);
-    public void InvincibleSet(float _time) { }
+    public void HealOther(int healAmount, bool effect) => OnOwnClient(() => Heal(healAmount, effect));
+    public void InvincibleSet(float _time) { invincibleTimer = _time; }
+    private void OnOwnClient(System.Action action)
+    {
+        Photon.Realtime.Player local = PhotonNetwork.LocalPlayer;
+        if (playerAvatar != PlayerAvatar.instance) PhotonNetwork.LocalPlayer = new Photon.Realtime.Player(0, playerAvatar.name);
+        try { action(); } finally { PhotonNetwork.LocalPlayer = local; }
+    }
     // A death: the avatar is dead and its death head triggered.
     public void Death() { playerAvatar.deadSet = playerAvatar.isDisabled = playerAvatar.GetComponent<PlayerDeathHead>().triggered = true; }
 }

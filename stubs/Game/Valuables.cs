@@ -85,6 +85,7 @@ public class ValuableObject : MonoBehaviour
     private Rigidbody rb;
     private RoomVolumeCheck roomVolumeCheck;
 
+    private void Awake() { physGrabObject = GetComponent<PhysGrabObject>(); rb = GetComponent<Rigidbody>(); }
     // The master client (or single player) sets a valuable's value as it starts, unless it has one.
     private void Start() { if (!dollarValueSet && SemiFunc.IsMasterClientOrSingleplayer()) DollarValueSetLogic(); }
     private void Update() { }
@@ -119,6 +120,7 @@ public class PhysGrabObject : MonoBehaviour
     private EnemyRigidbody enemyRigidbody;
     private PlayerAvatar lastPlayerGrabbing;
 
+    private void Awake() { rb = GetComponent<Rigidbody>(); }
     private void Update() { }
     private void GrabStarted(PhysGrabber player) { }
     public void OverrideMass(float _mass, float _time = 0.1f) { }

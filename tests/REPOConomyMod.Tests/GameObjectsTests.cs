@@ -1,7 +1,5 @@
 using System.Linq;
 using GameHost;
-using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 
@@ -45,12 +43,10 @@ namespace REPOConomyMod.Tests
         [Fact]
         public void KamikazeEnemiesDropAGrenadeAboveTheTruckAndOrbsSpawnInARoomToo()
         {
-            Player local = PhotonNetwork.LocalPlayer;
-            restore.Add(() => (PhotonNetwork.CurrentRoom, PhotonNetwork.LocalPlayer, GameManager.instance.gameMode) = (new Room(local), local, 0));
             ForceOnlyModifiers("kamikaze_enemies");
             foreach (bool room in new[] { false, true })
             {
-                if (room) Game.Join("Bob");
+                if (room) Join("Bob");
                 Game.LoadLevel(2);
                 Assert.Equal(TruckScreenText.instance.transform.position + Vector3.up * 2f, Object.FindObjectOfType<ItemGrenadeExplosive>().transform.position);
             }

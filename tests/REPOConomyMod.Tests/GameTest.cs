@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
 using GameHost;
+using Photon.Pun;
+using Photon.Realtime;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -61,6 +63,14 @@ namespace REPOConomyMod.Tests
             Set(REPOConfig.RandomizeSeedEachLevel, false);
             Set(REPOConfig.UseCustomSeed, true);
             Set(REPOConfig.CustomSeedValue, seed);
+        }
+
+        /// <summary>Another player joins this room; the room, the local player and the game mode go back when the test ends.</summary>
+        protected void Join(string name)
+        {
+            Player local = PhotonNetwork.LocalPlayer;
+            restore.Add(() => (PhotonNetwork.CurrentRoom, PhotonNetwork.LocalPlayer, GameManager.instance.gameMode) = (new Room(local), local, 0));
+            Game.Join(name);
         }
 
         /// <summary>What the console shows while the action runs (the mod's log goes there).</summary>

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Linq;
 using GameHost;
 using Photon.Pun;
-using Photon.Realtime;
 using REPOConomyMod.Stats;
 using UnityEngine;
 using Xunit;
@@ -18,18 +17,13 @@ namespace REPOConomyMod.Tests
             // Glass Bank mastered, so that its reward modifier can be forced.
             var tiers = REPOStatsManager.EnsureInstance().stats.challengeCompletedTiers;
             tiers["glass_bank"] = 3;
-            Player local = PhotonNetwork.LocalPlayer;
-            restore.Add(() =>
-            {
-                tiers.Remove("glass_bank");
-                (PhotonNetwork.CurrentRoom, PhotonNetwork.LocalPlayer, GameManager.instance.gameMode) = (new Room(local), local, 0);
-            });
+            restore.Add(() => tiers.Remove("glass_bank"));
             ForceOnlyModifiers("glass_dividend", "kamikaze_enemies", "shared_pain");
             Set(REPOConfig.UseLevelBasedSeed, true);
 
             // The host, with another player in the room: the multiplayer-only modifier is picked,
             // and a kamikaze's explosion is sent.
-            Game.Join("Bob");
+            Join("Bob");
             int first = PhotonNetwork.SentEvents.Count;
             Game.LoadLevel(2);
             float hostValue = Game.SpawnValuable("Vase", 1000, 1000).dollarValueCurrent;
