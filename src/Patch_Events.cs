@@ -20,11 +20,19 @@ namespace REPOConomyMod
         private static readonly FieldInfo FI_playerName = AccessTools.Field(typeof(PlayerAvatar), "playerName");
 
         /// <summary>
+        /// The victim's health before the hit, so the postfix sees whether the game took it.
+        /// </summary>
+        private static void Prefix(PlayerHealth __instance, out int __state)
+        {
+            __state = (int)FI_health.GetValue(__instance);
+        }
+
+        /// <summary>
         /// Runs after the game's own Hurt, so the victim's health read below already includes this
         /// hit. Only the master client, or a single-player game, spreads damage, so each hit is
         /// shared once and not once per client.
         /// </summary>
-        private static void Postfix(PlayerHealth __instance, int damage, bool savingGrace, int enemyIndex = -1)
+        private static void Postfix(PlayerHealth __instance, int damage, bool savingGrace, int __state, int enemyIndex = -1)
         {
             try
             {
@@ -45,8 +53,8 @@ namespace REPOConomyMod
                 bool isDisabled = (bool)FI_isDisabled.GetValue(playerAvatar);
 
                 // A hit that downed or disabled the victim is not shared, so a killing blow does
-                // not also cut into every teammate.
-                if (currentHealth <= 0 || isDisabled)
+                // not also cut into every teammate; nor is one the game ignored (no health lost).
+                if (currentHealth <= 0 || isDisabled || currentHealth >= __state)
                     return;
 
                 // Rounds up, so any positive hit shares at least 1: 1 damage shares 1, 10 shares 3

@@ -66,8 +66,8 @@ namespace REPOConomyMod
                     }
                     else
                     {
-                        // Fallback: this coroutine belongs to the object just deactivated.
-                        __instance.StartCoroutine(RestorePhantom(__instance));
+                        // Fallback: the plug-in's own object, which stays active.
+                        REPOConomyPlugin.Instance.StartCoroutine(RestorePhantom(__instance));
                     }
                     
                     REPOConomyPlugin.Logger.LogInfo($"[PhantomObjects] Made {__instance.gameObject.name} phantom");

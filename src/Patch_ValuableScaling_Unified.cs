@@ -33,8 +33,10 @@ namespace REPOConomyMod
             loggedObjects.Clear();
         }
 
-        // Run on EVERY PhysGrabObject Update
+        // Run on EVERY PhysGrabObject Update, after the weight modifiers' Update postfix, so the
+        // cart's mass scales the weighted mass instead of being overwritten by it.
         [HarmonyPostfix]
+        [HarmonyPriority(Priority.Low)]
         private static void Postfix(PhysGrabObject __instance)
         {
             if (!SemiFunc.RunIsLevel()) return;

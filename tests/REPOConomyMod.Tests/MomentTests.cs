@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using GameHost;
 using REPOConomyPlus;
@@ -84,6 +85,55 @@ namespace REPOConomyMod.Tests
                 UnityHost.Tick();
                 Assert.Equal(after, Game.PlayerHealthNow(player));
             }
+        }
+
+        [Fact]
+        public void SharedPainPassesAQuarterOfATakenHitToATeammateOnceAndNoneOfAnIgnoredOne()
+        {
+            ForceOnlyModifiers("shared_pain");
+            Join("Bob");
+            Game.LoadLevel(2);
+            PlayerAvatar ann = Game.SpawnPlayer("Ann"), bob = Game.SpawnPlayer("Bob", joined: true);
+            var full = (Game.PlayerHealthNow(ann), Game.PlayerHealthNow(bob));
+            foreach (bool invincible in new[] { false, true })
+            {
+                // Extraction Shield's invincibility: the game ignores the hit.
+                if (invincible) ann.playerHealth.InvincibleSet(1f);
+                ann.playerHealth.Hurt(40, false);
+                Assert.Equal((full.Item1 - 40, full.Item2 - 10), (Game.PlayerHealthNow(ann), Game.PlayerHealthNow(bob)));
+            }
+        }
+
+        [Fact]
+        public void APhantomValuableComesBackAfterFiveSecondsWithoutTheEconomyController()
+        {
+            ForceOnlyModifiers("phantom_objects");
+            Game.LoadLevel(2);
+            EconomyController controller = EconomyController.Instance;
+            restore.Add(() => EconomyController.Instance = controller);
+            EconomyController.Instance = null;
+            ValuableObject vase = Game.SpawnValuable("Vase", 1000, 1000);
+            UnityHost.Tick(15 * 60 + 5);
+            Assert.False(vase.gameObject.activeSelf);
+            UnityHost.Tick(5 * 60 + 5);
+            Assert.True(vase.gameObject.activeSelf);
+            Assert.False(vase.GetComponent<PhysGrabObject>().rb.isKinematic);
+        }
+
+        [Fact]
+        public void AHeavyValuableInACartWeighsItsHeavyMassTimesItsCartScale()
+        {
+            ForceOnlyModifiers("heavy_burden", "scale_in_cart");
+            Game.LoadLevel(2);
+            ValuableObject vase = Game.SpawnValuable("Vase", 1000, 1000);
+            Rigidbody rb = vase.GetComponent<PhysGrabObject>().rb;
+            Assert.Equal(3f, rb.mass);
+            PhysGrabCart cart = new GameObject("Cart").AddComponent<PhysGrabCart>();
+            Game.Get<List<PhysGrabObject>>(cart, "itemsInCart").Add(vase.GetComponent<PhysGrabObject>());
+            Game.Call(cart, "ObjectsInCart");
+            UnityHost.Tick(600);
+            Assert.InRange(vase.transform.localScale.x, 0.1f, 0.9f);
+            Assert.Equal(3f * vase.transform.localScale.x, rb.mass, 0.001f);
         }
 
         [Fact]
